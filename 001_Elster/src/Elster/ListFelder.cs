@@ -1,0 +1,139 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace Renlarex.Shared.Elster
+{
+    [ComVisible(false)]							
+    public class ListFelder<String, Feld> : IEnumerable where Feld : new()
+    {
+        Dictionary<string, Feld> _items = new Dictionary<string, Feld>();
+
+        public virtual Feld this[string key]
+        {
+            get
+            {
+                return GetItem(key, 0);
+            }
+            set
+            {
+                SetItem(key, 0, value);
+            }
+        }
+
+        public Feld this[string key, int index]
+        {
+            get
+            {
+                return GetItem(key, index);
+            }
+            set
+            {
+                SetItem(key, index, value);
+            }
+        }
+
+        [ComVisible(true)]
+        public bool ExistItem(string key, int index)
+        {
+            bool returnValue = false;
+
+            string indexKey = GetStringInternal(key, index);
+
+            indexKey = indexKey.ToLower();
+
+            if (_items.ContainsKey(indexKey))
+            {
+                returnValue = true;
+            }
+
+            return returnValue;
+        }
+
+        [ComVisible(true)]
+        public Feld GetItem(string key, int index)
+        {
+            string indexKey = GetStringInternal(key, index);
+            
+            indexKey = indexKey.ToLower();
+
+            if (_items.ContainsKey(indexKey) == false)
+            {
+                _items.Add(indexKey, new Feld());
+            }
+
+            return _items[indexKey];
+        }
+
+        [ComVisible(true)]
+        public void SetItem(string key, int index, Feld item)
+        {
+            string indexKey = GetStringInternal(key, index);
+
+            indexKey = indexKey.ToLower();
+
+            if (_items.ContainsKey(indexKey) == false)
+            {
+                _items.Add(indexKey, new Feld());
+            }
+
+            _items[indexKey] = item;
+        }
+
+        protected string GetStringInternal(string key, int index)
+        {
+            string keyIndex = index.ToString();
+
+            if (index <= 0)
+                keyIndex = "1";
+
+            string indexKey = key.ToString() + keyIndex;
+
+            return indexKey;
+        }
+
+
+        [ComVisible(true)]
+        public int Count
+        {
+            get
+            {
+                return _items.Count;
+            }
+        }
+
+        [ComVisible(true)]
+        public void Clear()
+        {
+            _items.Clear();
+        }
+
+        [ComVisible(true)]
+        public IEnumerator GetEnumerator()
+        {
+            return ((IEnumerator)_items.GetEnumerator());
+        }
+
+        [ComVisible(true)]
+        public IEnumerator GetValuesEnumerator()
+        {
+            return ((IEnumerator)_items.Values.GetEnumerator());
+        }
+
+        [ComVisible(true)]
+        public bool MoveNext()
+        {
+            return _items.GetEnumerator().MoveNext();
+        }
+
+        [ComVisible(true)]
+        public object Current
+        {
+            get
+            {
+                return _items.GetEnumerator().Current;
+            }
+        }
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace Renlarex.Shared.Elster
+{
+	[ComVisible(false)]
+    public class ListFinanzaemter<String, Finanzamt> : IEnumerable where Finanzamt : new()
+    {
+        Dictionary<string,Finanzamt> _items = new Dictionary<string,Finanzamt>();
+
+        public virtual Finanzamt this[string key]
+        {
+            get
+            {
+                return GetItem(key, 0);
+            }
+            set
+            {
+                SetItem(key, 0, value);
+            }
+        }
+
+        public Finanzamt this[string key, int index]
+        {
+            get
+            {
+                return GetItem(key, index);
+            }
+            set
+            {
+                SetItem(key, index, value);
+            }
+        }
+
+        [ComVisible(true)]
+        public Finanzamt GetItem(string key, int index)
+        {
+            string indexKey = GetStringInternal(key, index);
+            
+            indexKey = indexKey.ToLower();
+
+            if (_items.ContainsKey(indexKey) == false)
+            {
+                _items.Add(indexKey, new Finanzamt());
+            }
+
+            return _items[indexKey] ;
+        }
+
+        [ComVisible(true)]
+        public void SetItem(string key, int index, Finanzamt item)
+        {
+            string indexKey = GetStringInternal(key, index);
+            
+            indexKey = indexKey.ToLower();
+            
+            if (_items.ContainsKey(indexKey) == false)
+            {
+                _items.Add(indexKey, new Finanzamt());
+            }
+
+            _items[indexKey] = item;
+        }
+
+        protected string GetStringInternal(string key, int index)
+        {
+            string keyIndex = index.ToString();
+
+            if (index <= 0)
+                keyIndex = "1";
+
+            string indexKey = key.ToString() + keyIndex;
+
+            return indexKey;
+        }
+
+
+        [ComVisible(true)]
+        public int Count
+        {
+            get
+            {
+                return _items.Count;
+            }
+        }
+
+        [ComVisible(true)]
+        public void Clear()
+        {
+            _items.Clear();
+        }
+
+        [ComVisible(true)]
+        public IEnumerator GetEnumerator()
+        {
+            return ((IEnumerator)_items.GetEnumerator());
+        }
+
+        [ComVisible(true)]
+        public IEnumerator GetValuesEnumerator()
+        {
+            return ((IEnumerator)_items.Values.GetEnumerator());
+        }
+
+        [ComVisible(true)]
+        public bool MoveNext()
+        {
+            return _items.GetEnumerator().MoveNext();
+        }
+
+        [ComVisible(true)]
+        public object Current
+        {
+            get
+            {
+                return _items.GetEnumerator().Current;
+            }
+        }
+    }
+}

@@ -1,0 +1,123 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace Renlarex.Shared.Elster
+{
+	[ComVisible(false)]
+    public class ListNutzdatenBloecke<String, NutzdatenBlock> : IEnumerable where NutzdatenBlock : new()
+    {
+        Dictionary<string,NutzdatenBlock> _items = new Dictionary<string,NutzdatenBlock>();
+
+        public virtual NutzdatenBlock this[string key]
+        {
+            get
+            {
+                return GetItem(key, 0);
+            }
+            set
+            {
+                SetItem(key, 0, value);
+            }
+        }
+
+        public NutzdatenBlock this[string key, int index]
+        {
+            get
+            {
+                return GetItem(key, index);
+            }
+            set
+            {
+                SetItem(key, index, value);
+            }
+        }
+
+        [ComVisible(true)]
+        public NutzdatenBlock GetItem(string key, int index)
+        {
+            string indexKey = GetStringInternal(key, index);
+            
+            indexKey = indexKey.ToLower();
+
+            if (_items.ContainsKey(indexKey) == false)
+            {
+                _items.Add(indexKey, new NutzdatenBlock());
+            }
+
+            return _items[indexKey] ;
+        }
+
+        [ComVisible(true)]
+        public void SetItem(string key, int index, NutzdatenBlock item)
+        {
+            string indexKey = GetStringInternal(key, index);
+            
+            indexKey = indexKey.ToLower();
+            
+            if (_items.ContainsKey(indexKey) == false)
+            {
+                _items.Add(indexKey, new NutzdatenBlock());
+            }
+
+            _items[indexKey] = item;
+        }
+
+        protected string GetStringInternal(string key, int index)
+        {
+            string keyIndex = index.ToString();
+
+            if (index <= 0)
+                keyIndex = "1";
+
+            string indexKey = key.ToString() + keyIndex;
+
+            return indexKey;
+        }
+
+
+        [ComVisible(true)]
+        public int Count
+        {
+            get
+            {
+                return _items.Count;
+            }
+        }
+
+        [ComVisible(true)]
+        public void Clear()
+        {
+            _items.Clear();
+        }
+
+        [ComVisible(true)]
+        public IEnumerator GetEnumerator()
+        {
+            return ((IEnumerator)_items.GetEnumerator());
+        }
+
+        [ComVisible(true)]
+        public IEnumerator GetValuesEnumerator()
+        {
+            return ((IEnumerator)_items.Values.GetEnumerator());
+        }
+
+
+        [ComVisible(true)]
+        public bool MoveNext()
+        {
+            return _items.GetEnumerator().MoveNext();
+        }
+
+        [ComVisible(true)]
+        public object Current
+        {
+            get
+            {
+                return _items.GetEnumerator().Current;
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace Renlarex.Shared.Elster
+{
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Sammlung von Bereitstellungen
+    /// </summary>
+    [ComVisible(false)]
+    public class Bereitstellungen : ListBereitstellungen<string, Bereitstellung>, IBereitstellungen
+    {
+        public Bereitstellungen() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,114 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace Renlarex.Shared.Elster
+{
+    [ComVisible(false)]
+    public class ListBundeslaender<String, Bundesland>: IEnumerable
+        where Bundesland : new()
+    {
+        private Dictionary<string, Bundesland> _items = new Dictionary<string, Bundesland>();
+
+        public virtual Bundesland this[string key]
+        {
+            get
+            {
+                return (Bundesland)GetItem((string)key, 0);
+            }
+            set
+            {
+                SetItem((string)key, 0, value);
+            }
+        }
+
+        public Bundesland this[string key, int index]
+        {
+            get
+            {
+                return (Bundesland)GetItem((string)key, index);
+            }
+            set
+            {
+                SetItem((string)key, index, value);
+            }
+        }
+
+        [ComVisible(true)]
+        public Bundesland GetItem(string key, int index)
+        {
+            string lKey = GetStringInternal((string)key, index);
+            lKey = lKey.ToLower();
+            if (!_items.ContainsKey(lKey))
+            {
+                _items.Add(lKey, new Bundesland());
+            }
+            return _items[lKey];
+        }
+
+        [ComVisible(true)]
+        public void SetItem(string key, int index, Bundesland item)
+        {
+            string lKey = GetStringInternal((string)key, index);
+            lKey = lKey.ToLower();
+            if (!_items.ContainsKey(lKey))
+            {
+                _items.Add(lKey, new Bundesland());
+            }
+            _items[lKey] = item;
+        }
+
+        protected string GetStringInternal(string key, int index)
+        {
+            string lIndex = index.ToString();
+            if (index <= 0)
+            {
+                lIndex = "1";
+            }
+            return (string)key + lIndex;
+        }
+
+        [ComVisible(true)]
+        new public int Count
+        {
+            get
+            {
+                return _items.Count;
+            }
+        }
+
+        [ComVisible(true)]
+        new public void Clear()
+        {
+            _items.Clear();
+        }
+
+        [ComVisible(true)]
+        new public IEnumerator GetEnumerator()
+        {
+            return _items.GetEnumerator();
+        }
+
+        [ComVisible(true)]
+        public IEnumerator GetValuesEnumerator()
+        {
+            return _items.Values.GetEnumerator();
+        }
+        
+        [ComVisible(true)]
+        public bool MoveNext()
+        {
+            return _items.GetEnumerator().MoveNext();
+        }
+
+        [ComVisible(true)]
+        public object Current
+        {
+            get
+            {
+                return _items.GetEnumerator().Current;
+            }
+        }
+    }
+}
