@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Xml;
-using Renlarex.Shared.Elster.Core.Generic;
-using Renlarex.Shared.Elster.ElsterTypes;
 
 
 namespace Renlarex.Shared.Elster

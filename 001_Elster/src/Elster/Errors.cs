@@ -66,7 +66,7 @@ namespace Renlarex.Shared.Elster
 
             if (text != null && text.Length > 0)
             {
-                string index = Convert.ToString(this.Count);
+                string index = Convert.ToString(this.Count + 1);
                 base[index].Felder["Id", fieldCount].Wert = id;
                 base[index].Felder["FK", fieldCount].Wert = fk;
                 base[index].Felder["USB", fieldCount].Wert = usb;

@@ -93,9 +93,14 @@ namespace Renlarex.Shared.Elster
         }
 
         [ComVisible(true)]
-        public IEnumerator GetEnumerator()
+        public IEnumerator<KeyValuePair<string, NutzdatenBlock>> GetEnumerator()
         {
-            return ((IEnumerator)_items.GetEnumerator());
+            return _items.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return _items.GetEnumerator();
         }
 
         [ComVisible(true)]

@@ -37,6 +37,7 @@ namespace Renlarex.Shared.Elster
                     if (this.Elster != null)
                     {
                         parser.Elster = this.Elster;
+                        parser.MasterFile = true;
                         lReturn = parser.Parse(xmlString);
                     }
                 }
@@ -164,12 +165,12 @@ namespace Renlarex.Shared.Elster
                 }
                 else
                 {
-                    this.Elster.Errors.Add(-1, null, Properties.Resources.ErrorMasterFileNotExist);
+                    this.Elster.Errors.Add(-1, null, "ErrorMasterFileNotExist");
                 }
             }
             else
             {
-                this.Elster.Errors.Add(-1, null, Properties.Resources.ErrorMasterFileNotSet);
+                this.Elster.Errors.Add(-1, null, "ErrorMasterFileNotSet");
             }
             return lReturn;
         }

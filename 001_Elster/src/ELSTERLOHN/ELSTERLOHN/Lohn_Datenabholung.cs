@@ -1,6 +1,5 @@
 #region Using directives
 
-using Renlarex.Shared.Elster.Xml.NutzdatenSchema;
 using System;
 using System.Collections.Generic;
 using System.Linq;

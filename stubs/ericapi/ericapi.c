@@ -1,0 +1,695 @@
+/*
+ * ericapi.c - Stand-in (Attrappe) fuer ERiC, die native Bibliothek der
+ * Steuerverwaltung, fuer Entwicklung und Tests. Dies ist NICHT das echte ERiC:
+ * keine Schema-/Plausibilitaetspruefung, keine Verschluesselung, kein Versand.
+ *
+ * Die Funktionen folgen dem Vorbild der oeffentlichen C-Schnittstelle von ERiC,
+ * soweit EricLib (ElsterLib) sie nutzt:
+ *  - EricInitialisiere/EricBeende, Rueckgabepuffer, EricHoleFehlerText
+ *  - EricHoleFinanzaemter/EricHoleFinanzamtsdaten: aus finanzaemter.txt neben
+ *    dieser Bibliothek (Zeilen "BuFaNummer;Name;Strasse;PLZ;Ort;Telefon")
+ *  - EricCreateTH: ersetzt/ergaenzt den TransferHeader eines ELSTER-Dokuments
+ *  - EricBearbeiteVorgang: prueft die Grundstruktur (Wurzel Elster, TransferHeader
+ *    mit Verfahren, DatenArt, Vorgang, DatenLieferant, mind. ein Nutzdatenblock),
+ *    "sendet" (die Serverantwort wird aus dem Dokument berechnet: TransferTicket
+ *    und RC) und druckt ein einfaches PDF 1.4 mit einer Zeile "Element: Wert"
+ *    je Blatt-Element.
+ * Jeder exportierte Aufruf schreibt eine Zeile nach <logPfad>/eric.log.
+ * XML wird per einfacher Textsuche verarbeitet (wohlgeformte Dokumente der
+ * Bibliothek ohne CDATA; gleichnamige verschachtelte Elemente werden nicht erkannt).
+ * Nicht threadsicher.
+ */
+#define _GNU_SOURCE
+#include <ctype.h>
+#include <dlfcn.h>
+#include <stdarg.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <time.h>
+
+#define EXPORT __attribute__((visibility("default")))
+
+/* Rueckgabecodes: 0 und 61000100x wie ERiC, die 6109990xx sind Codes der Attrappe */
+#define ERIC_OK                              0
+#define ERIC_GLOBAL_PRUEF_FEHLER             610001002
+#define ERIC_GLOBAL_KEINE_DATEN_VORHANDEN    610001008
+#define ERIC_GLOBAL_NULL_PARAMETER           610999001
+#define ERIC_GLOBAL_NICHT_INITIALISIERT      610999002
+#define ERIC_GLOBAL_MEHRFACHE_INITIALISIERUNG 610999003
+#define ERIC_GLOBAL_UNGUELTIGER_PFAD         610999004
+#define ERIC_GLOBAL_BUFANR_UNBEKANNT         610999005
+#define ERIC_GLOBAL_KEIN_ELSTER_DOKUMENT     610999006
+#define ERIC_GLOBAL_DATEI_FEHLER             610999007
+#define ERIC_GLOBAL_DATENARTVERSION_FEHLT    610999008
+
+#define ERIC_VALIDIERE 2u
+#define ERIC_SENDE     4u
+#define ERIC_DRUCKE    32u
+
+typedef struct {
+    unsigned int version, vorschau, ersteSeite, duplexDruck;
+    const char *pdfName, *fussText;
+} eric_druck_parameter_t;
+
+/* Rueckgabepuffer: wachsender, stets nullterminierter Text */
+typedef struct { char *d; size_t n, cap; } puffer_t;
+
+static int g_init;
+static char g_plugin[4096], g_log[4096];
+static unsigned int g_handle, g_zaehler;
+
+EXPORT int EricInitialisiere(const char *pluginPfad, const char *logPfad);
+
+/* ---------- Hilfsfunktionen ---------- */
+
+static int leer(const char *s) { return !s || !*s; }
+static const char *nz(const char *s) { return s ? s : "(null)"; }
+
+static void p_reserve(puffer_t *p, size_t n)
+{
+    if (n + 1 <= p->cap) return;
+    size_t c = p->cap ? p->cap : 256;
+    while (c < n + 1) c *= 2;
+    p->d = realloc(p->d, c);
+    if (!p->d) abort();
+    p->cap = c;
+}
+static void p_add(puffer_t *p, const char *s, size_t n)
+{
+    p_reserve(p, p->n + n);
+    memcpy(p->d + p->n, s, n);
+    p->n += n;
+    p->d[p->n] = 0;
+}
+static void p_str(puffer_t *p, const char *s) { p_add(p, s, strlen(s)); }
+static void p_clear(puffer_t *p) { p->n = 0; p_add(p, "", 0); }
+static void p_fmt(puffer_t *p, const char *fmt, ...)
+{
+    char t[1024];
+    va_list ap;
+    va_start(ap, fmt);
+    int n = vsnprintf(t, sizeof t, fmt, ap);
+    va_end(ap);
+    p_add(p, t, n < (int)sizeof t ? (size_t)n : sizeof t - 1);
+}
+/* haengt s mit &, <, > maskiert an */
+static void p_esc(puffer_t *p, const char *s)
+{
+    for (; s && *s; s++)
+        if (*s == '&') p_str(p, "&amp;");
+        else if (*s == '<') p_str(p, "&lt;");
+        else if (*s == '>') p_str(p, "&gt;");
+        else p_add(p, s, 1);
+}
+static void p_elem(puffer_t *p, const char *tag, const char *wert)
+{
+    p_fmt(p, "<%s>", tag); p_esc(p, wert); p_fmt(p, "</%s>", tag);
+}
+/* Element nur bei nicht leerem Wert */
+static void p_opt(puffer_t *p, const char *tag, const char *wert) { if (!leer(wert)) p_elem(p, tag, wert); }
+/* ersetzt die Bytes [a,b) durch s */
+static void p_splice(puffer_t *p, size_t a, size_t b, const char *s)
+{
+    size_t ls = strlen(s), rest = p->n - b;
+    p_reserve(p, p->n - (b - a) + ls);
+    memmove(p->d + a + ls, p->d + b, rest + 1);
+    memcpy(p->d + a, s, ls);
+    p->n = a + ls + rest;
+}
+
+/* Verzeichnis dieser Bibliothek (ueber dladdr) */
+static const char *eigenes_verzeichnis(void)
+{
+    static char dir[4096];
+    Dl_info info;
+    if (!dir[0]) {
+        if (dladdr((void *)&EricInitialisiere, &info) && info.dli_fname && strrchr(info.dli_fname, '/')) {
+            snprintf(dir, sizeof dir, "%s", info.dli_fname);
+            *strrchr(dir, '/') = 0;
+        } else strcpy(dir, ".");
+    }
+    return dir;
+}
+
+/* eine Zeile nach <logPfad>/eric.log (vor der Initialisierung: Verzeichnis der Bibliothek) */
+static void eric_log(const char *funktion, const char *fmt, ...)
+{
+    char pfad[4200], ts[32];
+    snprintf(pfad, sizeof pfad, "%s/eric.log", g_log[0] ? g_log : eigenes_verzeichnis());
+    FILE *f = fopen(pfad, "a");
+    if (!f) return;
+    time_t t = time(NULL);
+    struct tm tm;
+    localtime_r(&t, &tm);
+    strftime(ts, sizeof ts, "%Y-%m-%d %H:%M:%S", &tm);
+    fprintf(f, "%s INFO %s: ", ts, funktion);
+    va_list ap;
+    va_start(ap, fmt);
+    vfprintf(f, fmt, ap);
+    va_end(ap);
+    fputc('\n', f);
+    fclose(f);
+}
+
+static int ist_verzeichnis(const char *p) { struct stat st; return stat(p, &st) == 0 && S_ISDIR(st.st_mode); }
+
+/* ---------- XML per Textsuche ---------- */
+
+/* Sucht das erste Element <name ...> in [s,e). a/b: ganzes Element, ia/ib: Inhalt
+   (bei <name/> ist der Inhalt leer, ia = ib = b). Liefert 0, wenn nicht gefunden. */
+static int x_find(const char *s, const char *e, const char *name,
+                  const char **a, const char **b, const char **ia, const char **ib)
+{
+    size_t ln = strlen(name);
+    char ende[160];
+    snprintf(ende, sizeof ende, "</%s>", name);
+    for (const char *p = s; p < e && (p = memchr(p, '<', e - p)); p++) {
+        if ((size_t)(e - p) < ln + 2 || strncmp(p + 1, name, ln) != 0) continue;
+        char c = p[1 + ln];
+        if (c != '>' && c != '/' && !isspace((unsigned char)c)) continue;
+        const char *gt = memchr(p, '>', e - p), *i0, *i1, *z;
+        if (!gt) return 0;
+        if (gt[-1] == '/') { i0 = i1 = z = gt + 1; }
+        else {
+            i0 = gt + 1;
+            i1 = memmem(i0, e - i0, ende, strlen(ende));
+            if (!i1) return 0;
+            z = i1 + strlen(ende);
+        }
+        if (a) *a = p;
+        if (b) *b = z;
+        if (ia) *ia = i0;
+        if (ib) *ib = i1;
+        return 1;
+    }
+    return 0;
+}
+
+/* Text eines Elements ohne Leerraum aussen nach out; 0 wenn fehlend oder leer */
+static int x_text(const char *s, const char *e, const char *name, char *out, size_t n)
+{
+    const char *ia, *ib;
+    out[0] = 0;
+    if (!x_find(s, e, name, NULL, NULL, &ia, &ib)) return 0;
+    while (ia < ib && isspace((unsigned char)*ia)) ia++;
+    while (ib > ia && isspace((unsigned char)ib[-1])) ib--;
+    snprintf(out, n, "%.*s", (int)(ib - ia), ia);
+    return ib > ia;
+}
+
+/* Name des Wurzelelements (Zeiger hinter '<'), ueberspringt <?...?>, Kommentare, DOCTYPE */
+static const char *wurzel(const char *s)
+{
+    while ((s = strchr(s, '<'))) {
+        if (s[1] == '?' || s[1] == '!') {
+            const char *z = strncmp(s, "<!--", 4) == 0 ? strstr(s, "-->") : strchr(s, '>');
+            if (!z) return NULL;
+            s = z + 1;
+        } else return s + 1;
+    }
+    return NULL;
+}
+static int ist_elster(const char *r)
+{
+    return r && strncmp(r, "Elster", 6) == 0 && (r[6] == '>' || isspace((unsigned char)r[6]));
+}
+
+/* ---------- Pruefung ---------- */
+
+static void fund(puffer_t *p, const char *fk, const char *regel, const char *id, const char *text)
+{
+    p_str(p, "<FehlerRegelpruefung><Nutzdatenticket></Nutzdatenticket>");
+    p_elem(p, "Feldidentifikator", fk);
+    p_str(p, "<Mehrfachzeilenindex></Mehrfachzeilenindex><VordruckZeilennummer></VordruckZeilennummer>"
+             "<Untersachbereich></Untersachbereich>");
+    p_elem(p, "RegelName", regel);
+    p_elem(p, "FachlicheFehlerId", id);
+    p_elem(p, "Text", text);
+    p_str(p, "</FehlerRegelpruefung>");
+}
+
+/* schreibt je fehlendem Teil einen Fund nach p; liefert die Anzahl */
+static int pruefe(const char *xml, puffer_t *p)
+{
+    static const char *pflicht[] = { "Verfahren", "DatenArt", "Vorgang", "DatenLieferant" };
+    const char *e = xml + strlen(xml), *ia, *ib;
+    char fk[64], text[256], wert[256];
+    int n = 0;
+    if (!ist_elster(wurzel(xml))) {
+        fund(p, "Elster", "Wurzelelement", "100001",
+             "Das Dokument ist kein ELSTER-Dokument (Wurzelelement 'Elster' fehlt).");
+        return 1;
+    }
+    if (!x_find(xml, e, "TransferHeader", NULL, NULL, &ia, &ib)) {
+        fund(p, "TransferHeader", "TransferHeader_Pflicht", "100002", "Der TransferHeader fehlt.");
+        n++;
+    } else {
+        for (int i = 0; i < 4; i++) {
+            if (x_text(ia, ib, pflicht[i], wert, sizeof wert)) continue;
+            snprintf(fk, sizeof fk, "TransferHeader/%s", pflicht[i]);
+            snprintf(text, sizeof text, "Die Angabe '%s' im TransferHeader fehlt oder ist leer.", pflicht[i]);
+            snprintf(wert, sizeof wert, "%d", 100003 + i);
+            fund(p, fk, "TransferHeader_Pflichtangabe", wert, text);
+            n++;
+        }
+    }
+    if (!x_find(xml, e, "Nutzdatenblock", NULL, NULL, NULL, NULL)) {
+        fund(p, "DatenTeil/Nutzdatenblock", "Nutzdatenblock_Pflicht", "100007",
+             "Das Dokument enthält keinen Nutzdatenblock.");
+        n++;
+    }
+    return n;
+}
+
+/* ---------- Senden ---------- */
+
+/* TransferTicket: FNV-1a-Hash des Dokuments und eines Zaehlers, 12 Zeichen [0-9a-z] */
+static void transferticket(const char *xml, char out[13])
+{
+    unsigned long long h = 1469598103934665603ULL;
+    for (const unsigned char *p = (const unsigned char *)xml; *p; p++) h = (h ^ *p) * 1099511628211ULL;
+    h ^= (unsigned long long)(++g_zaehler) * 0x9E3779B97F4A7C15ULL;
+    for (int i = 0; i < 12; i++, h /= 36) out[i] = "0123456789abcdefghijklmnopqrstuvwxyz"[h % 36];
+    out[12] = 0;
+}
+
+/* setzt in das Element ab Offset pos einen RC-Block: ersetzt einen vorhandenen RC,
+   sonst vor <vor> oder vor dem Ende-Tag */
+static void setze_rc(puffer_t *d, size_t pos, const char *element, const char *vor)
+{
+    static const char *rc = "<RC><Rueckgabe><Code>0</Code><Text>Daten wurden erfolgreich angenommen.</Text></Rueckgabe></RC>";
+    const char *e = d->d + d->n, *ia, *ib, *a, *b;
+    if (!x_find(d->d + pos, e, element, NULL, NULL, &ia, &ib) || ia == ib) return;
+    if (x_find(ia, ib, "RC", &a, &b, NULL, NULL)) p_splice(d, a - d->d, b - d->d, rc);
+    else if (x_find(ia, ib, vor, &a, NULL, NULL, NULL)) p_splice(d, a - d->d, a - d->d, rc);
+    else p_splice(d, ib - d->d, ib - d->d, rc);
+}
+
+/* baut die Serverantwort: Dokument + TransferTicket und RC im TransferHeader,
+   RC und NutzdatenTicket in jedem NutzdatenHeader */
+static void sende(const char *xml, char ticket[13], puffer_t *s)
+{
+    const char *ia, *ib, *a, *b;
+    char t[64];
+    transferticket(xml, ticket);
+    p_clear(s);
+    p_str(s, xml);
+    setze_rc(s, 0, "TransferHeader", "VersionClient");
+    x_find(s->d, s->d + s->n, "TransferHeader", NULL, NULL, &ia, &ib);
+    snprintf(t, sizeof t, "<TransferTicket>%s</TransferTicket>", ticket);
+    if (x_find(ia, ib, "TransferTicket", &a, &b, NULL, NULL)) p_splice(s, a - s->d, b - s->d, t);
+    else if (x_find(ia, ib, "Vorgang", NULL, &b, NULL, NULL)) p_splice(s, b - s->d, b - s->d, t);
+    else p_splice(s, ia - s->d, ia - s->d, t);
+
+    size_t pos = 0;
+    for (int nr = 1; x_find(s->d + pos, s->d + s->n, "NutzdatenHeader", &a, &b, &ia, &ib); nr++) {
+        pos = a - s->d;
+        if (ia == ib) { pos = b - s->d; continue; }   /* <NutzdatenHeader/> */
+        setze_rc(s, pos, "NutzdatenHeader", "Zusatz");
+        x_find(s->d + pos, s->d + s->n, "NutzdatenHeader", NULL, &b, &ia, &ib);
+        if (!x_find(ia, ib, "NutzdatenTicket", NULL, NULL, NULL, NULL)) {
+            snprintf(t, sizeof t, "<NutzdatenTicket>%d</NutzdatenTicket>", nr);
+            p_splice(s, ia - s->d, ia - s->d, t);
+            x_find(s->d + pos, s->d + s->n, "NutzdatenHeader", NULL, &b, NULL, NULL);
+        }
+        pos = b - s->d;
+    }
+}
+
+/* ---------- Drucken (PDF 1.4) ---------- */
+
+static void utf8_put(puffer_t *p, unsigned long c)
+{
+    char u[4];
+    if (c < 0x80) { u[0] = c; p_add(p, u, 1); }
+    else if (c < 0x800) { u[0] = 0xC0 | c >> 6; u[1] = 0x80 | (c & 0x3F); p_add(p, u, 2); }
+    else { u[0] = 0xE0 | (c >> 12 & 0x0F); u[1] = 0x80 | (c >> 6 & 0x3F); u[2] = 0x80 | (c & 0x3F); p_add(p, u, 3); }
+}
+
+/* haengt [s,e) mit aufgeloesten Entitaeten an */
+static void entitaeten(puffer_t *p, const char *s, const char *e)
+{
+    static const char *namen[][2] = { {"&amp;", "&"}, {"&lt;", "<"}, {"&gt;", ">"}, {"&quot;", "\""}, {"&apos;", "'"} };
+    while (s < e) {
+        int ok = 0;
+        if (*s == '&') {
+            for (int i = 0; i < 5 && !ok; i++)
+                if ((size_t)(e - s) >= strlen(namen[i][0]) && !strncmp(s, namen[i][0], strlen(namen[i][0]))) {
+                    p_str(p, namen[i][1]); s += strlen(namen[i][0]); ok = 1;
+                }
+            if (!ok && s[1] == '#') {
+                char *z;
+                unsigned long c = s[2] == 'x' ? strtoul(s + 3, &z, 16) : strtoul(s + 2, &z, 10);
+                if (*z == ';' && z < e) { utf8_put(p, c); s = z + 1; ok = 1; }
+            }
+        }
+        if (!ok) p_add(p, s++, 1);
+    }
+}
+
+/* haengt eine UTF-8-Zeile in WinAnsi an (Latin-1 und Euro, sonst '?'),
+   umbrochen nach 90 Zeichen */
+static void zeile(puffer_t *z, const char *s)
+{
+    int spalte = 0;
+    for (const unsigned char *p = (const unsigned char *)s; *p; ) {
+        unsigned char c;
+        if (*p < 0x80) c = *p < 0x20 ? ' ' : *p, p++;
+        else if ((*p & 0xE0) == 0xC0 && p[1]) { unsigned v = (p[0] & 0x1F) << 6 | (p[1] & 0x3F); c = v >= 0xA0 && v <= 0xFF ? v : '?'; p += 2; }
+        else if (p[0] == 0xE2 && p[1] == 0x82 && p[2] == 0xAC) c = 0x80, p += 3;
+        else { c = '?'; p++; while ((*p & 0xC0) == 0x80) p++; }
+        if (spalte == 90) { p_str(z, "\n  "); spalte = 2; }
+        p_add(z, (char *)&c, 1);
+        spalte++;
+    }
+    p_str(z, "\n");
+}
+
+/* eine Zeile "Element: Wert" je Blatt-Element des Dokuments */
+static void blaetter(const char *xml, puffer_t *z)
+{
+    puffer_t t = {0};
+    for (const char *p = xml; (p = strchr(p, '<')); ) {
+        if (p[1] == '!' && !strncmp(p, "<!--", 4)) { p = strstr(p, "-->"); if (!p) break; continue; }
+        const char *gt = strchr(p, '>');
+        if (!gt) break;
+        if (p[1] == '?' || p[1] == '!' || p[1] == '/') { p = gt + 1; continue; }
+        size_t ln = strcspn(p + 1, " \t\r\n/>");
+        const char *q = gt[-1] == '/' ? gt + 1 : strchr(gt + 1, '<');
+        if (gt[-1] == '/' || (q && q[1] == '/')) {   /* Blatt: leer oder nur Text */
+            const char *ia = gt + 1, *ib = gt[-1] == '/' ? ia : q;
+            while (ia < ib && isspace((unsigned char)*ia)) ia++;
+            while (ib > ia && isspace((unsigned char)ib[-1])) ib--;
+            p_clear(&t);
+            p_add(&t, p + 1, ln);
+            p_str(&t, ": ");
+            entitaeten(&t, ia, ib);
+            zeile(z, t.d);
+        }
+        p = gt + 1;
+    }
+    free(t.d);
+}
+
+/* schreibt die Zeilen (WinAnsi, durch \n getrennt) als PDF mit Helvetica */
+static int schreibe_pdf(const char *pfad, const char *zeilen, const char *fuss, unsigned int ersteSeite)
+{
+    enum { ZPS = 52 };                       /* Zeilen je Seite */
+    int nz = 0;
+    for (const char *p = zeilen; *p; p++) nz += *p == '\n';
+    int seiten = nz ? (nz + ZPS - 1) / ZPS : 1, nobj = 3 + 2 * seiten;
+    size_t *off = calloc(nobj + 1, sizeof *off);
+    puffer_t pdf = {0}, c = {0}, fz = {0};
+    p_str(&pdf, "%PDF-1.4\n%\xE2\xE3\xCF\xD3\n");
+    off[1] = pdf.n; p_str(&pdf, "1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
+    off[2] = pdf.n; p_fmt(&pdf, "2 0 obj\n<< /Type /Pages /Count %d /Kids [", seiten);
+    for (int i = 0; i < seiten; i++) p_fmt(&pdf, " %d 0 R", 4 + 2 * i);
+    p_str(&pdf, " ] >>\nendobj\n");
+    off[3] = pdf.n;
+    p_str(&pdf, "3 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>\nendobj\n");
+    const char *p = zeilen;
+    for (int i = 0; i < seiten; i++) {
+        p_clear(&c);
+        p_str(&c, "BT\n/F1 10 Tf\n14 TL\n50 790 Td\n");
+        for (int k = 0; k < ZPS && *p; k++, p++) {
+            p_str(&c, "(");
+            for (; *p != '\n'; p++) {
+                unsigned char ch = *p;
+                if (ch == '(' || ch == ')' || ch == '\\') p_fmt(&c, "\\%c", ch);
+                else if (ch >= 0x80) p_fmt(&c, "\\%03o", ch);
+                else p_add(&c, p, 1);
+            }
+            p_str(&c, ") Tj T*\n");
+        }
+        p_clear(&fz);
+        if (!leer(fuss)) { zeile(&fz, fuss); fz.d[--fz.n] = 0; p_str(&fz, "   "); }
+        p_fmt(&fz, "Seite %u", (ersteSeite ? ersteSeite : 1) + i);
+        p_str(&c, "ET\nBT\n/F1 8 Tf\n50 30 Td\n(");
+        for (const char *f = fz.d; *f; f++)
+            if (*f == '(' || *f == ')' || *f == '\\') p_fmt(&c, "\\%c", *f);
+            else if ((unsigned char)*f >= 0x80) p_fmt(&c, "\\%03o", (unsigned char)*f);
+            else p_add(&c, f, 1);
+        p_str(&c, ") Tj\nET\n");
+        off[4 + 2 * i] = pdf.n;
+        p_fmt(&pdf, "%d 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] "
+                    "/Resources << /Font << /F1 3 0 R >> >> /Contents %d 0 R >>\nendobj\n", 4 + 2 * i, 5 + 2 * i);
+        off[5 + 2 * i] = pdf.n;
+        p_fmt(&pdf, "%d 0 obj\n<< /Length %zu >>\nstream\n", 5 + 2 * i, c.n);
+        p_add(&pdf, c.d, c.n);
+        p_str(&pdf, "\nendstream\nendobj\n");
+    }
+    size_t xref = pdf.n;
+    p_fmt(&pdf, "xref\n0 %d\n0000000000 65535 f \n", nobj + 1);
+    for (int i = 1; i <= nobj; i++) p_fmt(&pdf, "%010zu 00000 n \n", off[i]);
+    p_fmt(&pdf, "trailer\n<< /Size %d /Root 1 0 R >>\nstartxref\n%zu\n%%%%EOF\n", nobj + 1, xref);
+    FILE *f = fopen(pfad, "wb");
+    int ok = f && fwrite(pdf.d, 1, pdf.n, f) == pdf.n;
+    if (f && fclose(f) != 0) ok = 0;
+    free(off); free(pdf.d); free(c.d); free(fz.d);
+    return ok ? ERIC_OK : ERIC_GLOBAL_DATEI_FEHLER;
+}
+
+/* ---------- Exportierte Funktionen ---------- */
+
+EXPORT int EricInitialisiere(const char *pluginPfad, const char *logPfad)
+{
+    int rc = ERIC_OK;
+    if (g_init) rc = ERIC_GLOBAL_MEHRFACHE_INITIALISIERUNG;
+    else if ((!leer(pluginPfad) && !ist_verzeichnis(pluginPfad)) || (!leer(logPfad) && !ist_verzeichnis(logPfad)))
+        rc = ERIC_GLOBAL_UNGUELTIGER_PFAD;
+    else {
+        snprintf(g_plugin, sizeof g_plugin, "%s", leer(pluginPfad) ? eigenes_verzeichnis() : pluginPfad);
+        snprintf(g_log, sizeof g_log, "%s", leer(logPfad) ? eigenes_verzeichnis() : logPfad);
+        g_init = 1;
+    }
+    eric_log("EricInitialisiere", "pluginPfad=%s logPfad=%s rc=%d", nz(pluginPfad), nz(logPfad), rc);
+    return rc;
+}
+
+EXPORT int EricBeende(void)
+{
+    int rc = g_init ? ERIC_OK : ERIC_GLOBAL_NICHT_INITIALISIERT;
+    eric_log("EricBeende", "rc=%d", rc);
+    g_init = 0;
+    g_log[0] = g_plugin[0] = 0;
+    return rc;
+}
+
+EXPORT void *EricRueckgabepufferErzeugen(void)
+{
+    puffer_t *p = calloc(1, sizeof *p);
+    if (p) p_clear(p);
+    eric_log("EricRueckgabepufferErzeugen", "puffer=%p", (void *)p);
+    return p;
+}
+
+EXPORT const char *EricRueckgabepufferInhalt(void *puffer)
+{
+    eric_log("EricRueckgabepufferInhalt", "puffer=%p", puffer);
+    return puffer ? ((puffer_t *)puffer)->d : NULL;
+}
+
+EXPORT unsigned int EricRueckgabepufferLaenge(void *puffer)
+{
+    unsigned int n = puffer ? (unsigned int)((puffer_t *)puffer)->n : 0;
+    eric_log("EricRueckgabepufferLaenge", "puffer=%p laenge=%u", puffer, n);
+    return n;
+}
+
+EXPORT int EricRueckgabepufferFreigeben(void *puffer)
+{
+    eric_log("EricRueckgabepufferFreigeben", "puffer=%p", puffer);
+    if (!puffer) return ERIC_GLOBAL_NULL_PARAMETER;
+    free(((puffer_t *)puffer)->d);
+    free(puffer);
+    return ERIC_OK;
+}
+
+EXPORT int EricHoleFehlerText(int code, void *puffer)
+{
+    static const struct { int code; const char *text; } texte[] = {
+        { ERIC_OK, "Verarbeitung fehlerfrei." },
+        { ERIC_GLOBAL_PRUEF_FEHLER, "Die übergebenen Daten sind fehlerhaft." },
+        { ERIC_GLOBAL_KEINE_DATEN_VORHANDEN, "Es sind keine Daten vorhanden." },
+        { ERIC_GLOBAL_NULL_PARAMETER, "Ein Pflichtparameter fehlt oder ist leer." },
+        { ERIC_GLOBAL_NICHT_INITIALISIERT, "ERiC ist nicht initialisiert." },
+        { ERIC_GLOBAL_MEHRFACHE_INITIALISIERUNG, "ERiC ist bereits initialisiert." },
+        { ERIC_GLOBAL_UNGUELTIGER_PFAD, "Der Plugin- oder Log-Pfad ist kein vorhandenes Verzeichnis." },
+        { ERIC_GLOBAL_BUFANR_UNBEKANNT, "Die Bundesfinanzamtsnummer ist unbekannt." },
+        { ERIC_GLOBAL_KEIN_ELSTER_DOKUMENT, "Das Dokument ist kein ELSTER-Dokument." },
+        { ERIC_GLOBAL_DATEI_FEHLER, "Eine Datei konnte nicht gelesen oder geschrieben werden." },
+        { ERIC_GLOBAL_DATENARTVERSION_FEHLT, "Die Datenartversion fehlt (TransferHeader/DatenArt nicht gefunden)." },
+    };
+    puffer_t *p = puffer;
+    if (!p) { eric_log("EricHoleFehlerText", "code=%d rc=%d", code, ERIC_GLOBAL_NULL_PARAMETER); return ERIC_GLOBAL_NULL_PARAMETER; }
+    p_clear(p);
+    for (size_t i = 0; i < sizeof texte / sizeof *texte && !p->n; i++)
+        if (texte[i].code == code) p_str(p, texte[i].text);
+    if (!p->n) p_fmt(p, "Unbekannter Fehlercode %d.", code);
+    eric_log("EricHoleFehlerText", "code=%d", code);
+    return ERIC_OK;
+}
+
+/* naechste Zeile aus finanzaemter.txt: feld[0..5] = Nummer, Name, Strasse, PLZ, Ort, Telefon */
+static int fa_lesen(FILE *f, char *z, size_t n, char *feld[6])
+{
+    while (fgets(z, n, f)) {
+        z[strcspn(z, "\r\n")] = 0;
+        if (!z[0] || z[0] == '#') continue;
+        int k = 1;
+        feld[0] = z;
+        for (char *p = z; k < 6 && (p = strchr(p, ';')); ) { *p++ = 0; feld[k++] = p; }
+        if (k == 6) return 1;
+    }
+    return 0;
+}
+static FILE *fa_oeffnen(void)
+{
+    char pfad[4200];
+    snprintf(pfad, sizeof pfad, "%s/finanzaemter.txt", eigenes_verzeichnis());
+    return fopen(pfad, "r");
+}
+
+EXPORT int EricHoleFinanzaemter(const char *landesnummer, void *puffer)
+{
+    puffer_t *p = puffer;
+    int rc = ERIC_OK, anzahl = 0;
+    FILE *f = NULL;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(landesnummer) || !p) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (!(f = fa_oeffnen())) rc = ERIC_GLOBAL_DATEI_FEHLER;
+    else {
+        char z[1024], *fd[6];
+        p_clear(p);
+        p_str(p, "<EricHoleFinanzaemter>");
+        while (fa_lesen(f, z, sizeof z, fd))
+            if (!strncmp(fd[0], landesnummer, strlen(landesnummer))) {
+                p_str(p, "<Finanzamt>");
+                p_elem(p, "BuFaNummer", fd[0]);
+                p_elem(p, "Name", fd[1]);
+                p_str(p, "</Finanzamt>");
+                anzahl++;
+            }
+        p_str(p, "</EricHoleFinanzaemter>");
+        fclose(f);
+        if (!anzahl) rc = ERIC_GLOBAL_KEINE_DATEN_VORHANDEN;
+    }
+    eric_log("EricHoleFinanzaemter", "landesnummer=%s anzahl=%d rc=%d", nz(landesnummer), anzahl, rc);
+    return rc;
+}
+
+EXPORT int EricHoleFinanzamtsdaten(const char *bufaNr, void *puffer)
+{
+    static const char *namen[] = { "BuFaNummer", "Name", "Strasse", "PLZ", "Ort", "Telefon" };
+    puffer_t *p = puffer;
+    int rc = ERIC_GLOBAL_BUFANR_UNBEKANNT;
+    FILE *f = NULL;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(bufaNr) || !p) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (!(f = fa_oeffnen())) rc = ERIC_GLOBAL_DATEI_FEHLER;
+    else {
+        char z[1024], *fd[6];
+        while (rc != ERIC_OK && fa_lesen(f, z, sizeof z, fd))
+            if (!strcmp(fd[0], bufaNr)) {
+                p_clear(p);
+                p_str(p, "<EricHoleFinanzamtsdaten>");
+                p_elem(p, "Name", fd[1]);
+                for (int i = 0; i < 6; i++) if (i != 1) p_elem(p, namen[i], fd[i]);
+                p_str(p, "</EricHoleFinanzamtsdaten>");
+                rc = ERIC_OK;
+            }
+        fclose(f);
+    }
+    eric_log("EricHoleFinanzamtsdaten", "bufaNr=%s rc=%d", nz(bufaNr), rc);
+    return rc;
+}
+
+EXPORT int EricCreateTH(const char *xml, const char *verfahren, const char *datenart, const char *vorgang,
+                        const char *testmerker, const char *herstellerId, const char *datenLieferant,
+                        const char *versionClient, const char *publicKey, void *puffer)
+{
+    puffer_t *p = puffer;
+    const char *r = NULL, *gt = NULL, *a, *b;
+    int rc = ERIC_OK;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(xml) || !p) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (!ist_elster(r = wurzel(xml)) || !(gt = strchr(r, '>')) || gt[-1] == '/') rc = ERIC_GLOBAL_KEIN_ELSTER_DOKUMENT;
+    else {
+        puffer_t th = {0};
+        p_str(&th, "<TransferHeader version=\"11\">");
+        p_opt(&th, "Verfahren", verfahren);
+        p_opt(&th, "DatenArt", datenart);
+        p_opt(&th, "Vorgang", vorgang);
+        p_opt(&th, "Testmerker", testmerker);
+        p_opt(&th, "HerstellerID", herstellerId);
+        p_opt(&th, "DatenLieferant", datenLieferant);
+        p_str(&th, "<Datei><Verschluesselung>CMSEncryptedData</Verschluesselung><Kompression>GZIP</Kompression>");
+        p_opt(&th, "TransportSchluessel", publicKey);
+        p_str(&th, "</Datei>");
+        p_opt(&th, "VersionClient", versionClient);
+        p_str(&th, "</TransferHeader>");
+        p_clear(p);
+        if (x_find(xml, xml + strlen(xml), "TransferHeader", &a, &b, NULL, NULL)) {
+            p_add(p, xml, a - xml); p_add(p, th.d, th.n); p_str(p, b);
+        } else {
+            p_add(p, xml, gt + 1 - xml); p_add(p, th.d, th.n); p_str(p, gt + 1);
+        }
+        free(th.d);
+    }
+    eric_log("EricCreateTH", "verfahren=%s datenart=%s vorgang=%s rc=%d", nz(verfahren), nz(datenart), nz(vorgang), rc);
+    return rc;
+}
+
+EXPORT int EricBearbeiteVorgang(const char *datenpuffer, const char *datenartVersion, unsigned int bearbeitungsFlags,
+                                const eric_druck_parameter_t *druckParameter, const void *cryptoParameter,
+                                unsigned int *transferHandle, void *rueckgabePuffer, void *serverantwortPuffer)
+{
+    puffer_t *r = rueckgabePuffer, *s = serverantwortPuffer, funde = {0}, z = {0};
+    unsigned int fl = bearbeitungsFlags;
+    int drucken = (fl & ERIC_DRUCKE) && druckParameter && !leer(druckParameter->pdfName);
+    char ticket[13] = "";
+    int rc = ERIC_OK;
+    (void)cryptoParameter;                    /* Zertifikate: spaeter */
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(datenartVersion)) rc = ERIC_GLOBAL_DATENARTVERSION_FEHLT;
+    else if (leer(datenpuffer) || !r || !(fl & (ERIC_VALIDIERE | ERIC_SENDE | ERIC_DRUCKE))
+             || ((fl & ERIC_SENDE) && !s) || ((fl & ERIC_DRUCKE) && !(fl & ERIC_SENDE) && !drucken))
+        rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else {
+        p_clear(r);
+        p_str(r, "<EricBearbeiteVorgang>");
+        if (pruefe(datenpuffer, &funde)) {
+            p_add(r, funde.d, funde.n);
+            rc = ERIC_GLOBAL_PRUEF_FEHLER;
+        } else {
+            const char *dok = datenpuffer;
+            p_str(r, "<Erfolg/>");
+            if (fl & ERIC_SENDE) {
+                if (transferHandle && !*transferHandle) *transferHandle = ++g_handle;
+                sende(datenpuffer, ticket, s);
+                dok = s->d;
+                p_fmt(r, "<TransferHeader><TransferTicket>%s</TransferTicket></TransferHeader>", ticket);
+            }
+            if (drucken) {
+                char titel[512];
+                if (fl & ERIC_SENDE)
+                    snprintf(titel, sizeof titel, "Übertragungsprotokoll - TransferTicket %s - %s", ticket, datenartVersion);
+                else
+                    snprintf(titel, sizeof titel, "%s - %s", druckParameter->vorschau ? "Vorschau" : "Ausdruck", datenartVersion);
+                zeile(&z, titel);
+                zeile(&z, "");
+                blaetter(dok, &z);
+                rc = schreibe_pdf(druckParameter->pdfName, z.d, druckParameter->fussText, druckParameter->ersteSeite);
+            }
+        }
+        p_str(r, "</EricBearbeiteVorgang>");
+    }
+    eric_log("EricBearbeiteVorgang", "datenartVersion=%s flags=%u transferHandle=%u ticket=%s pdf=%s rc=%d",
+             nz(datenartVersion), fl, transferHandle ? *transferHandle : 0, ticket,
+             drucken ? druckParameter->pdfName : "-", rc);
+    free(funde.d);
+    free(z.d);
+    return rc;
+}
