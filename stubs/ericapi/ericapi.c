@@ -13,8 +13,16 @@
  *    mit Verfahren, DatenArt, Vorgang, DatenLieferant, mind. ein Nutzdatenblock),
  *    "sendet" (die Serverantwort wird aus dem Dokument berechnet: TransferTicket
  *    und RC) und druckt ein einfaches PDF 1.4 mit einer Zeile "Element: Wert"
- *    je Blatt-Element.
- * Jeder exportierte Aufruf schreibt eine Zeile nach <logPfad>/eric.log.
+ *    je Blatt-Element. Mit Verschluesselungsparameter muss dessen Zertifikat-Handle
+ *    offen sein; Proxy (http.proxy.host/port) und Handle stehen in der Log-Zeile.
+ *  - EricMakeElsterStnr/EricPruefeSteuernummer: 13-stellige ELSTER-Steuernummer
+ *    (Bundesfinanzamtsnummer, "0", letzte 8 Ziffern der Bescheid-Steuernummer)
+ *  - EricGetHandleToCertificate/EricCloseHandleToCertificate, EricCreateKey,
+ *    EricGetPublicKey: siehe "Zertifikate und Transportschluessel" unten
+ *  - EricEinstellung*: Einstellungen im Speicher (Tabelle g_einst mit Standardwerten)
+ * Jeder exportierte Aufruf schreibt eine Zeile nach <logPfad>/eric.log, sofern ihre
+ * Stufe (ERROR bei rc != 0, sonst INFO; Rueckgabepuffer FINE) die Einstellung
+ * log.level nicht uebersteigt.
  * XML wird per einfacher Textsuche verarbeitet (wohlgeformte Dokumente der
  * Bibliothek ohne CDATA; gleichnamige verschachtelte Elemente werden nicht erkannt).
  * Nicht threadsicher.
@@ -43,6 +51,14 @@
 #define ERIC_GLOBAL_KEIN_ELSTER_DOKUMENT     610999006
 #define ERIC_GLOBAL_DATEI_FEHLER             610999007
 #define ERIC_GLOBAL_DATENARTVERSION_FEHLT    610999008
+#define ERIC_GLOBAL_STEUERNUMMER_UNGUELTIG   610999009
+#define ERIC_GLOBAL_EINSTELLUNG_UNBEKANNT    610999010
+#define ERIC_GLOBAL_EINSTELLUNG_UNGUELTIG    610999011
+#define ERIC_CRYPT_ZERTIFIKAT_UNGUELTIG      610999012
+#define ERIC_CRYPT_HANDLE_UNGUELTIG          610999013
+#define ERIC_CRYPT_PIN_FALSCH                610999014
+#define ERIC_CRYPT_KEIN_SCHLUESSEL           610999015
+#define ERIC_CRYPT_ZU_VIELE_HANDLES          610999016
 
 #define ERIC_VALIDIERE 2u
 #define ERIC_SENDE     4u
@@ -52,6 +68,24 @@ typedef struct {
     unsigned int version, vorschau, ersteSeite, duplexDruck;
     const char *pdfName, *fussText;
 } eric_druck_parameter_t;
+
+/* Verschluesselungsparameter (Version 2): Zertifikat-Handle und PIN */
+typedef struct { unsigned int version, zertifikatHandle; const char *pin; } eric_verschluesselungs_parameter_t;
+
+/* Namensangaben des Transportschluessels fuer EricCreateKey (Version 1) */
+typedef struct {
+    unsigned int version;
+    const char *name, *land, *ort, *adresse, *email, *organisation, *abteilung, *beschreibung;
+} eric_zertifikat_parameter_t;
+
+/* offene Zertifikat-Handles: Pfad und ob es ein Schluesselordner von EricCreateKey ist */
+static struct { unsigned int handle; int ordner; char pfad[4096]; } g_zert[16];
+static unsigned int g_zert_zaehler;
+static int zert_slot(unsigned int handle)
+{
+    for (int i = 0; handle && i < 16; i++) if (g_zert[i].handle == handle) return i;
+    return -1;
+}
 
 /* Rueckgabepuffer: wachsender, stets nullterminierter Text */
 typedef struct { char *d; size_t n, cap; } puffer_t;
@@ -133,10 +167,39 @@ static const char *eigenes_verzeichnis(void)
     return dir;
 }
 
-/* eine Zeile nach <logPfad>/eric.log (vor der Initialisierung: Verzeichnis der Bibliothek) */
-static void eric_log(const char *funktion, const char *fmt, ...)
+/* Einstellungen: Name, Standardwert, gesetzter Wert */
+static struct { const char *name, *standard; int gesetzt; char wert[512]; } g_einst[] = {
+    { "log.level", "INFO" }, { "http.proxy.host", "" }, { "http.proxy.port", "" },
+    { "http.proxy.username", "" }, { "http.proxy.password", "" }, { "http.proxy.auth", "" },
+    { "https.proxy.host", "" }, { "https.proxy.port", "" },
+};
+#define ANZ_EINST (int)(sizeof g_einst / sizeof *g_einst)
+static int einst_index(const char *name)
+{
+    for (int i = 0; name && i < ANZ_EINST; i++) if (!strcmp(g_einst[i].name, name)) return i;
+    return -1;
+}
+static const char *einst(const char *name)
+{
+    int i = einst_index(name);
+    return i < 0 ? "" : g_einst[i].gesetzt ? g_einst[i].wert : g_einst[i].standard;
+}
+
+enum { L_ERROR, L_WARN, L_INFO, L_FINE };
+static const char *g_stufen[] = { "ERROR", "WARN", "INFO", "FINE" };
+#define STUFE(rc) ((rc) ? L_ERROR : L_INFO)
+static int stufe_index(const char *s)
+{
+    for (int i = 0; i < 4; i++) if (s && !strcmp(g_stufen[i], s)) return i;
+    return -1;
+}
+
+/* eine Zeile der Stufe stufe nach <logPfad>/eric.log (vor der Initialisierung: Verzeichnis
+   der Bibliothek), wenn die Stufe log.level nicht uebersteigt */
+static void eric_log(int stufe, const char *funktion, const char *fmt, ...)
 {
     char pfad[4200], ts[32];
+    if (stufe > stufe_index(einst("log.level"))) return;
     snprintf(pfad, sizeof pfad, "%s/eric.log", g_log[0] ? g_log : eigenes_verzeichnis());
     FILE *f = fopen(pfad, "a");
     if (!f) return;
@@ -144,7 +207,7 @@ static void eric_log(const char *funktion, const char *fmt, ...)
     struct tm tm;
     localtime_r(&t, &tm);
     strftime(ts, sizeof ts, "%Y-%m-%d %H:%M:%S", &tm);
-    fprintf(f, "%s INFO %s: ", ts, funktion);
+    fprintf(f, "%s %s %s: ", ts, g_stufen[stufe], funktion);
     va_list ap;
     va_start(ap, fmt);
     vfprintf(f, fmt, ap);
@@ -464,16 +527,17 @@ EXPORT int EricInitialisiere(const char *pluginPfad, const char *logPfad)
         snprintf(g_log, sizeof g_log, "%s", leer(logPfad) ? eigenes_verzeichnis() : logPfad);
         g_init = 1;
     }
-    eric_log("EricInitialisiere", "pluginPfad=%s logPfad=%s rc=%d", nz(pluginPfad), nz(logPfad), rc);
+    eric_log(STUFE(rc), "EricInitialisiere", "pluginPfad=%s logPfad=%s rc=%d", nz(pluginPfad), nz(logPfad), rc);
     return rc;
 }
 
 EXPORT int EricBeende(void)
 {
     int rc = g_init ? ERIC_OK : ERIC_GLOBAL_NICHT_INITIALISIERT;
-    eric_log("EricBeende", "rc=%d", rc);
+    eric_log(STUFE(rc), "EricBeende", "rc=%d", rc);
     g_init = 0;
     g_log[0] = g_plugin[0] = 0;
+    memset(g_zert, 0, sizeof g_zert);
     return rc;
 }
 
@@ -481,26 +545,26 @@ EXPORT void *EricRueckgabepufferErzeugen(void)
 {
     puffer_t *p = calloc(1, sizeof *p);
     if (p) p_clear(p);
-    eric_log("EricRueckgabepufferErzeugen", "puffer=%p", (void *)p);
+    eric_log(L_FINE, "EricRueckgabepufferErzeugen", "puffer=%p", (void *)p);
     return p;
 }
 
 EXPORT const char *EricRueckgabepufferInhalt(void *puffer)
 {
-    eric_log("EricRueckgabepufferInhalt", "puffer=%p", puffer);
+    eric_log(L_FINE, "EricRueckgabepufferInhalt", "puffer=%p", puffer);
     return puffer ? ((puffer_t *)puffer)->d : NULL;
 }
 
 EXPORT unsigned int EricRueckgabepufferLaenge(void *puffer)
 {
     unsigned int n = puffer ? (unsigned int)((puffer_t *)puffer)->n : 0;
-    eric_log("EricRueckgabepufferLaenge", "puffer=%p laenge=%u", puffer, n);
+    eric_log(L_FINE, "EricRueckgabepufferLaenge", "puffer=%p laenge=%u", puffer, n);
     return n;
 }
 
 EXPORT int EricRueckgabepufferFreigeben(void *puffer)
 {
-    eric_log("EricRueckgabepufferFreigeben", "puffer=%p", puffer);
+    eric_log(L_FINE, "EricRueckgabepufferFreigeben", "puffer=%p", puffer);
     if (!puffer) return ERIC_GLOBAL_NULL_PARAMETER;
     free(((puffer_t *)puffer)->d);
     free(puffer);
@@ -521,14 +585,22 @@ EXPORT int EricHoleFehlerText(int code, void *puffer)
         { ERIC_GLOBAL_KEIN_ELSTER_DOKUMENT, "Das Dokument ist kein ELSTER-Dokument." },
         { ERIC_GLOBAL_DATEI_FEHLER, "Eine Datei konnte nicht gelesen oder geschrieben werden." },
         { ERIC_GLOBAL_DATENARTVERSION_FEHLT, "Die Datenartversion fehlt (TransferHeader/DatenArt nicht gefunden)." },
+        { ERIC_GLOBAL_STEUERNUMMER_UNGUELTIG, "Die Steuernummer ist ungültig." },
+        { ERIC_GLOBAL_EINSTELLUNG_UNBEKANNT, "Die Einstellung ist unbekannt." },
+        { ERIC_GLOBAL_EINSTELLUNG_UNGUELTIG, "Der Wert der Einstellung ist ungültig." },
+        { ERIC_CRYPT_ZERTIFIKAT_UNGUELTIG, "Das Zertifikat fehlt oder ist keine PKCS#12-Datei." },
+        { ERIC_CRYPT_HANDLE_UNGUELTIG, "Das Zertifikat-Handle ist ungültig." },
+        { ERIC_CRYPT_PIN_FALSCH, "Die PIN ist falsch." },
+        { ERIC_CRYPT_KEIN_SCHLUESSEL, "Zum Zertifikat-Handle gibt es keinen mit EricCreateKey erzeugten Schlüssel." },
+        { ERIC_CRYPT_ZU_VIELE_HANDLES, "Es sind zu viele Zertifikat-Handles offen." },
     };
     puffer_t *p = puffer;
-    if (!p) { eric_log("EricHoleFehlerText", "code=%d rc=%d", code, ERIC_GLOBAL_NULL_PARAMETER); return ERIC_GLOBAL_NULL_PARAMETER; }
+    if (!p) { eric_log(L_ERROR, "EricHoleFehlerText", "code=%d rc=%d", code, ERIC_GLOBAL_NULL_PARAMETER); return ERIC_GLOBAL_NULL_PARAMETER; }
     p_clear(p);
     for (size_t i = 0; i < sizeof texte / sizeof *texte && !p->n; i++)
         if (texte[i].code == code) p_str(p, texte[i].text);
     if (!p->n) p_fmt(p, "Unbekannter Fehlercode %d.", code);
-    eric_log("EricHoleFehlerText", "code=%d", code);
+    eric_log(L_INFO, "EricHoleFehlerText", "code=%d", code);
     return ERIC_OK;
 }
 
@@ -576,7 +648,7 @@ EXPORT int EricHoleFinanzaemter(const char *landesnummer, void *puffer)
         fclose(f);
         if (!anzahl) rc = ERIC_GLOBAL_KEINE_DATEN_VORHANDEN;
     }
-    eric_log("EricHoleFinanzaemter", "landesnummer=%s anzahl=%d rc=%d", nz(landesnummer), anzahl, rc);
+    eric_log(STUFE(rc), "EricHoleFinanzaemter", "landesnummer=%s anzahl=%d rc=%d", nz(landesnummer), anzahl, rc);
     return rc;
 }
 
@@ -602,7 +674,7 @@ EXPORT int EricHoleFinanzamtsdaten(const char *bufaNr, void *puffer)
             }
         fclose(f);
     }
-    eric_log("EricHoleFinanzamtsdaten", "bufaNr=%s rc=%d", nz(bufaNr), rc);
+    eric_log(STUFE(rc), "EricHoleFinanzamtsdaten", "bufaNr=%s rc=%d", nz(bufaNr), rc);
     return rc;
 }
 
@@ -638,22 +710,24 @@ EXPORT int EricCreateTH(const char *xml, const char *verfahren, const char *date
         }
         free(th.d);
     }
-    eric_log("EricCreateTH", "verfahren=%s datenart=%s vorgang=%s rc=%d", nz(verfahren), nz(datenart), nz(vorgang), rc);
+    eric_log(STUFE(rc), "EricCreateTH", "verfahren=%s datenart=%s vorgang=%s rc=%d", nz(verfahren), nz(datenart), nz(vorgang), rc);
     return rc;
 }
 
 EXPORT int EricBearbeiteVorgang(const char *datenpuffer, const char *datenartVersion, unsigned int bearbeitungsFlags,
-                                const eric_druck_parameter_t *druckParameter, const void *cryptoParameter,
+                                const eric_druck_parameter_t *druckParameter, const eric_verschluesselungs_parameter_t *cryptoParameter,
                                 unsigned int *transferHandle, void *rueckgabePuffer, void *serverantwortPuffer)
 {
     puffer_t *r = rueckgabePuffer, *s = serverantwortPuffer, funde = {0}, z = {0};
     unsigned int fl = bearbeitungsFlags;
     int drucken = (fl & ERIC_DRUCKE) && druckParameter && !leer(druckParameter->pdfName);
-    char ticket[13] = "";
+    char ticket[13] = "", proxy[600] = "-";
     int rc = ERIC_OK;
-    (void)cryptoParameter;                    /* Zertifikate: spaeter */
+    if (!leer(einst("http.proxy.host")))
+        snprintf(proxy, sizeof proxy, "%s:%s", einst("http.proxy.host"), einst("http.proxy.port"));
     if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
     else if (leer(datenartVersion)) rc = ERIC_GLOBAL_DATENARTVERSION_FEHLT;
+    else if (cryptoParameter && zert_slot(cryptoParameter->zertifikatHandle) < 0) rc = ERIC_CRYPT_HANDLE_UNGUELTIG;
     else if (leer(datenpuffer) || !r || !(fl & (ERIC_VALIDIERE | ERIC_SENDE | ERIC_DRUCKE))
              || ((fl & ERIC_SENDE) && !s) || ((fl & ERIC_DRUCKE) && !(fl & ERIC_SENDE) && !drucken))
         rc = ERIC_GLOBAL_NULL_PARAMETER;
@@ -686,10 +760,260 @@ EXPORT int EricBearbeiteVorgang(const char *datenpuffer, const char *datenartVer
         }
         p_str(r, "</EricBearbeiteVorgang>");
     }
-    eric_log("EricBearbeiteVorgang", "datenartVersion=%s flags=%u transferHandle=%u ticket=%s pdf=%s rc=%d",
+    eric_log(STUFE(rc), "EricBearbeiteVorgang", "datenartVersion=%s flags=%u transferHandle=%u ticket=%s pdf=%s zertifikat=%u proxy=%s rc=%d",
              nz(datenartVersion), fl, transferHandle ? *transferHandle : 0, ticket,
-             drucken ? druckParameter->pdfName : "-", rc);
+             drucken ? druckParameter->pdfName : "-", cryptoParameter ? cryptoParameter->zertifikatHandle : 0,
+             fl & ERIC_SENDE ? proxy : "-", rc);
     free(funde.d);
     free(z.d);
+    return rc;
+}
+
+/* ---------- Steuernummer ---------- */
+
+/* Finanzamt-Landesnummer: die ersten zwei Ziffern der Bundesfinanzamtsnummer */
+static int landesnummer_ok(const char *s)
+{
+    static const char *nr[] = { "28", "91", "92", "11", "30", "24", "22", "26", "40", "23", "51", "52", "53",
+                                "27", "10", "32", "31", "21", "41" };
+    for (size_t i = 0; i < sizeof nr / sizeof *nr; i++) if (!strncmp(s, nr[i], 2)) return 1;
+    return 0;
+}
+/* s besteht aus genau n Ziffern */
+static int ziffern(const char *s, size_t n)
+{
+    size_t i = 0;
+    while (isdigit((unsigned char)s[i])) i++;
+    return i == n && !s[i];
+}
+
+/* ELSTER-Steuernummer: Bundesfinanzamtsnummer, "0", die letzten 8 Ziffern der Steuernummer des Bescheids
+   (Trenner '/' und Leerzeichen entfallen; 8 bis 13 Ziffern) */
+EXPORT int EricMakeElsterStnr(const char *steuernrBescheid, const char *bundesfinanzamtsnr, void *puffer)
+{
+    puffer_t *p = puffer;
+    char z[16];
+    size_t n = 0;
+    int rc = ERIC_OK;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(steuernrBescheid) || leer(bundesfinanzamtsnr) || !p) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (!ziffern(bundesfinanzamtsnr, 4) || !landesnummer_ok(bundesfinanzamtsnr)) rc = ERIC_GLOBAL_BUFANR_UNBEKANNT;
+    else {
+        for (const char *s = steuernrBescheid; *s && rc == ERIC_OK; s++)
+            if (isdigit((unsigned char)*s) && n < 13) z[n++] = *s;
+            else if (*s != '/' && *s != ' ') rc = ERIC_GLOBAL_STEUERNUMMER_UNGUELTIG;
+        z[n] = 0;
+        if (n < 8) rc = ERIC_GLOBAL_STEUERNUMMER_UNGUELTIG;
+        if (rc == ERIC_OK) { p_clear(p); p_fmt(p, "%s0%s", bundesfinanzamtsnr, z + n - 8); }
+    }
+    eric_log(STUFE(rc), "EricMakeElsterStnr", "steuernrBescheid=%s bundesfinanzamtsnr=%s rc=%d",
+             nz(steuernrBescheid), nz(bundesfinanzamtsnr), rc);
+    return rc;
+}
+
+/* 13 Ziffern, gueltige Landesnummer, fuenfte Ziffer 0 (keine Pruefziffernrechnung) */
+EXPORT int EricPruefeSteuernummer(const char *steuernummer)
+{
+    int rc = ERIC_OK;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(steuernummer)) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (!ziffern(steuernummer, 13) || !landesnummer_ok(steuernummer) || steuernummer[4] != '0')
+        rc = ERIC_GLOBAL_STEUERNUMMER_UNGUELTIG;
+    eric_log(STUFE(rc), "EricPruefeSteuernummer", "steuernummer=%s rc=%d", nz(steuernummer), rc);
+    return rc;
+}
+
+/* ---------- Zertifikate und Transportschluessel ----------
+ * KEINE echte Kryptographie: EricCreateKey schreibt in den Ordner pfad
+ *  - eric_public.cer: eine Zeile Base64 aus 96 Bytes, die ein FNV-1a-Hash aus PIN, Namensangaben
+ *    und Uhrzeit ergibt (kein Zertifikat, kein RSA-Schluessel),
+ *  - eric_private.p12: Text (kein PKCS#12) mit dem FNV-1a-Hash der PIN und den Namensangaben.
+ * EricGetHandleToCertificate: ein Ordner muss eric_private.p12 enthalten; eine vorhandene Datei oder
+ * ein Pfad auf .pfx/.p12 muss eine Datei sein, die mit 0x30 (ASN.1 SEQUENCE, PKCS#12) beginnt; jeder
+ * andere Name gilt als Kartenleser oder Sicherheitsstick. Die PIN einer PKCS#12-Datei prueft die
+ * Attrappe nicht. EricGetPublicKey liefert den Inhalt von eric_public.cer, wenn die PIN passt. */
+
+#define FNV0 1469598103934665603ULL
+static unsigned long long fnv(unsigned long long h, const char *s)
+{
+    for (; s && *s; s++) h = (h ^ (unsigned char)*s) * 1099511628211ULL;
+    return h;
+}
+static void base64(puffer_t *p, const unsigned char *d, size_t n)
+{
+    static const char b[] = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/";
+    for (size_t i = 0; i < n; i += 3) {
+        unsigned long v = (unsigned long)d[i] << 16 | (i + 1 < n ? d[i + 1] << 8 : 0) | (i + 2 < n ? d[i + 2] : 0);
+        char q[4] = { b[v >> 18 & 63], b[v >> 12 & 63], i + 1 < n ? b[v >> 6 & 63] : '=', i + 2 < n ? b[v & 63] : '=' };
+        p_add(p, q, 4);
+    }
+}
+static FILE *schluesseldatei(const char *ordner, const char *name, const char *modus)
+{
+    char pfad[4200];
+    snprintf(pfad, sizeof pfad, "%s/%s", ordner, name);
+    return fopen(pfad, modus);
+}
+static int schreibe_datei(const char *ordner, const char *name, const puffer_t *inhalt)
+{
+    FILE *f = schluesseldatei(ordner, name, "w");
+    int ok = f && fwrite(inhalt->d, 1, inhalt->n, f) == inhalt->n;
+    if (f && fclose(f) != 0) ok = 0;
+    return ok ? ERIC_OK : ERIC_GLOBAL_DATEI_FEHLER;
+}
+static int endet(const char *s, const char *e)
+{
+    size_t a = strlen(s), b = strlen(e);
+    return a >= b && !strcasecmp(s + a - b, e);
+}
+
+EXPORT int EricGetHandleToCertificate(unsigned int *hToken, const char *pathToKeystore)
+{
+    struct stat st;
+    int rc = ERIC_OK, frei = -1, ordner = 0, da = !leer(pathToKeystore) && stat(pathToKeystore, &st) == 0;
+    for (int i = 0; i < 16 && frei < 0; i++) if (!g_zert[i].handle) frei = i;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (!hToken || leer(pathToKeystore)) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (frei < 0) rc = ERIC_CRYPT_ZU_VIELE_HANDLES;
+    else if (da && S_ISDIR(st.st_mode)) {
+        FILE *f = schluesseldatei(pathToKeystore, "eric_private.p12", "r");
+        ordner = 1;
+        if (!f) rc = ERIC_CRYPT_ZERTIFIKAT_UNGUELTIG;
+        else fclose(f);
+    } else if (da || endet(pathToKeystore, ".pfx") || endet(pathToKeystore, ".p12")) {
+        FILE *f = fopen(pathToKeystore, "rb");
+        if (!f || fgetc(f) != 0x30) rc = ERIC_CRYPT_ZERTIFIKAT_UNGUELTIG;
+        if (f) fclose(f);
+    }
+    if (rc == ERIC_OK) {
+        g_zert[frei].handle = *hToken = ++g_zert_zaehler;
+        g_zert[frei].ordner = ordner;
+        snprintf(g_zert[frei].pfad, sizeof g_zert[frei].pfad, "%s", pathToKeystore);
+    }
+    eric_log(STUFE(rc), "EricGetHandleToCertificate", "pfad=%s handle=%u rc=%d", nz(pathToKeystore),
+             rc == ERIC_OK ? *hToken : 0, rc);
+    return rc;
+}
+
+EXPORT int EricCloseHandleToCertificate(unsigned int hToken)
+{
+    int i = zert_slot(hToken), rc = ERIC_OK;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (i < 0) rc = ERIC_CRYPT_HANDLE_UNGUELTIG;
+    else memset(&g_zert[i], 0, sizeof g_zert[i]);
+    eric_log(STUFE(rc), "EricCloseHandleToCertificate", "handle=%u rc=%d", hToken, rc);
+    return rc;
+}
+
+EXPORT int EricCreateKey(const char *pin, const char *pfad, const eric_zertifikat_parameter_t *zertifikatInfo)
+{
+    int rc = ERIC_OK;
+    const eric_zertifikat_parameter_t *z = zertifikatInfo;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(pin) || leer(pfad) || !z || leer(z->name)) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (!ist_verzeichnis(pfad)) rc = ERIC_GLOBAL_UNGUELTIGER_PFAD;
+    else {
+        static const char *namen[] = { "name", "land", "ort", "adresse", "email", "organisation", "abteilung", "beschreibung" };
+        const char *felder[] = { z->name, z->land, z->ort, z->adresse, z->email, z->organisation, z->abteilung, z->beschreibung };
+        unsigned char schluessel[96];
+        char zeit[64];
+        puffer_t pub = {0}, priv = {0};
+        unsigned long long h = fnv(FNV0, pin);
+        for (int k = 0; k < 8; k++) h = fnv(fnv(h, "\n"), felder[k]);
+        snprintf(zeit, sizeof zeit, "%ld.%ld", (long)time(NULL), (long)clock());
+        h = fnv(h, zeit);
+        for (size_t i = 0; i < sizeof schluessel; i++) { h = (h ^ i) * 1099511628211ULL; schluessel[i] = h >> 56; }
+        base64(&pub, schluessel, sizeof schluessel);
+        p_str(&pub, "\n");
+        p_fmt(&priv, "# ERiC-Attrappe: kein PKCS#12, kein privater Schluessel\npin=%016llx\n", fnv(FNV0, pin));
+        for (int k = 0; k < 8; k++) { p_fmt(&priv, "%s=", namen[k]); p_str(&priv, felder[k] ? felder[k] : ""); p_str(&priv, "\n"); }
+        rc = schreibe_datei(pfad, "eric_public.cer", &pub);
+        if (rc == ERIC_OK) rc = schreibe_datei(pfad, "eric_private.p12", &priv);
+        free(pub.d);
+        free(priv.d);
+    }
+    eric_log(STUFE(rc), "EricCreateKey", "pfad=%s name=%s rc=%d", nz(pfad), z ? nz(z->name) : "(null)", rc);
+    return rc;
+}
+
+EXPORT int EricGetPublicKey(const eric_verschluesselungs_parameter_t *cryptoParameter, void *rueckgabePuffer)
+{
+    puffer_t *p = rueckgabePuffer;
+    int i = cryptoParameter ? zert_slot(cryptoParameter->zertifikatHandle) : -1, rc = ERIC_OK;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (!cryptoParameter || !p) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (i < 0) rc = ERIC_CRYPT_HANDLE_UNGUELTIG;
+    else if (!g_zert[i].ordner) rc = ERIC_CRYPT_KEIN_SCHLUESSEL;
+    else {
+        char z[1024], soll[40];
+        FILE *f = schluesseldatei(g_zert[i].pfad, "eric_private.p12", "r");
+        snprintf(soll, sizeof soll, "pin=%016llx", fnv(FNV0, cryptoParameter->pin));
+        rc = f ? ERIC_CRYPT_PIN_FALSCH : ERIC_GLOBAL_DATEI_FEHLER;
+        while (f && rc != ERIC_OK && fgets(z, sizeof z, f))
+            if (z[strcspn(z, "\r\n")] = 0, !leer(cryptoParameter->pin) && !strcmp(z, soll)) rc = ERIC_OK;
+        if (f) fclose(f);
+        if (rc == ERIC_OK) {
+            f = schluesseldatei(g_zert[i].pfad, "eric_public.cer", "r");
+            if (!f || !fgets(z, sizeof z, f)) rc = ERIC_GLOBAL_DATEI_FEHLER;
+            else { z[strcspn(z, "\r\n")] = 0; p_clear(p); p_str(p, z); }
+            if (f) fclose(f);
+        }
+    }
+    eric_log(STUFE(rc), "EricGetPublicKey", "handle=%u rc=%d", cryptoParameter ? cryptoParameter->zertifikatHandle : 0, rc);
+    return rc;
+}
+
+/* ---------- Einstellungen ---------- */
+
+/* leer oder 1 bis 65535 */
+static int port_ok(const char *w)
+{
+    char *e;
+    long v = strtol(w, &e, 10);
+    return !*w || (isdigit((unsigned char)*w) && !*e && v >= 1 && v <= 65535);
+}
+
+EXPORT int EricEinstellungSetzen(const char *name, const char *wert)
+{
+    int i = einst_index(name), rc = ERIC_OK;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(name) || !wert) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (i < 0) rc = ERIC_GLOBAL_EINSTELLUNG_UNBEKANNT;
+    else if (strlen(wert) >= sizeof g_einst[i].wert || (!strcmp(name, "log.level") && stufe_index(wert) < 0)
+             || (strstr(name, ".proxy.port") && !port_ok(wert)))
+        rc = ERIC_GLOBAL_EINSTELLUNG_UNGUELTIG;
+    else { strcpy(g_einst[i].wert, wert); g_einst[i].gesetzt = 1; }
+    eric_log(STUFE(rc), "EricEinstellungSetzen", "name=%s rc=%d", nz(name), rc);
+    return rc;
+}
+
+EXPORT int EricEinstellungLesen(const char *name, void *puffer)
+{
+    puffer_t *p = puffer;
+    int rc = ERIC_OK;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(name) || !p) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (einst_index(name) < 0) rc = ERIC_GLOBAL_EINSTELLUNG_UNBEKANNT;
+    else { p_clear(p); p_str(p, einst(name)); }
+    eric_log(STUFE(rc), "EricEinstellungLesen", "name=%s rc=%d", nz(name), rc);
+    return rc;
+}
+
+EXPORT int EricEinstellungZuruecksetzen(const char *name)
+{
+    int i = einst_index(name), rc = ERIC_OK;
+    if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
+    else if (leer(name)) rc = ERIC_GLOBAL_NULL_PARAMETER;
+    else if (i < 0) rc = ERIC_GLOBAL_EINSTELLUNG_UNBEKANNT;
+    else g_einst[i].gesetzt = 0;
+    eric_log(STUFE(rc), "EricEinstellungZuruecksetzen", "name=%s rc=%d", nz(name), rc);
+    return rc;
+}
+
+EXPORT int EricEinstellungAlleZuruecksetzen(void)
+{
+    int rc = g_init ? ERIC_OK : ERIC_GLOBAL_NICHT_INITIALISIERT;
+    for (int i = 0; rc == ERIC_OK && i < ANZ_EINST; i++) g_einst[i].gesetzt = 0;
+    eric_log(STUFE(rc), "EricEinstellungAlleZuruecksetzen", "rc=%d", rc);
     return rc;
 }

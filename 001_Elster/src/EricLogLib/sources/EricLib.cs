@@ -7,7 +7,9 @@ using System.Runtime.InteropServices;
 namespace Renlarex.Shared.Elster
 {
     /// <summary>
-    /// Wrapper der ERiC-Schnittstelle (ericapi): Finanzaemter, TransferHeader, Pruefen, Senden und Drucken.
+    /// Wrapper der ERiC-Schnittstelle (ericapi): Finanzaemter, TransferHeader, Pruefen, Senden und Drucken,
+    /// Steuernummern, Zertifikat-Handles, Transportschluessel und Einstellungen. Mit Elster.Logging kommen die
+    /// eric.log-Zeilen jedes Aufrufs nach Elster.EricLogs; Elster.EricLogLevel geht als log.level an ERiC.
     /// </summary>
     [ComVisible(false)]
     public class EricLib
@@ -26,6 +28,21 @@ namespace Renlarex.Shared.Elster
             public uint DuplexDruck;
             public IntPtr PdfName;
             public IntPtr FussText;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct EricVerschluesselungsParameter
+        {
+            public uint Version;
+            public uint ZertifikatHandle;
+            [MarshalAs(UnmanagedType.LPUTF8Str)] public string Pin;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct EricZertifikatParameter
+        {
+            public uint Version;
+            [MarshalAs(UnmanagedType.LPUTF8Str)] public string Name, Land, Ort, Adresse, EMail, Organisation, Abteilung, Beschreibung;
         }
 
         [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
@@ -67,8 +84,43 @@ namespace Renlarex.Shared.Elster
             [MarshalAs(UnmanagedType.LPUTF8Str)] string datenartVersion, uint bearbeitungsFlags, IntPtr druckParameter,
             IntPtr cryptoParameter, ref uint transferHandle, IntPtr rueckgabePuffer, IntPtr serverantwortPuffer);
 
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricMakeElsterStnr([MarshalAs(UnmanagedType.LPUTF8Str)] string steuernrBescheid,
+            [MarshalAs(UnmanagedType.LPUTF8Str)] string bundesfinanzamtsnr, IntPtr puffer);
+
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricPruefeSteuernummer([MarshalAs(UnmanagedType.LPUTF8Str)] string steuernummer);
+
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricGetHandleToCertificate(out uint handle, [MarshalAs(UnmanagedType.LPUTF8Str)] string pfad);
+
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricCloseHandleToCertificate(uint handle);
+
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricCreateKey([MarshalAs(UnmanagedType.LPUTF8Str)] string pin, [MarshalAs(UnmanagedType.LPUTF8Str)] string pfad,
+            ref EricZertifikatParameter zertifikatInfo);
+
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricGetPublicKey(ref EricVerschluesselungsParameter cryptoParameter, IntPtr puffer);
+
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricEinstellungSetzen([MarshalAs(UnmanagedType.LPUTF8Str)] string name, [MarshalAs(UnmanagedType.LPUTF8Str)] string wert);
+
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricEinstellungLesen([MarshalAs(UnmanagedType.LPUTF8Str)] string name, IntPtr puffer);
+
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricEinstellungZuruecksetzen([MarshalAs(UnmanagedType.LPUTF8Str)] string name);
+
+        [DllImport("ericapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int EricEinstellungAlleZuruecksetzen();
+
         // ERiC ist prozessweit: Log-Pfad der laufenden Initialisierung (null = nicht initialisiert)
         private static string _logPfad;
+
+        // zuletzt an ERiC gegebenes log.level (null = neu uebergeben)
+        private static string _logStufe;
 
         static EricLib()
         {
@@ -176,10 +228,10 @@ namespace Renlarex.Shared.Elster
         /// <summary>
         /// Sendet das Dokument; die Serverantwort steht in serverXml, das Protokoll optional als PDF in protokollPdf.
         /// </summary>
-        public bool Senden(string xml, string protokollPdf, ref string serverXml)
+        public bool Senden(string xml, string protokollPdf, ref string serverXml, uint zertifikatHandle = 0, string pin = null)
         {
             uint flags = ERIC_VALIDIERE | ERIC_SENDE | (string.IsNullOrEmpty(protokollPdf) ? 0 : ERIC_DRUCKE);
-            return Bearbeiten(xml, flags, protokollPdf, ref serverXml);
+            return Bearbeiten(xml, flags, protokollPdf, ref serverXml, zertifikatHandle, pin);
         }
 
         /// <summary>
@@ -196,7 +248,161 @@ namespace Renlarex.Shared.Elster
             return Bearbeiten(xml, ERIC_VALIDIERE | ERIC_DRUCKE, pdfPfad, ref serverXml);
         }
 
+        /// <summary>
+        /// ELSTER-Steuernummer aus Bundesfinanzamtsnummer und Steuernummer des Bescheids.
+        /// </summary>
+        public bool MakeElsterStnr(string bufaNr, string steuerNr, ref string elsterSteuerNr)
+        {
+            string ergebnis;
+            bool ok = Aufrufen("EricMakeElsterStnr", p => EricMakeElsterStnr(steuerNr, bufaNr, p), out ergebnis) == 0;
+            elsterSteuerNr = ok ? ergebnis : elsterSteuerNr;
+            return ok;
+        }
+
+        public bool PruefeSteuernummer(string steuernummer)
+        {
+            return Aufrufen("EricPruefeSteuernummer", p => EricPruefeSteuernummer(steuernummer), out _) == 0;
+        }
+
+        /// <summary>
+        /// Oeffnet ein Zertifikat-Handle fuer pfad (PKCS#12-Datei, Kartenleser/Stick oder Schluesselordner).
+        /// </summary>
+        public bool ZertifikatOeffnen(string pfad, ref uint handle)
+        {
+            uint neu = 0;
+            bool ok = Aufrufen("EricGetHandleToCertificate", p => EricGetHandleToCertificate(out neu, pfad), out _) == 0;
+            handle = ok ? neu : 0;
+            return ok;
+        }
+
+        public bool ZertifikatSchliessen(uint handle)
+        {
+            return Aufrufen("EricCloseHandleToCertificate", p => EricCloseHandleToCertificate(handle), out _) == 0;
+        }
+
+        /// <summary>
+        /// Laesst ERiC das Schluesselpaar im Ordner pfad erzeugen (Namensangaben aus Elster.TransportSchluessel...).
+        /// </summary>
+        public bool CreateKey(string pfad, string pin)
+        {
+            EricZertifikatParameter info = new EricZertifikatParameter
+            {
+                Version = 1, Name = Elster?.TransportSchluesselName, Land = Elster?.TransportSchluesselLand, Ort = Elster?.TransportSchluesselOrt,
+                Adresse = Elster?.TransportSchluesselAdresse, EMail = Elster?.TransportSchluesselEMail, Organisation = Elster?.TransportSchluesselOrganisation,
+                Abteilung = Elster?.TransportSchluesselAbteilung, Beschreibung = Elster?.TransportSchluesselBeschreibung
+            };
+            return Aufrufen("EricCreateKey", p => EricCreateKey(pin, pfad, ref info), out _) == 0;
+        }
+
+        /// <summary>
+        /// Oeffentlicher Schluessel (Base64) des mit CreateKey im Ordner pfad erzeugten Schluessels.
+        /// </summary>
+        public bool PublicKey(string pfad, string pin, ref string schluessel)
+        {
+            uint handle = 0;
+            string ergebnis = null;
+            if (!ZertifikatOeffnen(pfad, ref handle))
+            {
+                return false;
+            }
+            EricVerschluesselungsParameter parameter = new EricVerschluesselungsParameter { Version = 2, ZertifikatHandle = handle, Pin = pin };
+            bool ok = Aufrufen("EricGetPublicKey", p => EricGetPublicKey(ref parameter, p), out ergebnis) == 0;
+            ZertifikatSchliessen(handle);
+            schluessel = ok ? ergebnis : schluessel;
+            return ok;
+        }
+
+        public bool EinstellungSetzen(string name, string wert)
+        {
+            return Einstellung("EricEinstellungSetzen", name, () => EricEinstellungSetzen(name, wert));
+        }
+
+        public bool EinstellungLesen(string name, ref string wert)
+        {
+            string ergebnis;
+            bool ok = Aufrufen("EricEinstellungLesen", p => EricEinstellungLesen(name, p), out ergebnis) == 0;
+            wert = ok ? ergebnis : wert;
+            return ok;
+        }
+
+        public bool EinstellungZuruecksetzen(string name)
+        {
+            return Einstellung("EricEinstellungZuruecksetzen", name, () => EricEinstellungZuruecksetzen(name));
+        }
+
+        public bool EinstellungAlleZuruecksetzen()
+        {
+            return Einstellung("EricEinstellungAlleZuruecksetzen", null, EricEinstellungAlleZuruecksetzen);
+        }
+
+        /// <summary>
+        /// Beendet ERiC und vergisst Initialisierung und Einstellungen (wie nach dem Entladen); der naechste Aufruf initialisiert neu.
+        /// </summary>
+        public bool Beenden()
+        {
+            if (_logPfad == null)
+            {
+                return true;
+            }
+            long anfang = LogLaenge();
+            EricEinstellungAlleZuruecksetzen();
+            int code = EricBeende();
+            TraceLog.Debug($"EricBeende() rc: {code}");
+            _logPfad = _logStufe = null;
+            LogUebernehmen(anfang);
+            if (code != 0)
+            {
+                Fehler("ErrorFreeELSTERLibrary");
+            }
+            return code == 0;
+        }
+
         #region private Methoden
+
+        private bool Einstellung(string funktion, string name, Func<int> aufruf)
+        {
+            bool ok = Aufrufen(funktion, p => aufruf(), out _) == 0;
+            if (name == null || name == "log.level")
+            {
+                _logStufe = null;
+            }
+            return ok;
+        }
+
+        private string LogPfad()
+        {
+            return IsEnvironmentAzure ? Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar) : Path.GetDirectoryName(typeof(EricLib).Assembly.Location);
+        }
+
+        /// <summary>
+        /// Laenge von eric.log vor einem Aufruf; -1 ohne Elster.Logging.
+        /// </summary>
+        private long LogLaenge()
+        {
+            FileInfo log = new FileInfo(Path.Combine(LogPfad(), "eric.log"));
+            return Elster?.Logging != true ? -1 : log.Exists ? log.Length : 0;
+        }
+
+        /// <summary>
+        /// Uebernimmt die seit anfang nach eric.log geschriebenen Zeilen nach Elster.EricLogs.
+        /// </summary>
+        private void LogUebernehmen(long anfang)
+        {
+            string datei = Path.Combine(LogPfad(), "eric.log");
+            if (anfang < 0 || !File.Exists(datei))
+            {
+                return;
+            }
+            using (FileStream stream = new FileStream(datei, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
+            {
+                stream.Seek(anfang <= stream.Length ? anfang : 0, SeekOrigin.Begin);
+                for (string zeile = reader.ReadLine(); zeile != null; zeile = reader.ReadLine())
+                {
+                    Elster.EricLogs.Add(zeile);
+                }
+            }
+        }
 
         private void Fehler(string resourceId)
         {
@@ -209,7 +415,7 @@ namespace Renlarex.Shared.Elster
         private int Initialisieren()
         {
             string ordner = Path.GetDirectoryName(typeof(EricLib).Assembly.Location);
-            string logPfad = IsEnvironmentAzure ? Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar) : ordner;
+            string logPfad = LogPfad();
             if (_logPfad == logPfad)
             {
                 return 0;
@@ -220,6 +426,7 @@ namespace Renlarex.Shared.Elster
             }
             int code = EricInitialisiere(ordner, logPfad);
             _logPfad = code == 0 ? logPfad : null;
+            _logStufe = null;
             TraceLog.Debug($"EricInitialisiere() pluginPfad: {ordner}, logPfad: {logPfad}, rc: {code}");
             return code;
         }
@@ -233,9 +440,15 @@ namespace Renlarex.Shared.Elster
         {
             ergebnis = null;
             IntPtr puffer = IntPtr.Zero;
+            long anfang = LogLaenge();
             try
             {
                 int code = Initialisieren();
+                string stufe = Elster?.EricLogLevel.ToString().ToUpperInvariant();
+                if (code == 0 && stufe != null && stufe != _logStufe && EricEinstellungSetzen("log.level", stufe) == 0)
+                {
+                    _logStufe = stufe;
+                }
                 if (code == 0)
                 {
                     puffer = EricRueckgabepufferErzeugen();
@@ -261,13 +474,14 @@ namespace Renlarex.Shared.Elster
                 {
                     EricRueckgabepufferFreigeben(puffer);
                 }
+                LogUebernehmen(anfang);
             }
         }
 
         /// <summary>
         /// EricBearbeiteVorgang: Pruefen, Senden und/oder Drucken; Pruefergebnisse nach Elster.Errors.
         /// </summary>
-        private bool Bearbeiten(string xml, uint flags, string pdfPfad, ref string serverXml)
+        private bool Bearbeiten(string xml, uint flags, string pdfPfad, ref string serverXml, uint zertifikatHandle = 0, string pin = null)
         {
             if (string.IsNullOrEmpty(xml))
             {
@@ -275,7 +489,7 @@ namespace Renlarex.Shared.Elster
                 return false;
             }
             string datenartVersion = DatenartVersion(xml);
-            IntPtr server = IntPtr.Zero, druck = IntPtr.Zero;
+            IntPtr server = IntPtr.Zero, druck = IntPtr.Zero, crypto = IntPtr.Zero;
             EricDruckParameter parameter = new EricDruckParameter { Version = 2, Vorschau = (flags & ERIC_SENDE) == 0 ? 1u : 0u };
             string rueckgabe, antwort = null;
             try
@@ -286,6 +500,11 @@ namespace Renlarex.Shared.Elster
                     druck = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(EricDruckParameter)));
                     Marshal.StructureToPtr(parameter, druck, false);
                 }
+                if (zertifikatHandle != 0)
+                {
+                    crypto = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(EricVerschluesselungsParameter)));
+                    Marshal.StructureToPtr(new EricVerschluesselungsParameter { Version = 2, ZertifikatHandle = zertifikatHandle, Pin = pin }, crypto, false);
+                }
                 uint handle;
                 uint.TryParse(Elster?.TransferHandle, out handle);
                 int code = Aufrufen("EricBearbeiteVorgang", p =>
@@ -294,7 +513,7 @@ namespace Renlarex.Shared.Elster
                     {
                         server = EricRueckgabepufferErzeugen();
                     }
-                    int rc = EricBearbeiteVorgang(xml, datenartVersion, flags, druck, IntPtr.Zero, ref handle, p, server);
+                    int rc = EricBearbeiteVorgang(xml, datenartVersion, flags, druck, crypto, ref handle, p, server);
                     antwort = server != IntPtr.Zero ? PufferInhalt(server) : null;
                     return rc;
                 }, out rueckgabe, Pruefergebnis);
@@ -316,6 +535,11 @@ namespace Renlarex.Shared.Elster
                 }
                 Marshal.FreeHGlobal(parameter.PdfName);
                 Marshal.FreeHGlobal(druck);
+                if (crypto != IntPtr.Zero)
+                {
+                    Marshal.DestroyStructure(crypto, typeof(EricVerschluesselungsParameter));
+                    Marshal.FreeHGlobal(crypto);
+                }
             }
         }
 
