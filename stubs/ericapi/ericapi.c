@@ -14,7 +14,9 @@
  *    "sendet" (die Serverantwort wird aus dem Dokument berechnet: TransferTicket
  *    und RC) und druckt ein einfaches PDF 1.4 mit einer Zeile "Element: Wert"
  *    je Blatt-Element. Mit Verschluesselungsparameter muss dessen Zertifikat-Handle
- *    offen sein; Proxy (http.proxy.host/port) und Handle stehen in der Log-Zeile.
+ *    offen sein und die PIN passen; Proxy (http.proxy.host/port) und Handle stehen in
+ *    der Log-Zeile. Als ELSTER-Server fuehrt die Attrappe das ELStAM-Postfach in
+ *    postfach.txt neben dieser Bibliothek (siehe "ELStAM-Postfach" unten).
  *  - EricMakeElsterStnr/EricPruefeSteuernummer: 13-stellige ELSTER-Steuernummer
  *    (Bundesfinanzamtsnummer, "0", letzte 8 Ziffern der Bescheid-Steuernummer)
  *  - EricGetHandleToCertificate/EricCloseHandleToCertificate, EricCreateKey,
@@ -36,6 +38,7 @@
 #include <string.h>
 #include <sys/stat.h>
 #include <time.h>
+#include <openssl/pkcs12.h>
 
 #define EXPORT __attribute__((visibility("default")))
 
@@ -78,14 +81,15 @@ typedef struct {
     const char *name, *land, *ort, *adresse, *email, *organisation, *abteilung, *beschreibung;
 } eric_zertifikat_parameter_t;
 
-/* offene Zertifikat-Handles: Pfad und ob es ein Schluesselordner von EricCreateKey ist */
-static struct { unsigned int handle; int ordner; char pfad[4096]; } g_zert[16];
+/* offene Zertifikat-Handles: Pfad und ob es ein Schluesselordner von EricCreateKey oder eine PKCS#12-Datei ist */
+static struct { unsigned int handle; int ordner, datei; char pfad[4096]; } g_zert[16];
 static unsigned int g_zert_zaehler;
 static int zert_slot(unsigned int handle)
 {
     for (int i = 0; handle && i < 16; i++) if (g_zert[i].handle == handle) return i;
     return -1;
 }
+static int pin_pruefen(int i, const char *pin);
 
 /* Rueckgabepuffer: wachsender, stets nullterminierter Text */
 typedef struct { char *d; size_t n, cap; } puffer_t;
@@ -326,6 +330,210 @@ static int pruefe(const char *xml, puffer_t *p)
     return n;
 }
 
+/* ---------- ELStAM-Postfach (die Attrappe steht auch fuer den ELSTER-Server) ----------
+ * postfach.txt neben dieser Bibliothek, nur angehaengt: "B;id;stnrAG;art;zeitstempel;idnr,idnr,..." je
+ * Bereitstellung (art: Anmeldung, Abmeldung, Ummeldung) und "Q;id" je Empfangsbestaetigung. */
+
+#define POSTFACH_DATENART "ElsterLohn2Daten"
+#define NDS_BEREITSTELLUNG_UNBEKANNT "610999017"
+
+typedef struct { int id, offen; char stnr[64], art[16], zeit[16], *an; } bereitstellung_t;
+
+/* Zeitstempel jjjjmmtthhmmss (Ortszeit) */
+static void jetzt(char zeit[16])
+{
+    time_t t = time(NULL);
+    struct tm tm;
+    localtime_r(&t, &tm);
+    strftime(zeit, 16, "%Y%m%d%H%M%S", &tm);
+}
+
+static FILE *pf_oeffnen(const char *modus)
+{
+    char pfad[4200];
+    snprintf(pfad, sizeof pfad, "%s/postfach.txt", eigenes_verzeichnis());
+    return fopen(pfad, modus);
+}
+
+/* liest alle Bereitstellungen (Array b[0..*n), mit pf_frei freizugeben) */
+static bereitstellung_t *pf_lesen(int *n)
+{
+    bereitstellung_t *b = NULL;
+    char z[8192];
+    FILE *f = pf_oeffnen("r");
+    *n = 0;
+    while (f && fgets(z, sizeof z, f)) {
+        z[strcspn(z, "\r\n")] = 0;
+        char *fd[6] = { z }, *p = z;
+        int k = 1;
+        while (k < 6 && (p = strchr(p, ';'))) { *p++ = 0; fd[k++] = p; }
+        if (!strcmp(fd[0], "Q") && k >= 2) {
+            for (int i = 0; i < *n; i++) if (b[i].id == atoi(fd[1])) b[i].offen = 0;
+        } else if (!strcmp(fd[0], "B") && k == 6) {
+            b = realloc(b, (*n + 1) * sizeof *b);
+            bereitstellung_t *e = &b[(*n)++];
+            e->id = atoi(fd[1]);
+            e->offen = 1;
+            snprintf(e->stnr, sizeof e->stnr, "%s", fd[2]);
+            snprintf(e->art, sizeof e->art, "%s", fd[3]);
+            snprintf(e->zeit, sizeof e->zeit, "%s", fd[4]);
+            e->an = strdup(fd[5]);
+        }
+    }
+    if (f) fclose(f);
+    return b;
+}
+static void pf_frei(bereitstellung_t *b, int n)
+{
+    for (int i = 0; i < n; i++) free(b[i].an);
+    free(b);
+}
+
+/* Wert des Attributs name im Start-Tag ab a nach out ("" wenn fehlend) */
+static void x_attr(const char *a, const char *name, char *out, size_t n)
+{
+    const char *gt = strchr(a, '>'), *p = a;
+    size_t ln = strlen(name);
+    out[0] = 0;
+    while ((p = strstr(p + 1, name)) && p < gt)
+        if (isspace((unsigned char)p[-1]) && p[ln] == '=' && (p[ln + 1] == '"' || p[ln + 1] == '\'')) {
+            const char *e = strchr(p + ln + 2, p[ln + 1]);
+            if (e) snprintf(out, n, "%.*s", (int)(e - p - ln - 2), p + ln + 2);
+            return;
+        }
+}
+
+/* An-, Ab- und Ummeldung: je Anfrage mit stnrAG eine neue Bereitstellung fuer den Arbeitgeber */
+static void pf_ablegen(const char *xml)
+{
+    static const char *anfrage[][3] = { { "ArbeitnehmerAnmeldenRequest", "ArbeitnehmerAn", "Anmeldung" },
+        { "ArbeitnehmerAbmeldenRequest", "ArbeitnehmerAb", "Abmeldung" },
+        { "DatenuebermittlerWechselRequest", "ArbeitnehmerUm", "Ummeldung" } };
+    const char *e = xml + strlen(xml), *a, *b, *ia, *ib, *aa, *ab;
+    char stnr[64], idnr[64], zeit[16];
+    jetzt(zeit);
+    for (int k = 0; k < 3; k++)
+        for (const char *p = xml; x_find(p, e, anfrage[k][0], &a, &b, &ia, &ib); p = b) {
+            int n;
+            x_attr(a, "stnrAG", stnr, sizeof stnr);
+            if (leer(stnr)) continue;
+            pf_frei(pf_lesen(&n), n);
+            FILE *f = pf_oeffnen("a");
+            if (!f) return;
+            fprintf(f, "B;%d;%s;%s;%s;", n + 1, stnr, anfrage[k][2], zeit);
+            for (const char *q = ia, *sep = ""; x_find(q, ib, anfrage[k][1], &aa, &ab, NULL, NULL); q = ab, sep = ",") {
+                x_attr(aa, "idnr", idnr, sizeof idnr);
+                fprintf(f, "%s%s", sep, idnr);
+            }
+            fputc('\n', f);
+            fclose(f);
+            eric_log(L_INFO, "Postfach", "Bereitstellung %d fuer stnrAG=%s (%s)", n + 1, stnr, anfrage[k][2]);
+        }
+}
+
+/* DatenAnfrage: offene Bereitstellungen der angefragten Datenarten (hoechstens max, bei agstnr nur
+   die dieses Arbeitgebers) als PostfachAnfrageAntwort */
+static void pf_anfrage(const char *a, const char *ia, const char *ib, puffer_t *out)
+{
+    char max[16], ag[64], name[128];
+    const char *da, *db, *p = ia;
+    int n, anzahl = 0, grenze;
+    bereitstellung_t *b = pf_lesen(&n);
+    puffer_t l = {0};
+    x_attr(a, "max", max, sizeof max);
+    x_attr(a, "agstnr", ag, sizeof ag);
+    grenze = atoi(max) > 0 ? atoi(max) : n;
+    do {
+        int gefunden = x_find(p, ib, "DatenartBereitstellung", &da, &db, NULL, NULL);
+        if (gefunden) x_attr(da, "name", name, sizeof name);
+        else if (p == ia) strcpy(name, POSTFACH_DATENART);
+        else break;
+        p_str(&l, "<DatenartBereitstellung name=\""); p_esc(&l, name); p_str(&l, "\"><Bereitstellungen>");
+        for (int i = 0; i < n && !strcmp(name, POSTFACH_DATENART); i++)
+            if (b[i].offen && anzahl < grenze && (leer(ag) || !strcmp(ag, b[i].stnr))) {
+                p_fmt(&l, "<Bereitstellung id=\"%d\"><MetaInformationen>", b[i].id);
+                p_str(&l, "<Meta name=\"stnrAG\">"); p_esc(&l, b[i].stnr);
+                p_fmt(&l, "</Meta><Meta name=\"art\">%s</Meta><Meta name=\"zeitstempel\">%s</Meta>", b[i].art, b[i].zeit);
+                p_str(&l, "</MetaInformationen></Bereitstellung>");
+                anzahl++;
+            }
+        p_str(&l, "</Bereitstellungen></DatenartBereitstellung>");
+        p = gefunden ? db : ib;
+    } while (p < ib);
+    p_fmt(out, "<PostfachAnfrageAntwort anzahl=\"%d\">", anzahl);
+    p_add(out, l.d, l.n);
+    p_str(out, "</PostfachAnfrageAntwort>");
+    free(l.d);
+    pf_frei(b, n);
+}
+
+/* Abholung: Aenderungsliste der Bereitstellung id (Protokoll wie Otto_Parser es liest), sonst NdSFehler */
+static void pf_abholung(const char *id, puffer_t *out)
+{
+    int n, i = 0;
+    bereitstellung_t *b = pf_lesen(&n);
+    while (i < n && (!b[i].offen || b[i].id != atoi(id) || leer(id))) i++;
+    p_str(out, "<Abholung id=\""); p_esc(out, id); p_str(out, "\"><Protokoll>");
+    if (i < n) {
+        p_fmt(out, "<ZeitStempel>%s</ZeitStempel><DatenTeil><Nutzdatenblock>", b[i].zeit);
+        p_fmt(out, "<ael:Aenderungsliste xmlns:ael=\"http://finkonsens.de/lavendel/aenderungsliste/v1\" id=\"%d\">", b[i].id);
+        p_str(out, "<ael:Arbeitgeber stnrAG=\""); p_esc(out, b[i].stnr); p_str(out, "\">");
+        for (char *q = b[i].an, *k; q && *q; q = k ? k + 1 : q + strlen(q)) {
+            k = strchr(q, ',');
+            p_fmt(out, "<ael:Arbeitnehmer idnr=\"%.*s\" art=\"%s\"></ael:Arbeitnehmer>", (int)(k ? k - q : (long)strlen(q)), q, b[i].art);
+        }
+        p_str(out, "</ael:Arbeitgeber></ael:Aenderungsliste>");
+    } else {
+        char zeit[16];
+        jetzt(zeit);
+        p_fmt(out, "<ZeitStempel>%s</ZeitStempel><DatenTeil><Nutzdatenblock>", zeit);
+        p_str(out, "<NdSFehler code=\"" NDS_BEREITSTELLUNG_UNBEKANNT "\" text=\"Die Bereitstellung ");
+        p_esc(out, id);
+        p_str(out, " ist unbekannt oder bereits bestaetigt.\"></NdSFehler>");
+    }
+    p_str(out, "</Nutzdatenblock></DatenTeil></Protokoll></Abholung>");
+    pf_frei(b, n);
+}
+
+/* Empfangsbestaetigung: jede bestaetigte Bereitstellung ist danach nicht mehr offen */
+static void pf_bestaetigen(const char *a)
+{
+    char id[32];
+    FILE *f;
+    x_attr(a, "id", id, sizeof id);
+    if (leer(id) || !(f = pf_oeffnen("a"))) return;
+    fprintf(f, "Q;%s\n", id);
+    fclose(f);
+    eric_log(L_INFO, "Postfach", "Bereitstellung %s bestaetigt", id);
+}
+
+/* bearbeitet die Anfragen an das Postfach in der Serverantwort s (Kopie des gesendeten Dokuments) */
+static void postfach(puffer_t *s)
+{
+    const char *a, *b, *ia, *ib, *da, *db, *dia, *dib;
+    char id[32];
+    size_t pos = 0;
+    pf_ablegen(s->d);
+    while (x_find(s->d + pos, s->d + s->n, "Datenabholung", &da, &db, &dia, &dib)) {
+        puffer_t antwort = {0};
+        pos = db - s->d;
+        if (x_find(dia, dib, "PostfachAnfrage", &a, &b, &ia, &ib) || x_find(dia, dib, "Anfrage", &a, &b, &ia, &ib))
+            pf_anfrage(a, ia, ib, &antwort);
+        else if (x_find(dia, dib, "Abholung", &a, &b, NULL, NULL)) {
+            x_attr(a, "id", id, sizeof id);
+            pf_abholung(id, &antwort);
+        } else {
+            for (const char *p = dia; x_find(p, dib, "Bereitstellung", &a, &b, NULL, NULL); p = b) pf_bestaetigen(a);
+            if (x_find(dia, dib, "Empfangsbestaetigung", &a, &b, NULL, NULL)) pf_bestaetigen(a);
+            continue;
+        }
+        size_t oa = a - s->d;
+        p_splice(s, oa, b - s->d, antwort.d);
+        pos = oa + antwort.n;
+        free(antwort.d);
+    }
+}
+
 /* ---------- Senden ---------- */
 
 /* TransferTicket: FNV-1a-Hash des Dokuments und eines Zaehlers, 12 Zeichen [0-9a-z] */
@@ -379,6 +587,7 @@ static void sende(const char *xml, char ticket[13], puffer_t *s)
         }
         pos = b - s->d;
     }
+    postfach(s);
 }
 
 /* ---------- Drucken (PDF 1.4) ---------- */
@@ -728,6 +937,8 @@ EXPORT int EricBearbeiteVorgang(const char *datenpuffer, const char *datenartVer
     if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
     else if (leer(datenartVersion)) rc = ERIC_GLOBAL_DATENARTVERSION_FEHLT;
     else if (cryptoParameter && zert_slot(cryptoParameter->zertifikatHandle) < 0) rc = ERIC_CRYPT_HANDLE_UNGUELTIG;
+    else if (cryptoParameter && pin_pruefen(zert_slot(cryptoParameter->zertifikatHandle), cryptoParameter->pin) != ERIC_OK)
+        rc = ERIC_CRYPT_PIN_FALSCH;
     else if (leer(datenpuffer) || !r || !(fl & (ERIC_VALIDIERE | ERIC_SENDE | ERIC_DRUCKE))
              || ((fl & ERIC_SENDE) && !s) || ((fl & ERIC_DRUCKE) && !(fl & ERIC_SENDE) && !drucken))
         rc = ERIC_GLOBAL_NULL_PARAMETER;
@@ -831,7 +1042,9 @@ EXPORT int EricPruefeSteuernummer(const char *steuernummer)
  * EricGetHandleToCertificate: ein Ordner muss eric_private.p12 enthalten; eine vorhandene Datei oder
  * ein Pfad auf .pfx/.p12 muss eine Datei sein, die mit 0x30 (ASN.1 SEQUENCE, PKCS#12) beginnt; jeder
  * andere Name gilt als Kartenleser oder Sicherheitsstick. Die PIN einer PKCS#12-Datei prueft die
- * Attrappe nicht. EricGetPublicKey liefert den Inhalt von eric_public.cer, wenn die PIN passt. */
+ * Attrappe beim Senden ueber OpenSSL (MAC der Datei), die eines Schluesselordners an der Zeile pin= in
+ * eric_private.p12; die eines Kartenlesers nicht. EricGetPublicKey liefert den Inhalt von
+ * eric_public.cer, wenn die PIN passt. */
 
 #define FNV0 1469598103934665603ULL
 static unsigned long long fnv(unsigned long long h, const char *s)
@@ -867,10 +1080,32 @@ static int endet(const char *s, const char *e)
     return a >= b && !strcasecmp(s + a - b, e);
 }
 
+/* prueft die PIN zum Handle in Slot i: ERIC_OK, ERIC_CRYPT_PIN_FALSCH oder ERIC_GLOBAL_DATEI_FEHLER */
+static int pin_pruefen(int i, const char *pin)
+{
+    char z[1024], soll[40];
+    int rc = ERIC_OK;
+    if (g_zert[i].datei) {
+        FILE *f = fopen(g_zert[i].pfad, "rb");
+        PKCS12 *p12 = f ? d2i_PKCS12_fp(f, NULL) : NULL;
+        rc = !f ? ERIC_GLOBAL_DATEI_FEHLER : p12 && PKCS12_verify_mac(p12, pin ? pin : "", -1) ? ERIC_OK : ERIC_CRYPT_PIN_FALSCH;
+        PKCS12_free(p12);
+        if (f) fclose(f);
+    } else if (g_zert[i].ordner) {
+        FILE *f = schluesseldatei(g_zert[i].pfad, "eric_private.p12", "r");
+        snprintf(soll, sizeof soll, "pin=%016llx", fnv(FNV0, pin));
+        rc = f ? ERIC_CRYPT_PIN_FALSCH : ERIC_GLOBAL_DATEI_FEHLER;
+        while (f && rc != ERIC_OK && fgets(z, sizeof z, f))
+            if (z[strcspn(z, "\r\n")] = 0, !leer(pin) && !strcmp(z, soll)) rc = ERIC_OK;
+        if (f) fclose(f);
+    }
+    return rc;
+}
+
 EXPORT int EricGetHandleToCertificate(unsigned int *hToken, const char *pathToKeystore)
 {
     struct stat st;
-    int rc = ERIC_OK, frei = -1, ordner = 0, da = !leer(pathToKeystore) && stat(pathToKeystore, &st) == 0;
+    int rc = ERIC_OK, frei = -1, ordner = 0, datei = 0, da = !leer(pathToKeystore) && stat(pathToKeystore, &st) == 0;
     for (int i = 0; i < 16 && frei < 0; i++) if (!g_zert[i].handle) frei = i;
     if (!g_init) rc = ERIC_GLOBAL_NICHT_INITIALISIERT;
     else if (!hToken || leer(pathToKeystore)) rc = ERIC_GLOBAL_NULL_PARAMETER;
@@ -882,12 +1117,14 @@ EXPORT int EricGetHandleToCertificate(unsigned int *hToken, const char *pathToKe
         else fclose(f);
     } else if (da || endet(pathToKeystore, ".pfx") || endet(pathToKeystore, ".p12")) {
         FILE *f = fopen(pathToKeystore, "rb");
+        datei = 1;
         if (!f || fgetc(f) != 0x30) rc = ERIC_CRYPT_ZERTIFIKAT_UNGUELTIG;
         if (f) fclose(f);
     }
     if (rc == ERIC_OK) {
         g_zert[frei].handle = *hToken = ++g_zert_zaehler;
         g_zert[frei].ordner = ordner;
+        g_zert[frei].datei = datei;
         snprintf(g_zert[frei].pfad, sizeof g_zert[frei].pfad, "%s", pathToKeystore);
     }
     eric_log(STUFE(rc), "EricGetHandleToCertificate", "pfad=%s handle=%u rc=%d", nz(pathToKeystore),
@@ -945,13 +1182,9 @@ EXPORT int EricGetPublicKey(const eric_verschluesselungs_parameter_t *cryptoPara
     else if (i < 0) rc = ERIC_CRYPT_HANDLE_UNGUELTIG;
     else if (!g_zert[i].ordner) rc = ERIC_CRYPT_KEIN_SCHLUESSEL;
     else {
-        char z[1024], soll[40];
-        FILE *f = schluesseldatei(g_zert[i].pfad, "eric_private.p12", "r");
-        snprintf(soll, sizeof soll, "pin=%016llx", fnv(FNV0, cryptoParameter->pin));
-        rc = f ? ERIC_CRYPT_PIN_FALSCH : ERIC_GLOBAL_DATEI_FEHLER;
-        while (f && rc != ERIC_OK && fgets(z, sizeof z, f))
-            if (z[strcspn(z, "\r\n")] = 0, !leer(cryptoParameter->pin) && !strcmp(z, soll)) rc = ERIC_OK;
-        if (f) fclose(f);
+        char z[1024];
+        FILE *f;
+        rc = pin_pruefen(i, cryptoParameter->pin);
         if (rc == ERIC_OK) {
             f = schluesseldatei(g_zert[i].pfad, "eric_public.cer", "r");
             if (!f || !fgets(z, sizeof z, f)) rc = ERIC_GLOBAL_DATEI_FEHLER;

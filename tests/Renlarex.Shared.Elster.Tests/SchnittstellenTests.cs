@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -142,6 +143,8 @@ namespace Renlarex.Shared.Elster.Tests
             Assert.Equal(typ, _elster.ZMDateityp);
             Assert.Equal(new[] { "#v1.0", "#ve0.1", "Länderkennzeichen,USt-IdNr.,Betrag (EUR),Art der Leistung", "AT,U12345678,1000,L", "FR,12345678901,250,D" },
                 File.ReadAllLines(Path.Combine(_elster.ZMDateiPfad, _elster.ZMDateiName)));
+            Assert.True(ErzeugeZMDatei(ZM("DE123456789", widerruf, "<zeile umsatzart=\"S\"><knre>NL123456789B01</knre><betrag>5</betrag></zeile>")));
+            Assert.Equal(new[] { "NL,123456789B01,5,S" }, File.ReadAllLines(Path.Combine(_elster.ZMDateiPfad, _elster.ZMDateiName)).Skip(3));
         }
 
         [Theory]

@@ -27,14 +27,16 @@ namespace Renlarex.Shared.Elster.Tests
         [InlineData(ElsterLib.Steuerarten.LStA, "2025", "<Kz86>3</Kz86>")]
         [InlineData(ElsterLib.Steuerarten.LStB, "2025", "lstb/v2025")]
         [InlineData(ElsterLib.Steuerarten.LStB, "2010", "elsterlohn.de/2010-01")]
+        [InlineData(ElsterLib.Steuerarten.LStB, "2010", "elsterlohn.de/2010-01", "")]
         [InlineData(ElsterLib.Steuerarten.LStBStorno, "2025", "<DatenArt>LStB</DatenArt>")]
         [InlineData(ElsterLib.Steuerarten.EUER, "2024", "<DatenArt>EUER</DatenArt>")]
         [InlineData(ElsterLib.Steuerarten.DUeAnmelden, "2025", "<DatenArt>DUeAnmelden</DatenArt>")]
         [InlineData(ElsterLib.Steuerarten.DUeDatenAnfrage, "2025", "<Datenabholung")]
         [InlineData(ElsterLib.Steuerarten.ProtokollAnforderung, "2025", "<ProtokollAnforderung")]
-        public void ErzeugeDatenXML_schreibt_das_Dokument_der_Steuerart(ElsterLib.Steuerarten steuerart, string jahr, string erwartet)
+        public void ErzeugeDatenXML_schreibt_das_Dokument_der_Steuerart(ElsterLib.Steuerarten steuerart, string jahr, string erwartet, string transferJahr = null)
         {
             ElsterLib elster = Modell(steuerart, jahr);
+            elster.TransferHeader.Felder["Jahr"].Wert = transferJahr ?? jahr;
 
             Assert.True(elster.ErzeugeDatenXML(), Testdaten.Meldungen(elster));
 
@@ -77,6 +79,9 @@ namespace Renlarex.Shared.Elster.Tests
             elster.ErzeugeProtokoll = true;
             elster.ProtokollPfad = Path.GetTempPath();
             elster.ProtokollDateiName = "protokoll-" + Guid.NewGuid().ToString("N") + ".pdf";
+            UStVA zweiterBlock = elster.Datenteil.NutzdatenBloecke["1", 2].Nutzdaten.UStVAen["1"];
+            zweiterBlock.Felder["Jahr"].Wert = "2025";
+            zweiterBlock.Felder["Unternehmer.Name"].Wert = "Musterfirma GmbH";
             elster.ErzeugeDatenXML();
 
             Assert.True(elster.Senden(), Testdaten.Meldungen(elster));
@@ -84,6 +89,7 @@ namespace Renlarex.Shared.Elster.Tests
             Assert.Equal("0", elster.TransferHeader.Felder["Rueckgabe.Code"].Wert);
             Assert.False(string.IsNullOrEmpty(elster.TransferHeader.Felder["TransferTicket"].Wert));
             Assert.Equal("0", elster.Datenteil.NutzdatenBloecke["1"].NutzdatenHeader.Felder["Rueckgabe.Code"].Wert);
+            Assert.Equal("0", elster.Datenteil.NutzdatenBloecke["1", 2].NutzdatenHeader.Felder["Rueckgabe.Code"].Wert);
             Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(elster.ProtokollPfad, elster.ProtokollDateiName)));
         }
 
@@ -99,6 +105,45 @@ namespace Renlarex.Shared.Elster.Tests
 
             Assert.Equal("0", elster.TransferHeader.Felder["Rueckgabe.Code"].Wert);
             Assert.Contains("<TransferTicket>", elster.ServerXML);
+        }
+
+        [Fact]
+        public void Postfach_listet_Bereitstellung_der_Anmeldung_liefert_Aenderungsliste_und_entfernt_sie_nach_Bestaetigung()
+        {
+            File.Delete(Path.Combine(Path.GetDirectoryName(typeof(ElsterLib).Assembly.Location), "postfach.txt"));
+            ElsterLib anmelden = Modell(ElsterLib.Steuerarten.DUeAnmelden);
+            LStK lstk = anmelden.Datenteil.NutzdatenBloecke["1"].Nutzdaten.LStKen["1"];
+            lstk.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert = "9198012345678";
+            lstk.Felder["Arbeitnehmer", 1].Eigenschaften["idnr"].Wert = "12345678901";
+            lstk.Felder["Arbeitnehmer", 2].Eigenschaften["idnr"].Wert = "98765432109";
+            anmelden.ErzeugeDatenXML();
+            Assert.True(anmelden.Senden(), Testdaten.Meldungen(anmelden));
+
+            ElsterLib anfrage = Postfach(ElsterLib.Steuerarten.DUeDatenAnfrage, null);
+            Felder bereitstellung = anfrage.Datenteil.NutzdatenBloecke["1"].Nutzdaten.Datenabholung.DatenartBereitstellung["1", 1]["1", 1].Felder;
+            string id = bereitstellung["Bereitstellung"].Eigenschaften["id"].Wert;
+            Assert.Equal("1", id);
+            Assert.Equal("9198012345678", bereitstellung["Meta", 1].Wert);
+
+            ElsterLib abholen = Postfach(ElsterLib.Steuerarten.DUeDatenAbholen, d => d.Felder["Abholung"].Eigenschaften["id"].Wert = id);
+            Assert.Equal("9198012345678", abholen.OttoDaten.Datenteil.NutzdatenBloecke["1", 1].Felder["ael:Arbeitgeber"].Eigenschaften["stnrAG"].Wert);
+            Assert.Contains("idnr=\"98765432109\"", abholen.ServerXML);
+
+            Postfach(ElsterLib.Steuerarten.DUeDatenEmpfangsbestaetigung, d => d.DatenartBereitstellung["1", 1]["1", 1].Felder["Bereitstellung", 1].Eigenschaften["id"].Wert = id);
+            ElsterLib danach = Postfach(ElsterLib.Steuerarten.DUeDatenAnfrage, null);
+            Assert.Equal("0", danach.Datenteil.NutzdatenBloecke["1"].Nutzdaten.Datenabholung.Felder["PostfachAnfrageAntwort"].Eigenschaften["anzahl"].Wert);
+            ElsterLib unbekannt = Postfach(ElsterLib.Steuerarten.DUeDatenAbholen, d => d.Felder["Abholung"].Eigenschaften["id"].Wert = id);
+            Assert.Contains("unbekannt", unbekannt.OttoDaten.Datenteil.NutzdatenBloecke["1", 1].Felder["NdSFehler", 1].Eigenschaften["text"].Wert);
+        }
+
+        private static ElsterLib Postfach(ElsterLib.Steuerarten steuerart, Action<Datenabholung> anfrage)
+        {
+            ElsterLib elster = Modell(steuerart);
+            elster.TransferHeader.Felder["DatenArt"].Wert = "ElsterLohn2Daten";
+            anfrage?.Invoke(elster.Datenteil.NutzdatenBloecke["1"].Nutzdaten.Datenabholung);
+            elster.ErzeugeDatenXML();
+            Assert.True(elster.Senden(), Testdaten.Meldungen(elster));
+            return elster;
         }
 
         [Fact]

@@ -169,7 +169,7 @@ namespace Renlarex.Shared.Elster
             return success;
         }
 
-        string GetTaxYear()
+        internal string GetTaxYear()
         {
             string retVal = string.Empty;
             if (_elster != null)

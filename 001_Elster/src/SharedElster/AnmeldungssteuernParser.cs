@@ -69,6 +69,8 @@ namespace Renlarex.Shared.Elster
                                 reader.MoveToAttribute(i);
                                 lReturn = HandleAttribute(reader.Name, reader.Value);
                             }
+                            reader.MoveToElement();
+                            if (reader.IsEmptyElement) _stack.Pop();
                             break;
                         case XmlNodeType.Text:
                             lReturn = HandleStartElement(lNodeName, reader.Value);

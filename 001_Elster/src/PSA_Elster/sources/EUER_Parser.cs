@@ -36,7 +36,7 @@ namespace Renlarex.Shared.Elster
             {
                 // Initialisieren
                 _stack = new StringStack();
-                _nutzdatenBloeckeCount = 1;
+                _nutzdatenBloeckeCount = 0;
                 _infoCount = 1;
                 _elsterInfoCount = 1;
                 _euerenCount = 1;
@@ -53,7 +53,7 @@ namespace Renlarex.Shared.Elster
                         case XmlNodeType.Element:
                             name = xr.Name;
                             // es kann mehr als einen Nutzdatenblock geben, dann muss die Counter erhöht werden
-                            if (name == "NutzdatenBlock")
+                            if (name == "Nutzdatenblock")
                             {
                                 _nutzdatenBloeckeCount++;
                             }
@@ -69,6 +69,8 @@ namespace Renlarex.Shared.Elster
                                 xr.MoveToAttribute(i);
                                 isParsed = HandleAttribute(xr.Name, xr.Value);
                             }
+                            xr.MoveToElement();
+                            if (xr.IsEmptyElement) _stack.Pop();
                             break;
                         // Inhalt des Textknotens
                         case XmlNodeType.Text:

@@ -199,7 +199,11 @@ namespace Renlarex.Shared.Elster
 
         public bool DruckvorschauAnzeigen { get; set; }
 
-        public bool IsEnvironmentAzure { get; set; }
+        public bool IsEnvironmentAzure
+        {
+            get { return _ericLib.IsEnvironmentAzure; }
+            set { _ericLib.IsEnvironmentAzure = value; }
+        }
 
         public Zertifikatsartensarten Zertifikatsart { get; set; }
 
@@ -544,12 +548,12 @@ namespace Renlarex.Shared.Elster
                     {
                         xmlString = lstb.XMLString;
                     }
-                    else
+                    else if (new[] { "2009", "2010", "2011" }.Contains(lstb.GetTaxYear()))
                     {
                         // kein Schreiber fuer das Jahr: Lohnsteuerbescheinigung 2009 bis 2011
                         LStB_2009_2011 lstbAlt = new LStB_2009_2011();
                         lstbAlt.Elster = this;
-                        lstbAlt.TaxYear = _transferHeader.Felder["Jahr"].Wert;
+                        lstbAlt.TaxYear = lstb.GetTaxYear();
                         if (lstbAlt.CreateXML())
                         {
                             xmlString = lstbAlt.XMLString;
@@ -927,6 +931,7 @@ namespace Renlarex.Shared.Elster
             {
                 if (DatenXML != null && DatenXML.Contains("zm-zeilen"))
                 {
+                    _datenteil.NutzdatenBloecke.Clear();
                     new ZusammenfassendeMeldungParser { Elster = this }.Parse(DatenXML);
                 }
 
