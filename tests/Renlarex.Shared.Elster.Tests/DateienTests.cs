@@ -58,7 +58,7 @@ namespace Renlarex.Shared.Elster.Tests
         {
             ElsterLib elster = LStAZusammenfuehren("2", "3", "5");
 
-            Assert.True(elster.Dateien.Zusammenfuehren());
+            Assert.True(elster.Zusammenfuehren(), Testdaten.Meldungen(elster));
 
             Felder felder = elster.Datenteil.NutzdatenBloecke["1"].Nutzdaten.LStAen["1"].Felder;
             Assert.Equal("2000.75", felder["Kz42"].Wert);

@@ -34,20 +34,6 @@ namespace Renlarex.Shared.Elster.Tests
         }
 
         [Fact]
-        public void Zusammenfuehren_fuehrt_zwei_LStA_ueber_ElsterLib_zusammen()
-        {
-            string haupt = Testdaten.Datei(Testdaten.Anmeldung("LStA", "Musterfirma X3", "<Kz42>100</Kz42><Kz86>2</Kz86>"));
-            _elster.Dateien.Hinzufuegen(haupt);
-            _elster.Dateien.Hinzufuegen(Testdaten.Datei(Testdaten.Anmeldung("LStA", "Filiale", "<Kz42>50</Kz42><Kz86>3</Kz86>")));
-            _elster.Dateien.Hauptdatei = haupt;
-            _elster.Dateien.AnzahlLizenzen = "5";
-
-            Assert.True(_elster.Zusammenfuehren(), Testdaten.Meldungen(_elster));
-
-            Assert.Equal("5", _elster.Datenteil.NutzdatenBloecke["1"].Nutzdaten.LStAen["1"].Felder["Kz86"].Wert);
-        }
-
-        [Fact]
         public void ErzeugeETIN_bildet_die_eTIN_nach_der_oeffentlichen_Regel()
         {
             Assert.True(_elster.ErzeugeETIN("Schmidt", "Thomas", "17.11.1959"));
@@ -158,27 +144,6 @@ namespace Renlarex.Shared.Elster.Tests
 
             Assert.Equal(ElsterLib.ZMDateitypen.Keine, _elster.ZMDateityp);
             Assert.Contains(meldung, Testdaten.Meldungen(_elster));
-        }
-
-        [Fact]
-        public void ErmittleSignaturkarten_und_Signatursticks_ueber_ElsterLib()
-        {
-            string leser = Testdaten.Datei("REINER SCT cyberJack 0;3B 8F 80 01 80 4F 0C A0 00 00 03 06 03 00 01 00 00 00 00 6A\n"
-                + "SafeNet eToken 5110;3B D5 18 FF 81 91 FE 1F C3 80 73 C8 21 10 0A\n");
-            Environment.SetEnvironmentVariable("ELSTER_KARTENLESER", leser);
-            try
-            {
-                Assert.True(_elster.ErmittleSignaturkarten() && _elster.ErmittleSignurkarten());
-                Assert.True(_elster.ErmittleSignatursticks() && _elster.ErmittleSignursticks());
-
-                Assert.Equal("REINER SCT cyberJack 0", _elster.Signatur.Karten["1"].Felder["Kartenleser"].Wert);
-                Assert.Equal(1, _elster.Signatur.Sicherheitssticks.Count);
-                Assert.True(_elster.Signatur.FreeLib());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("ELSTER_KARTENLESER", null);
-            }
         }
 
         [Fact]

@@ -38,8 +38,8 @@ namespace Renlarex.Shared.Elster.Tests
             {
                 ElsterLib elster = new ElsterLib();
 
-                Assert.True(elster.Signatur.Karten.GetSignatureCards());
-                Assert.True(elster.Signatur.Sicherheitssticks.GetSignatureSticks());
+                Assert.True(elster.ErmittleSignaturkarten());
+                Assert.True(elster.ErmittleSignatursticks());
 
                 Assert.Equal(1, elster.Signatur.Karten.Count);
                 Assert.Equal("REINER SCT cyberJack 0", elster.Signatur.Karten["1"].Felder["Kartenleser"].Wert);
