@@ -58,12 +58,12 @@ namespace Renlarex.Shared.Elster
 
         public override string ToString()
         {
-            return _value;
+            return Wert ?? _value;
         }
 
         public static implicit operator Feld(string value)
         {
-            return new Feld { _value = value };
+            return new Feld { _value = value, _wert = value };
         }
         public static implicit operator string(Feld value)
         {
