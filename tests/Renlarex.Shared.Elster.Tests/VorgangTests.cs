@@ -45,6 +45,18 @@ namespace Renlarex.Shared.Elster.Tests
         }
 
         [Fact]
+        public void ErzeugeDatenXML_schreibt_die_Person_der_LStB_auch_ohne_Geschlecht()
+        {
+            for (int jahr = 2010; jahr <= 2025; jahr++)
+            {
+                ElsterLib elster = Modell(ElsterLib.Steuerarten.LStB, jahr.ToString());
+
+                Assert.True(elster.ErzeugeDatenXML(), Testdaten.Meldungen(elster));
+                Assert.True(elster.DatenXML.Contains("<Person>"), "Jahr " + jahr);
+            }
+        }
+
+        [Fact]
         public void ErzeugeDatenXML_ohne_Steuerart_meldet_Fehler()
         {
             ElsterLib elster = new ElsterLib();

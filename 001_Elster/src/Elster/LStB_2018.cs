@@ -235,6 +235,7 @@ namespace Renlarex.Shared.Elster
                                             xmlPerson.AppendChild(xmlAdresse);
                                         }
                                     }
+                                    xmlAllgemein.AppendChild(xmlPerson);
                                 }
                                 xmlLohnsteuerbescheinigung.AppendChild(xmlAllgemein);
 
