@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -80,6 +81,11 @@ namespace Renlarex.Shared.Elster.Tests
             Assert.False(fehlerhaft.Pruefen());
             Assert.Equal(1, fehlerhaft.Errors.Count);
             Assert.Contains("DatenLieferant", fehlerhaft.Errors["1"].Felder["FK", 1].Wert);
+            // COM-Aufrufer gehen die Befunde mit MoveNext/Current durch, auch ein zweites Mal
+            Assert.True(fehlerhaft.Errors.MoveNext());
+            Assert.Same(fehlerhaft.Errors["1"], ((KeyValuePair<string, Error>)fehlerhaft.Errors.Current).Value);
+            Assert.False(fehlerhaft.Errors.MoveNext());
+            Assert.True(fehlerhaft.Errors.MoveNext());
         }
 
         [Fact]

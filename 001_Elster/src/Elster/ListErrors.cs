@@ -9,6 +9,7 @@ namespace Renlarex.Shared.Elster
 	public class ListErrors<String, Error> : IEnumerable where Error : new()
     {
         Dictionary<string, Error> _items = new Dictionary<string, Error>();
+        IEnumerator _enumerator;
 
         public virtual Error this[string key]
         {
@@ -71,7 +72,7 @@ namespace Renlarex.Shared.Elster
             if (index <= 0)
                 keyIndex = "1";
 
-            string indexKey = key.ToString() + keyIndex;
+            string indexKey = key.ToString() + "_" + keyIndex;
 
             return indexKey;
         }
@@ -89,6 +90,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         [ComVisible(true)]
@@ -106,7 +108,12 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+                _enumerator = _items.GetEnumerator();
+            bool hasNext = _enumerator.MoveNext();
+            if (!hasNext)
+                _enumerator = null;
+            return hasNext;
         }
 
         [ComVisible(true)]
@@ -114,7 +121,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _enumerator == null ? null : _enumerator.Current;
             }
         }
 	}
