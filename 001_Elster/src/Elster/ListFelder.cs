@@ -9,6 +9,7 @@ namespace Renlarex.Shared.Elster
     public class ListFelder<String, Feld> : IEnumerable where Feld : new()
     {
         Dictionary<string, Feld> _items = new Dictionary<string, Feld>();
+        private IEnumerator _enumerator;
 
         public virtual Feld this[string key]
         {
@@ -88,7 +89,7 @@ namespace Renlarex.Shared.Elster
             if (index <= 0)
                 keyIndex = "1";
 
-            string indexKey = key.ToString() + keyIndex;
+            string indexKey = key.ToString() + "_" + keyIndex;
 
             return indexKey;
         }
@@ -107,6 +108,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         [ComVisible(true)]
@@ -124,7 +126,12 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+                _enumerator = _items.GetEnumerator();
+            bool moved = _enumerator.MoveNext();
+            if (!moved)
+                _enumerator = null;
+            return moved;
         }
 
         [ComVisible(true)]
@@ -132,7 +139,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _enumerator == null ? null : _enumerator.Current;
             }
         }
     }
