@@ -9,6 +9,7 @@ namespace Renlarex.Shared.Elster
     public class ListFinanzaemter<String, Finanzamt> : IEnumerable where Finanzamt : new()
     {
         Dictionary<string,Finanzamt> _items = new Dictionary<string,Finanzamt>();
+        IEnumerator _enumerator;
 
         public virtual Finanzamt this[string key]
         {
@@ -71,7 +72,7 @@ namespace Renlarex.Shared.Elster
             if (index <= 0)
                 keyIndex = "1";
 
-            string indexKey = key.ToString() + keyIndex;
+            string indexKey = key.ToString() + "_" + keyIndex;
 
             return indexKey;
         }
@@ -90,6 +91,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         [ComVisible(true)]
@@ -107,7 +109,15 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+                _enumerator = _items.GetEnumerator();
+
+            bool hasNext = _enumerator.MoveNext();
+
+            if (hasNext == false)
+                _enumerator = null;
+
+            return hasNext;
         }
 
         [ComVisible(true)]
@@ -115,7 +125,10 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                if (_enumerator == null)
+                    return _items.GetEnumerator().Current;
+
+                return _enumerator.Current;
             }
         }
     }
