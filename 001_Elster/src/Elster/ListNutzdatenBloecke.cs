@@ -9,6 +9,7 @@ namespace Renlarex.Shared.Elster
     public class ListNutzdatenBloecke<String, NutzdatenBlock> : IEnumerable where NutzdatenBlock : new()
     {
         Dictionary<string,NutzdatenBlock> _items = new Dictionary<string,NutzdatenBlock>();
+        IEnumerator<KeyValuePair<string, NutzdatenBlock>> _enumerator;
 
         public virtual NutzdatenBlock this[string key]
         {
@@ -71,7 +72,7 @@ namespace Renlarex.Shared.Elster
             if (index <= 0)
                 keyIndex = "1";
 
-            string indexKey = key.ToString() + keyIndex;
+            string indexKey = key.ToString() + "_" + keyIndex;
 
             return indexKey;
         }
@@ -90,6 +91,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         [ComVisible(true)]
@@ -113,7 +115,12 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+                _enumerator = _items.GetEnumerator();
+            bool hasNext = _enumerator.MoveNext();
+            if (!hasNext)
+                _enumerator = null;
+            return hasNext;
         }
 
         [ComVisible(true)]
@@ -121,7 +128,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _enumerator == null ? null : (object)_enumerator.Current;
             }
         }
     }
