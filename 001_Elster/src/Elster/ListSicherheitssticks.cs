@@ -9,6 +9,7 @@ namespace Renlarex.Shared.Elster
 	public class ListSicherheitssticks<String, Sicherheitsstick> : IEnumerable where Sicherheitsstick : new()
     {
         Dictionary<string, Sicherheitsstick> _items = new Dictionary<string, Sicherheitsstick>();
+        IEnumerator _enumerator;
 
         public virtual Sicherheitsstick this[string key]
         {
@@ -71,7 +72,7 @@ namespace Renlarex.Shared.Elster
             if (index <= 0)
                 keyIndex = "1";
 
-            string indexKey = key.ToString() + keyIndex;
+            string indexKey = key.ToString() + "_" + keyIndex;
 
             return indexKey;
         }
@@ -90,6 +91,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         [ComVisible(true)]
@@ -107,7 +109,14 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+                _enumerator = _items.GetEnumerator();
+
+            bool hasNext = _enumerator.MoveNext();
+            if (hasNext == false)
+                _enumerator = null;
+
+            return hasNext;
         }
 
         [ComVisible(true)]
@@ -115,7 +124,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _enumerator == null ? null : _enumerator.Current;
             }
         }
     }
