@@ -41,6 +41,7 @@ namespace Renlarex.Shared.Elster
     public class ListUStVAen<String, UStVA> : IEnumerable where UStVA : new()
     {
         private Dictionary<string, UStVA> _items = new Dictionary<string, UStVA>();
+        private IEnumerator _cursor;
 
         #region SetGetItem 
 
@@ -89,7 +90,7 @@ namespace Renlarex.Shared.Elster
                 ind = "1";
             }
 
-            return key.ToString() + ind;
+            return key.ToString() + "_" + ind;
         }
 
         #endregion
@@ -106,6 +107,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             this._items.Clear();
+            this._cursor = null;
         }
 
         [ComVisible(true)]
@@ -123,13 +125,22 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return this._items.GetEnumerator().MoveNext();
+            if (this._cursor == null)
+            {
+                this._cursor = this._items.GetEnumerator();
+            }
+            if (this._cursor.MoveNext())
+            {
+                return true;
+            }
+            this._cursor = null;
+            return false;
         }
 
         [ComVisible(true)]
         public object Current
         {
-            get { return this._items.GetEnumerator().Current; }
+            get { return this._cursor != null ? this._cursor.Current : null; }
         }
 
         #endregion
