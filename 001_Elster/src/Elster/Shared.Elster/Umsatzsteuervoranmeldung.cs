@@ -313,7 +313,7 @@ namespace Renlarex.Shared.Elster
 
 			if (b)
 			{
-				this.ReplaceTH();
+				b = this.ReplaceTH();
 			}
 
 			return b;
