@@ -13,6 +13,7 @@ namespace Renlarex.Shared.Elster
     {
         #region declaration of variables
         private Dictionary<string, LStK> _items = new Dictionary<string, LStK>();
+        private IEnumerator _cursor;
         #endregion
 
         #region indexer
@@ -64,7 +65,7 @@ namespace Renlarex.Shared.Elster
             string internalIdx = index.ToString();
             if (index <= 0)
                 internalIdx = "1";
-            return key.ToString() + internalIdx;
+            return key.ToString() + "_" + internalIdx;
         }		
 
         [ComVisible(true)]
@@ -80,6 +81,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _cursor = null;
         }
         
         #region overrides		
@@ -98,14 +100,19 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_cursor == null)
+                _cursor = _items.GetEnumerator();
+            if (_cursor.MoveNext())
+                return true;
+            _cursor = null;
+            return false;
         }
         [ComVisible(true)]
         public object Current
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _cursor != null ? _cursor.Current : null;
             }
         }
 		#endregion
