@@ -10,6 +10,7 @@ namespace Renlarex.Shared.Elster
         where Bereitstellung : new()
     {
         private Dictionary<string, Bereitstellung> _items = new Dictionary<string, Bereitstellung>();
+        private IEnumerator _enumerator;
 
         /// <summary>
         /// Standardwert für eine Eigenschaft abrufen oder festlegen, die Parameter erwarten.
@@ -97,7 +98,7 @@ namespace Renlarex.Shared.Elster
                 zaehler = "1";
             }
 
-            return key.ToString() + zaehler;
+            return key.ToString() + "_" + zaehler;
         }
 
         /// <summary>
@@ -118,6 +119,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         /// <summary>
@@ -140,7 +142,16 @@ namespace Renlarex.Shared.Elster
         /// <returns></returns>
         public Boolean MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+            {
+                _enumerator = _items.GetEnumerator();
+            }
+            if (_enumerator.MoveNext())
+            {
+                return true;
+            }
+            _enumerator = null;
+            return false;
         }
 
         /// <summary>
@@ -150,7 +161,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _enumerator != null ? _enumerator.Current : null;
             }
         }
 
