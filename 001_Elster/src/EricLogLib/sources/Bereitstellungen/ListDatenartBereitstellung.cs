@@ -10,6 +10,7 @@ namespace Renlarex.Shared.Elster
         where Bereitstellungen : new()
     {
         private Dictionary<string, Bereitstellungen> _items = new Dictionary<string, Bereitstellungen>();
+        private IEnumerator _enumerator;
 
         /// <summary>
         /// Standardwert für eine Eigenschaft abrufen oder festlegen, die Parameter erwarten.
@@ -97,7 +98,7 @@ namespace Renlarex.Shared.Elster
                 zaehler = "1";
             }
 
-            return key.ToString() + zaehler;
+            return key.ToString() + "_" + zaehler;
         }
 
         /// <summary>
@@ -117,6 +118,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         /// <summary>
@@ -139,7 +141,16 @@ namespace Renlarex.Shared.Elster
         /// <returns></returns>
         public Boolean MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+            {
+                _enumerator = _items.GetEnumerator();
+            }
+            if (_enumerator.MoveNext())
+            {
+                return true;
+            }
+            _enumerator = null;
+            return false;
         }
 
         /// <summary>
@@ -149,7 +160,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _enumerator == null ? null : _enumerator.Current;
             }
         }
 
