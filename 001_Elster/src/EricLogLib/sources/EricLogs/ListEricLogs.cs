@@ -11,6 +11,8 @@ namespace Renlarex.Shared.Elster
 	{
         private Dictionary<string, EricLog> _items = new Dictionary<string, EricLog>();
 
+        private IEnumerator _enumerator;
+
         /// <summary>
 		/// Standardwert für eine Eigenschaft abrufen oder festlegen, die Parameter erwarten.
 		/// </summary>
@@ -97,7 +99,7 @@ namespace Renlarex.Shared.Elster
 				zaehler = "1";
 			}
 
-			return key.ToString() + zaehler;
+			return key.ToString() + "_" + zaehler;
 		}
 
 		/// <summary>
@@ -119,6 +121,7 @@ namespace Renlarex.Shared.Elster
 		public void Clear()
 		{
 			_items.Clear();
+			_enumerator = null;
 		}
 
 		/// <summary>
@@ -144,7 +147,16 @@ namespace Renlarex.Shared.Elster
 		[ComVisible(true)]
 		public Boolean MoveNext() 
 		{
-			return _items.GetEnumerator().MoveNext();
+			if (_enumerator == null)
+			{
+				_enumerator = _items.GetEnumerator();
+			}
+			if (_enumerator.MoveNext())
+			{
+				return true;
+			}
+			_enumerator = null;
+			return false;
 		}
 
 		/// <summary>
@@ -155,7 +167,7 @@ namespace Renlarex.Shared.Elster
 		{
 			get
 			{
-				return _items.GetEnumerator().Current;
+				return _enumerator == null ? null : _enumerator.Current;
 			}
 		}
 
