@@ -90,7 +90,7 @@ namespace Renlarex.Shared.Elster
                 }
                 else
                 {
-                    retVal = GetLastError();
+                    retVal = Marshal.GetLastWin32Error();
                 }
             }
             return retVal;
