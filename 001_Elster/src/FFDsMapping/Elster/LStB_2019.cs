@@ -202,6 +202,7 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref Adresse, doc.CreateElement("PostfachPLZ"), LStBen.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
                     Person.AppendChild(Adresse);
+                    Allgemein.AppendChild(Person);
 
                     lohnsteuerbescheinigung.AppendChild(Allgemein);
 
