@@ -47,6 +47,9 @@ namespace Renlarex.Shared.Elster
                 _stack = new StringStack();
                 _zusatzInfoCount = 1;
                 _elsterInfoCount = 1;
+                _nutzdatenBloeckeCount = 0;
+                _protokollNutzdatenBloeckeCount = 0;
+                _ndSFehlerCount = 0;
 
                 String hElementName = String.Empty;
                 String hElementValue = reader.Value;
