@@ -176,6 +176,7 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref ElementAdresse, XmlDoc.CreateElement("PostfachPLZ"), LStB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
                     ElementPerson.AppendChild(ElementAdresse);
+                    ElementAllgemein.AppendChild(ElementPerson);
                     ElementLohnsteuerbescheinigung.AppendChild(ElementAllgemein);
 
                     // Besteuerungsmerkmale
