@@ -169,6 +169,7 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref letzteadresseNode, xmlDocument.CreateElement("PostfachPLZ"), lohnsteuerbescheinigungen.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
                     personNode.AppendChild(letzteadresseNode);
+                    allgemeinNode.AppendChild(personNode);
                     lohnsteuerbescheinigungNode.AppendChild(allgemeinNode);
 
                     XmlNode besteuerungsmerkmaleNode = xmlDocument.CreateElement("Besteuerungsmerkmale");
