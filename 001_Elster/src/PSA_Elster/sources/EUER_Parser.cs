@@ -40,6 +40,7 @@ namespace Renlarex.Shared.Elster
                 _infoCount = 1;
                 _elsterInfoCount = 1;
                 _euerenCount = 1;
+                _feldCount = 0;
                 String name = String.Empty;
                 //Xml datei einlesen; das Ende der Datei durch !r.EOF erkennen
                 String value = xr.Value;
