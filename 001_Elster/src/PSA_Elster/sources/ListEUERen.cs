@@ -10,6 +10,7 @@ namespace Renlarex.Shared.Elster
         where EUER : new() 
     {
         private Dictionary<string, EUER> _items = new Dictionary<string, EUER>();
+        private IEnumerator _enumerator;
 
         /// <summary>
         /// Standardwert für eine Eigenschaft abrufen oder festlegen, die Parameter erwarten.
@@ -86,7 +87,7 @@ namespace Renlarex.Shared.Elster
                 zaehler = "1";
             }
 
-            return key.ToString() + zaehler;
+            return key.ToString() + "_" + zaehler;
         }
 
         /// <summary>
@@ -108,6 +109,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         /// <summary>
@@ -131,7 +133,16 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public Boolean MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+            {
+                _enumerator = _items.GetEnumerator();
+            }
+            bool hasNext = _enumerator.MoveNext();
+            if (!hasNext)
+            {
+                _enumerator = null;
+            }
+            return hasNext;
         }
 
         /// <summary>
@@ -142,7 +153,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _enumerator == null ? _items.GetEnumerator().Current : _enumerator.Current;
             }
         }
     }
