@@ -202,6 +202,7 @@ namespace Renlarex.Shared.Elster
                     }
 
                     personNode.AppendChild(adresseNode);
+                    allgemeinNode.AppendChild(personNode);
                     bescheinigungNode.AppendChild(allgemeinNode);
 
 
