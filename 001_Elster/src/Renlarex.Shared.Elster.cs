@@ -233,6 +233,7 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref xmlNodePersonAdresse, doc.CreateElement("PostfachPLZ"), lStB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
                     xmlNodePerson.AppendChild(xmlNodePersonAdresse);
+                    xmlNodeAllgemein.AppendChild(xmlNodePerson);
                     xmlNodeLStB.AppendChild(xmlNodeAllgemein);
                     #endregion
 
