@@ -80,6 +80,8 @@ namespace Renlarex.Shared.Elster
                                 //behandle Attribut
                                 result = HandleAttribute(xmlReader.Name, xmlReader.Value);
                             }
+                            xmlReader.MoveToElement();
+                            if (xmlReader.IsEmptyElement) _stack.Pop();
                             break;
                         case XmlNodeType.Text:
                             result = HandleStartElement(_previousNodeName , xmlReader.Value);
@@ -109,6 +111,8 @@ namespace Renlarex.Shared.Elster
             {
                 _nutzdatenBloeckeCount++;
                 _datenartBereitstellungCount = 0;
+                _zusatzInfoCountNDH = 0;
+                _zusatzElsterInfoCountNDH = 0;
             }
             else if (elementName == "DatenartBereitstellung")
             {
