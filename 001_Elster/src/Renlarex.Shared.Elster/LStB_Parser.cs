@@ -97,6 +97,7 @@ namespace Renlarex.Shared.Elster
             if (xtr != null)
             {
                 _stack = new StringStack();
+                _nutzdatenBlockCount = 0;
 
                 InitVariables();
 
