@@ -117,12 +117,14 @@ namespace Renlarex.Shared.Elster.Tests
         public void Senden_liest_die_Antwort_ueber_den_Parser_der_Steuerart_zurueck(ElsterLib.Steuerarten steuerart)
         {
             ElsterLib elster = Modell(steuerart);
+            elster.Datenteil.NutzdatenBloecke["1"].NutzdatenHeader.Felder["DatenLieferant"].Wert = "Musterfirma X3";
             elster.ErzeugeDatenXML();
 
             Assert.True(elster.Senden(), Testdaten.Meldungen(elster));
 
             Assert.Equal("0", elster.TransferHeader.Felder["Rueckgabe.Code"].Wert);
             Assert.Contains("<TransferTicket>", elster.ServerXML);
+            Assert.False(elster.Datenteil.NutzdatenBloecke["1"].NutzdatenHeader.Felder.ExistItem("Hersteller.DatenLieferant", 0));
         }
 
         [Fact]

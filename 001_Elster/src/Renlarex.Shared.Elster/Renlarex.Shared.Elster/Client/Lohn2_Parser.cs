@@ -179,12 +179,18 @@ namespace Renlarex.Shared.Elster
                             SetCount(strElementName);
                             
                             _stack.Push(strElementName);
+                            Boolean isEmptyElement = reader.IsEmptyElement;
 
                             for (Int32 x = 0; x < reader.AttributeCount; x++)
                             {
                                 reader.MoveToAttribute(x);
 
                                 retVal = HandleAttribute(reader.Name, reader.Value);
+                            }
+
+                            if (isEmptyElement)
+                            {
+                                _stack.Pop();
                             }
                             break;
                         case XmlNodeType.Text:
@@ -231,6 +237,8 @@ namespace Renlarex.Shared.Elster
                 _nutzdatenBloeckeCount++;
                 _lstkCount = 0;
                 _idAnfrageCount = 0;
+                _zusatzInfoCountNDH = 0;
+                _zusatzElsterInfoCountNDH = 0;
             }
             else if (elementName
                 == ElsterConstants.LST_NAME_ARBEITNEHMERANMELDEN_REQUEST
