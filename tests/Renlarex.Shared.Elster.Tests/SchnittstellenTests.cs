@@ -104,7 +104,7 @@ namespace Renlarex.Shared.Elster.Tests
         {
             return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Elster><TransferHeader><DatenArt>ZM</DatenArt></TransferHeader><DatenTeil><Nutzdatenblock>"
                 + "<NutzdatenHeader><NutzdatenTicket>1</NutzdatenTicket></NutzdatenHeader><Nutzdaten><unternehmer><knri>" + knri + "</knri>"
-                + "<zm-zeilen waehrung=\"EUR\" meldeart=\"1\"><widerruf>" + widerruf + "</widerruf><mzr><quart>1</quart><jahr>2025</jahr></mzr>"
+                + "<zm-zeilen waehrung=\"EUR\" meldeart=\"1\">" + (widerruf == null ? "<widerruf/>" : "<widerruf>" + widerruf + "</widerruf>") + "<mzr><quart>1</quart><jahr>2025</jahr></mzr>"
                 + zeilen + "</zm-zeilen></unternehmer></Nutzdaten></Nutzdatenblock></DatenTeil></Elster>";
         }
 
@@ -122,6 +122,7 @@ namespace Renlarex.Shared.Elster.Tests
         [Theory]
         [InlineData("0", ElsterLib.ZMDateitypen.ZMA)]
         [InlineData("1", ElsterLib.ZMDateitypen.ZMAW)]
+        [InlineData(null, ElsterLib.ZMDateitypen.ZMA)]
         public void ErzeugeZMDatei_schreibt_die_ZM_Zeilen_aus_DatenXML_als_CSV(string widerruf, ElsterLib.ZMDateitypen typ)
         {
             Assert.True(ErzeugeZMDatei(ZM("DE123456789", widerruf, ZMZeilen)), Testdaten.Meldungen(_elster));

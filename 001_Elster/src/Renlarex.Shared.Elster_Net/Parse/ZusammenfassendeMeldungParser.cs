@@ -90,6 +90,11 @@ namespace Renlarex.Shared.Elster
 								reader.MoveToAttribute(i);
 								result = HandleAttribute(reader.Name, reader.Value);
 							}
+							reader.MoveToElement();
+							if (reader.IsEmptyElement)
+							{
+								result = HandleEndElement();
+							}
 							break;
 						case XmlNodeType.Text:
 							result = HandleStartElement(startElement, reader.Value);
