@@ -168,6 +168,7 @@ namespace Renlarex.Shared.Elster
 
 					XmlNode ndLStbPerson = xmlDoc.CreateElement("Person");
 					SetAttributValue(ref ndLStbAllg, ref ndLStbPerson, xmlDoc.CreateAttribute("geschlecht"), lstbpair.Value.Felder["Arbeitnehmer"].Eigenschaften["geschlecht"].Wert, null);
+					ndLStbAllg.AppendChild(ndLStbPerson);
 
 					XmlNode ndLStbFamname = xmlDoc.CreateElement("Familienname");
 					if (!string.IsNullOrEmpty(lstbpair.Value.Felder["Arbeitnehmer.Familienname.Name"].Wert) && !string.IsNullOrEmpty(lstbpair.Value.Felder["Arbeitnehmer.Familienname.Vorname"].Wert))
