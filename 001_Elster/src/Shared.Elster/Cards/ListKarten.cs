@@ -8,6 +8,8 @@ namespace Renlarex.Shared.Elster
     public class ListKarten<String, Karte> : IEnumerable where Karte : new()
     {
         private Dictionary<string, Karte> _items = new Dictionary<string, Karte>();
+        private Dictionary<string, Karte>.Enumerator _enumerator;
+        private bool _enumerating;
 
         public virtual Karte this[string key]
         {
@@ -64,7 +66,7 @@ namespace Renlarex.Shared.Elster
             {
                 newKey = "1";
             }
-            return key.ToString() + newKey;
+            return key.ToString() + "_" + newKey;
         }
 
         [ComVisible(true)]
@@ -74,6 +76,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
+            _enumerating = false;
         }
 
         [ComVisible(true)]
@@ -94,13 +97,23 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (!_enumerating)
+            {
+                _enumerator = _items.GetEnumerator();
+                _enumerating = true;
+            }
+            bool more = _enumerator.MoveNext();
+            if (!more)
+            {
+                _enumerating = false;
+            }
+            return more;
         }
 
         [ComVisible(true)]
         public object Current
         {
-            get { return _items.GetEnumerator().Current; }
+            get { return _enumerator.Current; }
         }
 
         #endregion
