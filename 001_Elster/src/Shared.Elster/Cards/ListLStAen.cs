@@ -8,6 +8,7 @@ namespace Renlarex.Shared.Elster
     public class ListLStAen<String, LStA> : IEnumerable where LStA : new()
     {
         private Dictionary<string, LStA> _items = new Dictionary<string, LStA>();
+        private IEnumerator _cursor;
   
         public virtual LStA this[string key]
         {
@@ -64,7 +65,7 @@ namespace Renlarex.Shared.Elster
             {
                 newKey = "1";
             }
-            return key.ToString() + newKey;
+            return key.ToString() + "_" + newKey;
         }
 
         [ComVisible(true)]
@@ -74,6 +75,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
           _items.Clear();
+          _cursor = null;
         }
 
         [ComVisible(true)]
@@ -94,13 +96,22 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-          return _items.GetEnumerator().MoveNext();
+          if (_cursor == null)
+          {
+            _cursor = _items.GetEnumerator();
+          }
+          bool more = _cursor.MoveNext();
+          if (!more)
+          {
+            _cursor = null;
+          }
+          return more;
         }
 
         [ComVisible(true)]
         public object Current
         {
-          get { return _items.GetEnumerator().Current; }
+          get { return _cursor != null ? _cursor.Current : _items.GetEnumerator().Current; }
         }
 
         #endregion
