@@ -7,13 +7,13 @@ namespace Renlarex.Shared.Elster
     public class Shell32
     {
         [DllImport("shell32.dll", EntryPoint = "FindExecutable")]
-        private static extern long FindExecutableA(string lpFile, string lpDirectory, StringBuilder lpResult);
+        private static extern System.IntPtr FindExecutableA(string lpFile, string lpDirectory, StringBuilder lpResult);
 
         public static bool FindExecutable(string filename, ref string executable, ref string error)
         {
             bool result = false;
             StringBuilder exec = new StringBuilder(1024);
-            long returnValue = FindExecutableA(filename, string.Empty, exec);
+            long returnValue = FindExecutableA(filename, string.Empty, exec).ToInt64();
             if (returnValue >= 32)
             {
                 executable = exec.ToString();
