@@ -36,6 +36,7 @@ namespace Renlarex.Shared.Elster {
 	[ComVisible(false)]
 	public class ListEigenschaften<String, Eigenschaft> : IEnumerable where Eigenschaft : new() {
 		private Dictionary<string, Eigenschaft> _items = new Dictionary<string, Eigenschaft>();
+		private IEnumerator _enumerator;
 
 		public virtual Eigenschaft this[string key] {
 			get { 
@@ -79,7 +80,7 @@ namespace Renlarex.Shared.Elster {
 				s = "1";
 			}
 
-			return key.ToString() + s;
+			return key.ToString() + "_" + s;
 		}
 		[ComVisible(true)]
 		public int Count { 
@@ -90,6 +91,7 @@ namespace Renlarex.Shared.Elster {
 		[ComVisible(true)]
 		public void Clear() {
 			_items.Clear();
+			_enumerator = null;
 		}
 		[ComVisible(true)]
 		public IEnumerator GetEnumerator() {
@@ -101,12 +103,19 @@ namespace Renlarex.Shared.Elster {
 		}
 		[ComVisible(true)]
 		public bool MoveNext() {
-			return _items.GetEnumerator().MoveNext();
+			if (_enumerator == null) {
+				_enumerator = _items.GetEnumerator();
+			}
+			bool hasNext = _enumerator.MoveNext();
+			if (!hasNext) {
+				_enumerator = null;
+			}
+			return hasNext;
 		}
 		[ComVisible(true)]
 		public object Current {
 			get {
-				return _items.GetEnumerator().Current;
+				return _enumerator != null ? _enumerator.Current : null;
 			}
 		}
 	}
