@@ -204,6 +204,7 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref adresse, xmlDoc.CreateElement("PostfachPLZ"), lstb.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
                     person.AppendChild(adresse);
+                    allgemein.AppendChild(person);
                     lohnsteuerbescheinigung.AppendChild(allgemein);
 
                     //Besteuerungsmerkmale
