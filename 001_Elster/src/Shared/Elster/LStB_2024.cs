@@ -128,6 +128,7 @@ namespace Renlarex.Shared.Elster
 					XmlNode personNode = xmlDokument.CreateElement("Person");
 					SetAttributValue(ref allgemeinNode, ref personNode, xmlDokument.CreateAttribute("geschlecht"),
 						kvpLStB.Value.Felder["Arbeitnehmer"].Eigenschaften["geschlecht"].Wert, null);
+					allgemeinNode.AppendChild(personNode);
 					XmlNode familiennameNode = xmlDokument.CreateElement("Familienname");
 					if (!String.IsNullOrEmpty(kvpLStB.Value.Felder["Arbeitnehmer.Familienname.Name"].Wert)
 						&& !String.IsNullOrEmpty(kvpLStB.Value.Felder["Arbeitnehmer.Familienname.Vorname"].Wert))
