@@ -44,8 +44,8 @@ namespace Renlarex.Shared.Elster.Tests
         private static ElsterLib LStAZusammenfuehren(string kz86Haupt, string kz86Zweit, string lizenzen, string steuernummerZweit = "2801012345678")
         {
             ElsterLib elster = new ElsterLib();
-            string haupt = Testdaten.Datei(Testdaten.Anmeldung("LStA", "Musterfirma X3", "<Kz42>1200.50</Kz42><Kz86>" + kz86Haupt + "</Kz86>"));
-            string zweit = Testdaten.Datei(Testdaten.Anmeldung("LStA", "Filiale", "<Kz42>800.25</Kz42><Kz86>" + kz86Zweit + "</Kz86>", steuernummer: steuernummerZweit));
+            string haupt = Testdaten.Datei(Testdaten.Anmeldung("LStA", "Musterfirma X3", "<Kz42>1200.50</Kz42><Kz47>10.50</Kz47><Kz61>66</Kz61><Kz86>" + kz86Haupt + "</Kz86>"));
+            string zweit = Testdaten.Datei(Testdaten.Anmeldung("LStA", "Filiale", "<Kz42>800.25</Kz42><Kz47>5</Kz47><Kz61>44.02</Kz61><Kz86>" + kz86Zweit + "</Kz86>", steuernummer: steuernummerZweit));
             elster.Dateien.Hinzufuegen(haupt);
             elster.Dateien.Hinzufuegen(zweit);
             elster.Dateien.Hauptdatei = haupt;
@@ -62,6 +62,8 @@ namespace Renlarex.Shared.Elster.Tests
 
             Felder felder = elster.Datenteil.NutzdatenBloecke["1"].Nutzdaten.LStAen["1"].Felder;
             Assert.Equal("2000.75", felder["Kz42"].Wert);
+            Assert.Equal("15.50", felder["Kz47"].Wert);
+            Assert.Equal("110.02", felder["Kz61"].Wert);
             Assert.Equal("5", felder["Kz86"].Wert);
             Assert.Equal("Musterfirma X3", elster.TransferHeader.Felder["DatenLieferant"].Wert);
         }

@@ -404,7 +404,7 @@ namespace Renlarex.Shared.Elster
             }
             catch (Exception e)
             {
-                string _test = e.Message;
+                _elster.Errors.Add(e);
             }
             return lReturn;
         }
@@ -421,7 +421,7 @@ namespace Renlarex.Shared.Elster
             if (!string.IsNullOrEmpty(value1)
                 && !string.IsNullOrEmpty(value2))
             {
-                if (value1.Contains(".") || value1.Contains(","))
+                if (value1.Contains(".") || value1.Contains(",") || value2.Contains(".") || value2.Contains(","))
                 {
                     if (value2.Contains(".") || value2.Contains(","))
                     {
@@ -432,7 +432,9 @@ namespace Renlarex.Shared.Elster
                     }
                     else
                     {
-                        lReturn = string.Format("{0}", Convert.ToInt64(value1) + Convert.ToInt64(value2));
+                        GetCurrencySeperator();
+                        value1 = value1.Replace(".", _decimalSeperator);
+                        lReturn = string.Format("{0:F2}", double.Parse(value1) + double.Parse(value2)).Replace(_decimalSeperator, ".");
                     }
                 }
                 else
