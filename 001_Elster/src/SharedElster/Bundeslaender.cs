@@ -176,7 +176,10 @@ namespace Renlarex.Shared.Elster
                 {
                     this.EricLib.Elster = _elster;
                 }
-                SetTaxOfficeData(key);
+                if (this.EricLib != null)
+                {
+                    SetTaxOfficeData(key);
+                }
                 return base[key];
             }
             set
