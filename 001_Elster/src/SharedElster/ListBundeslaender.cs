@@ -10,6 +10,7 @@ namespace Renlarex.Shared.Elster
         where Bundesland : new()
     {
         private Dictionary<string, Bundesland> _items = new Dictionary<string, Bundesland>();
+        private IEnumerator _enumerator;
 
         public virtual Bundesland this[string key]
         {
@@ -66,7 +67,7 @@ namespace Renlarex.Shared.Elster
             {
                 lIndex = "1";
             }
-            return (string)key + lIndex;
+            return (string)key + "_" + lIndex;
         }
 
         [ComVisible(true)]
@@ -82,6 +83,7 @@ namespace Renlarex.Shared.Elster
         new public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         [ComVisible(true)]
@@ -99,7 +101,16 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+            {
+                _enumerator = _items.GetEnumerator();
+            }
+            bool lHasNext = _enumerator.MoveNext();
+            if (!lHasNext)
+            {
+                _enumerator = null;
+            }
+            return lHasNext;
         }
 
         [ComVisible(true)]
@@ -107,7 +118,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _enumerator != null ? _enumerator.Current : null;
             }
         }
     }
