@@ -10,6 +10,7 @@ namespace Renlarex.Shared.Elster
         where Datei : new()
     {
         private Dictionary<string, Datei> _items = new Dictionary<string, Datei>();
+        private IEnumerator _enumerator;
 
         public virtual Datei this[string key]
         {
@@ -66,7 +67,7 @@ namespace Renlarex.Shared.Elster
             {
                 lIndex = "1";
             }
-            return (string)key + lIndex;
+            return (string)key + "_" + lIndex;
         }
 
         [ComVisible(true)]
@@ -82,6 +83,7 @@ namespace Renlarex.Shared.Elster
         new public void Clear()
         {
             _items.Clear();
+            _enumerator = null;
         }
 
         [ComVisible(true)]
@@ -99,7 +101,16 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return _items.GetEnumerator().MoveNext();
+            if (_enumerator == null)
+            {
+                _enumerator = _items.GetEnumerator();
+            }
+            if (_enumerator.MoveNext())
+            {
+                return true;
+            }
+            _enumerator = null;
+            return false;
         }
 
         [ComVisible(true)]
@@ -107,7 +118,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _items.GetEnumerator().Current;
+                return _enumerator != null ? _enumerator.Current : _items.GetEnumerator().Current;
             }
         }
     }
