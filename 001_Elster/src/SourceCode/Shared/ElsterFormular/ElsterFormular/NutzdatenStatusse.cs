@@ -45,6 +45,7 @@ namespace Renlarex.Shared.Elster
     public class ListNutzdatenStatusse<String, NutzdatenStatus> : System.Collections.IEnumerable where NutzdatenStatus : new()
     {
         private Dictionary<string, NutzdatenStatus> _items = new Dictionary<string, NutzdatenStatus>();
+        private System.Collections.IEnumerator _comEnumerator;
 
         public virtual NutzdatenStatus this[string key]
         {
@@ -96,7 +97,7 @@ namespace Renlarex.Shared.Elster
             }
 
 
-            return key.ToString() + myIndex;
+            return key.ToString() + "_" + myIndex;
         }
 
         [ComVisible(true)]
@@ -109,6 +110,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             this._items.Clear();
+            this._comEnumerator = null;
         }
 
         [ComVisible(true)]
@@ -126,13 +128,24 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            return this._items.GetEnumerator().MoveNext();
+            if (this._comEnumerator == null)
+            {
+                this._comEnumerator = this._items.GetEnumerator();
+            }
+
+            bool hasNext = this._comEnumerator.MoveNext();
+            if (!hasNext)
+            {
+                this._comEnumerator = null;
+            }
+
+            return hasNext;
         }
 
         [ComVisible(true)]
         public object Current
         {
-            get { return this._items.GetEnumerator().Current; }
+            get { return this._comEnumerator == null ? null : this._comEnumerator.Current; }
         }
     }
 }
