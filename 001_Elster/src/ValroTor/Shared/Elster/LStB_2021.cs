@@ -216,6 +216,7 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref nodeAdresse, doc.CreateElement("PostfachPLZ"), lohnsteuerbescheinigung.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
                     nodePerson.AppendChild(nodeAdresse);
+                    nodeAllgemein.AppendChild(nodePerson);
                     nodeLStBescheinigung.AppendChild(nodeAllgemein);
 
                     //----------------------------------------------------------------------
