@@ -196,6 +196,7 @@ namespace Renlarex.Shared.Elster
                     }
 
                     lstbPerson.AppendChild(lstbPersonAdresse);
+                    lstbAllgemein.AppendChild(lstbPerson);
 
                     lohnSteuerbescheinigung.AppendChild(lstbAllgemein);
 
