@@ -27,6 +27,11 @@ namespace X3.ElsterClient.GUI
 
         public override bool Equals(object obj)
         {
+            TransferTypeItem item = obj as TransferTypeItem;
+            if(item != null)
+            {
+                return Equals(_type, item._type) && string.Equals(_text, item._text);
+            }
             string text = obj as string;
             if(text == null)
             {
