@@ -9,6 +9,7 @@ namespace Renlarex.Shared.Elster
 	public class ListZusammenfassendeMeldungen<String, ZusammenfassendeMeldung> : IEnumerable where ZusammenfassendeMeldung : new()
 	{
 		private Dictionary<string, ZusammenfassendeMeldung> _items = new Dictionary<string, ZusammenfassendeMeldung>();
+		private IEnumerator _enumerator;
 
 		public virtual ZusammenfassendeMeldung this[string key]
 		{
@@ -63,7 +64,7 @@ namespace Renlarex.Shared.Elster
 			{
 				index2 = "1";
 			}
-			return key.ToString() + index2;
+			return key.ToString() + "_" + index2;
 		}
 
 		[ComVisible(true)]
@@ -79,6 +80,7 @@ namespace Renlarex.Shared.Elster
 		public void Clear()
 		{
 			_items.Clear();
+			_enumerator = null;
 		}
 
 		[ComVisible(true)]
@@ -96,7 +98,16 @@ namespace Renlarex.Shared.Elster
 		[ComVisible(true)]
 		public bool MoveNext()
 		{
-			return _items.GetEnumerator().MoveNext();
+			if (_enumerator == null)
+			{
+				_enumerator = _items.GetEnumerator();
+			}
+			if (_enumerator.MoveNext())
+			{
+				return true;
+			}
+			_enumerator = null;
+			return false;
 		}
 
 		[ComVisible(true)]
@@ -104,7 +115,7 @@ namespace Renlarex.Shared.Elster
 		{
 			get
 			{
-				return _items.GetEnumerator().Current;
+				return _enumerator == null ? null : _enumerator.Current;
 			}
 		}
 	}
