@@ -210,6 +210,7 @@ namespace Renlarex.Shared.Elster
           }
 
           newPerson.AppendChild(newAdresse);
+          newAllgemein.AppendChild(newPerson);
           #endregion
 
           #endregion
