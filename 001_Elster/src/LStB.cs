@@ -441,6 +441,8 @@ namespace Renlarex.Shared.Elster
                     }
                     xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPerson.AppendChild(
                         xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresse);
+                    xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemein.AppendChild(
+                        xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPerson);
                     xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigung.AppendChild(
                         xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemein);
 
