@@ -337,6 +337,7 @@ namespace Renlarex.Shared.Elster
                         SetAttributValue(ref nodeBetroffenePerson, ref nodeNatPers, doc.CreateAttribute("auskunftssperre"), lstb.Value.Felder["BetroffenerFall.NatPers"].Eigenschaften["auskunftssperre"].Wert, null);
                         SetAttributValue(ref nodeBetroffenePerson, ref nodeNatPers, doc.CreateAttribute("nationalitaet"), lstb.Value.Felder["BetroffenerFall.NatPers"].Eigenschaften["nationalitaet"].Wert, null);
                         SetAttributValue(ref nodeBetroffenePerson, ref nodeNatPers, doc.CreateAttribute("w-IdNr"), lstb.Value.Felder["BetroffenerFall.NatPers"].Eigenschaften["w-IdNr"].Wert, null);
+                        nodeBetroffenePerson.AppendChild(nodeNatPers);
 
                         // Name
                         SetTagValue(ref nodeNatPers, doc.CreateElement("Name"), lstb.Value.Felder["BetroffenerFall.NatPers.Name"].Wert, null);
