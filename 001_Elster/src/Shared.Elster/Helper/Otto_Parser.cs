@@ -52,6 +52,8 @@ namespace Renlarex.Shared.Elster
                                 xmlReader.MoveToAttribute(i);
                                 result = HandleAttribute(xmlReader.Name, xmlReader.Value);
                             }
+                            xmlReader.MoveToElement();
+                            if (xmlReader.IsEmptyElement) _stack.Pop();
                             break;
 
                         case XmlNodeType.Text:
