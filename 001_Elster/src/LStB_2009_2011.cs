@@ -26,7 +26,6 @@ namespace Renlarex.Shared.Elster
       String strName = String.Empty;
 
       XmlDocument newXmlDocument = new XmlDocument();
-      XmlNode newElster;
       XmlAttribute newAttribute;
 
       #region XML Header
