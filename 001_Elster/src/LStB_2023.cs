@@ -15,173 +15,173 @@ namespace Renlarex.Shared.Elster
             bool retVal = false;
             
 
-            System.Xml.XmlDocument root = new System.Xml.XmlDocument();
-            System.Xml.XmlNode docNode = root.CreateXmlDeclaration("1.0", "UTF-8", null);
-            root.AppendChild(docNode);
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            System.Xml.XmlNode docNode = doc.CreateXmlDeclaration("1.0", "UTF-8", null);
+            doc.AppendChild(docNode);
 
-            System.Xml.XmlNode xmlDoc = root.CreateElement("Elster");
-            System.Xml.XmlAttribute xmlDoc_attribut = root.CreateAttribute("xmlns");
-            xmlDoc_attribut.Value = "http://www.elster.de/elsterxml/schema/v11"; //v11
-            if (xmlDoc.Attributes != null)
+            System.Xml.XmlNode elsterNode = doc.CreateElement("Elster");
+            System.Xml.XmlAttribute xmlnsAttribut = doc.CreateAttribute("xmlns");
+            xmlnsAttribut.Value = "http://www.elster.de/elsterxml/schema/v11"; //v11
+            if (elsterNode.Attributes != null)
             {
-                xmlDoc.Attributes.Append(xmlDoc_attribut);
+                elsterNode.Attributes.Append(xmlnsAttribut);
             }
-            root.AppendChild(xmlDoc);
+            doc.AppendChild(elsterNode);
 
             // TransferHeader
-            System.Xml.XmlNode transferHeader = root.CreateElement("TransferHeader");
-            SetAttributValue(ref xmlDoc, ref transferHeader, root.CreateAttribute("version"), _elster.TransferHeader.Felder["TransferHeader"].Eigenschaften["version"].Wert, "11");
-            SetTagValue(ref transferHeader, root.CreateElement("Verfahren"), _elster.TransferHeader.Felder["Verfahren"].Wert, "ElsterLohn");
-            SetTagValue(ref transferHeader, root.CreateElement("DatenArt"), _elster.TransferHeader.Felder["Datenart"].Wert, "LStB");
-            SetTagValue(ref transferHeader, root.CreateElement("Vorgang"), _elster.TransferHeader.Felder["Vorgang"].Wert, "send-Auth");
-            SetTagValue(ref transferHeader, root.CreateElement("Testmerker"), _elster.TransferHeader.Felder["Testmerker"].Wert);
+            System.Xml.XmlNode transferHeader = doc.CreateElement("TransferHeader");
+            SetAttributValue(ref elsterNode, ref transferHeader, doc.CreateAttribute("version"), _elster.TransferHeader.Felder["TransferHeader"].Eigenschaften["version"].Wert, "11");
+            SetTagValue(ref transferHeader, doc.CreateElement("Verfahren"), _elster.TransferHeader.Felder["Verfahren"].Wert, "ElsterLohn");
+            SetTagValue(ref transferHeader, doc.CreateElement("DatenArt"), _elster.TransferHeader.Felder["Datenart"].Wert, "LStB");
+            SetTagValue(ref transferHeader, doc.CreateElement("Vorgang"), _elster.TransferHeader.Felder["Vorgang"].Wert, "send-Auth");
+            SetTagValue(ref transferHeader, doc.CreateElement("Testmerker"), _elster.TransferHeader.Felder["Testmerker"].Wert);
 
-            System.Xml.XmlNode sigUserNode = root.CreateElement("SigUser");
-            System.Xml.XmlNode sigNode = root.CreateElement("Sig");
+            System.Xml.XmlNode sigUserNode = doc.CreateElement("SigUser");
+            System.Xml.XmlNode sigNode = doc.CreateElement("Sig");
 
             sigUserNode.AppendChild(sigNode);
             transferHeader.AppendChild(sigUserNode);
 
-            SetTagValue(ref transferHeader, root.CreateElement("HerstellerID"), _elster.TransferHeader.Felder["HerstellerID"].Wert);
-            SetTagValue(ref transferHeader, root.CreateElement("DatenLieferant"), _elster.TransferHeader.Felder["DatenLieferant"].Wert);
+            SetTagValue(ref transferHeader, doc.CreateElement("HerstellerID"), _elster.TransferHeader.Felder["HerstellerID"].Wert);
+            SetTagValue(ref transferHeader, doc.CreateElement("DatenLieferant"), _elster.TransferHeader.Felder["DatenLieferant"].Wert);
 
-            System.Xml.XmlNode datei = root.CreateElement("Datei");
+            System.Xml.XmlNode datei = doc.CreateElement("Datei");
             transferHeader.AppendChild(datei);
-            SetTagValue(ref datei, root.CreateElement("Verschluesselung"), _elster.TransferHeader.Felder["Datei.Verschluesselung"].Wert, "CMSEncryptedData");
-            SetTagValue(ref datei, root.CreateElement("Kompression"), _elster.TransferHeader.Felder["Datei.Kompression"].Wert, "GZIP");
-            SetTagValue(ref datei, root.CreateElement("TransportSchluessel"), _elster.TransferHeader.Felder["Datei.TransportSchluessel"].Wert, _elster.OeffentlicherSchlussel);
+            SetTagValue(ref datei, doc.CreateElement("Verschluesselung"), _elster.TransferHeader.Felder["Datei.Verschluesselung"].Wert, "CMSEncryptedData");
+            SetTagValue(ref datei, doc.CreateElement("Kompression"), _elster.TransferHeader.Felder["Datei.Kompression"].Wert, "GZIP");
+            SetTagValue(ref datei, doc.CreateElement("TransportSchluessel"), _elster.TransferHeader.Felder["Datei.TransportSchluessel"].Wert, _elster.OeffentlicherSchlussel);
 
-            SetTagValue(ref transferHeader, root.CreateElement("VersionClient"), _elster.TransferHeader.Felder["VersionClient"].Wert);
+            SetTagValue(ref transferHeader, doc.CreateElement("VersionClient"), _elster.TransferHeader.Felder["VersionClient"].Wert);
 
             if (!String.IsNullOrEmpty(_elster.TransferHeader.Felder["Zusatz.Info", 1].Wert))
             {
-                System.Xml.XmlNode transferHeaderZusatz = root.CreateElement("Zusatz");
+                System.Xml.XmlNode transferHeaderZusatz = doc.CreateElement("Zusatz");
                 transferHeader.AppendChild(transferHeaderZusatz);
                 for (int i = 1; !String.IsNullOrEmpty(_elster.TransferHeader.Felder["Zusatz.Info", i].Wert); i++)
                 {
-                    SetTagValue(ref transferHeaderZusatz, root.CreateElement("Info"), _elster.TransferHeader.Felder["Zusatz.Info", i].Wert);
+                    SetTagValue(ref transferHeaderZusatz, doc.CreateElement("Info"), _elster.TransferHeader.Felder["Zusatz.Info", i].Wert);
                 }
             }
 
             // DatenTeil
-            System.Xml.XmlNode datenTeilNode = root.CreateElement("DatenTeil");
-            xmlDoc.AppendChild(datenTeilNode);
+            System.Xml.XmlNode datenTeilNode = doc.CreateElement("DatenTeil");
+            elsterNode.AppendChild(datenTeilNode);
 
             // Nutzdatenbloecke
             foreach (KeyValuePair<string, NutzdatenBlock> nutzdatenBlock in _elster.Datenteil.NutzdatenBloecke)
             {
-                System.Xml.XmlNode nutzdatenBlockNode = root.CreateElement("Nutzdatenblock");
+                System.Xml.XmlNode nutzdatenBlockNode = doc.CreateElement("Nutzdatenblock");
                 datenTeilNode.AppendChild(nutzdatenBlockNode);
 
                 // NutzdatenHeader
-                System.Xml.XmlNode nutzdatenHeader = root.CreateElement("NutzdatenHeader");
-                SetAttributValue(ref nutzdatenBlockNode, ref nutzdatenHeader, root.CreateAttribute("version"), nutzdatenBlock.Value.NutzdatenHeader.Felder["NutzdatenHeader"].Eigenschaften["version"].Wert, "11");
-                SetTagValue(ref nutzdatenHeader, root.CreateElement("NutzdatenTicket"), nutzdatenBlock.Value.NutzdatenHeader.Felder["NutzdatenTicket"].Wert);
+                System.Xml.XmlNode nutzdatenHeader = doc.CreateElement("NutzdatenHeader");
+                SetAttributValue(ref nutzdatenBlockNode, ref nutzdatenHeader, doc.CreateAttribute("version"), nutzdatenBlock.Value.NutzdatenHeader.Felder["NutzdatenHeader"].Eigenschaften["version"].Wert, "11");
+                SetTagValue(ref nutzdatenHeader, doc.CreateElement("NutzdatenTicket"), nutzdatenBlock.Value.NutzdatenHeader.Felder["NutzdatenTicket"].Wert);
 
-                System.Xml.XmlNode nutzdatenEmpfaenger = root.CreateElement("Empfaenger");
-                SetAttributValue(ref nutzdatenHeader, ref nutzdatenEmpfaenger, root.CreateAttribute("id"), nutzdatenBlock.Value.NutzdatenHeader.Felder["Empfaenger"].Eigenschaften["id"].Wert, "L");
+                System.Xml.XmlNode nutzdatenEmpfaenger = doc.CreateElement("Empfaenger");
+                SetAttributValue(ref nutzdatenHeader, ref nutzdatenEmpfaenger, doc.CreateAttribute("id"), nutzdatenBlock.Value.NutzdatenHeader.Felder["Empfaenger"].Eigenschaften["id"].Wert, "L");
                 SetTagValue(ref nutzdatenHeader, nutzdatenEmpfaenger, nutzdatenBlock.Value.NutzdatenHeader.Felder["Empfaenger"].Wert);
                 nutzdatenHeader.AppendChild(nutzdatenEmpfaenger);
 
                 // Hersteller
-                System.Xml.XmlNode nutzdatenHeaderHersteller = root.CreateElement("Hersteller");
+                System.Xml.XmlNode nutzdatenHeaderHersteller = doc.CreateElement("Hersteller");
                 nutzdatenHeader.AppendChild(nutzdatenHeaderHersteller);
-                SetTagValue(ref nutzdatenHeaderHersteller, root.CreateElement("ProduktName"), nutzdatenBlock.Value.NutzdatenHeader.Felder["Hersteller.ProduktName"].Wert);
-                SetTagValue(ref nutzdatenHeaderHersteller, root.CreateElement("ProduktVersion"), nutzdatenBlock.Value.NutzdatenHeader.Felder["Hersteller.ProduktVersion"].Wert);
+                SetTagValue(ref nutzdatenHeaderHersteller, doc.CreateElement("ProduktName"), nutzdatenBlock.Value.NutzdatenHeader.Felder["Hersteller.ProduktName"].Wert);
+                SetTagValue(ref nutzdatenHeaderHersteller, doc.CreateElement("ProduktVersion"), nutzdatenBlock.Value.NutzdatenHeader.Felder["Hersteller.ProduktVersion"].Wert);
                 
-                SetTagValue(ref nutzdatenHeader, root.CreateElement("DatenLieferant"), nutzdatenBlock.Value.NutzdatenHeader.Felder["DatenLieferant"].Wert);
+                SetTagValue(ref nutzdatenHeader, doc.CreateElement("DatenLieferant"), nutzdatenBlock.Value.NutzdatenHeader.Felder["DatenLieferant"].Wert);
 
                 if (!String.IsNullOrEmpty(nutzdatenBlock.Value.NutzdatenHeader.Felder["Zusatz.Info", 1].Wert))
                 {
-                    System.Xml.XmlNode nutzdatenHeaderZusatz = root.CreateElement("Zusatz");
+                    System.Xml.XmlNode nutzdatenHeaderZusatz = doc.CreateElement("Zusatz");
                     nutzdatenHeader.AppendChild(nutzdatenHeaderZusatz);
                     for (int i = 1; !String.IsNullOrEmpty(nutzdatenBlock.Value.NutzdatenHeader.Felder["Zusatz.Info", i].Wert); i++)
                     {
-                        SetTagValue(ref nutzdatenHeaderZusatz, root.CreateElement("Info"), nutzdatenBlock.Value.NutzdatenHeader.Felder["Zusatz.Info", i].Wert);
+                        SetTagValue(ref nutzdatenHeaderZusatz, doc.CreateElement("Info"), nutzdatenBlock.Value.NutzdatenHeader.Felder["Zusatz.Info", i].Wert);
                     }
                 }
 
                 // Nutzdaten
-                System.Xml.XmlNode nutzdatenNode = root.CreateElement("Nutzdaten");
+                System.Xml.XmlNode nutzdatenNode = doc.CreateElement("Nutzdaten");
                 nutzdatenBlockNode.AppendChild(nutzdatenNode);
 
                 foreach (KeyValuePair<string, LStB> nutzDatenLSTB in nutzdatenBlock.Value.Nutzdaten.LStBen)
                 {
-                    System.Xml.XmlNode lohnSteuerbescheinigung = root.CreateElement("Lohnsteuerbescheinigung");
-                    SetAttributValue(ref nutzdatenNode, ref lohnSteuerbescheinigung, root.CreateAttribute("art"), nutzDatenLSTB.Value.Felder["Lohnsteuerbescheinigung"].Eigenschaften["art"].Wert, "ELStAM");
-                    SetAttributValue(ref nutzdatenNode, ref lohnSteuerbescheinigung, root.CreateAttribute("version"), nutzDatenLSTB.Value.Felder["Lohnsteuerbescheinigung"].Eigenschaften["version"].Wert, "202301");
-                    SetAttributValue(ref nutzdatenNode, ref lohnSteuerbescheinigung, root.CreateAttribute("xmlns"), nutzDatenLSTB.Value.Felder["Lohnsteuerbescheinigung"].Eigenschaften["xmlns"].Wert, "http://finkonsens.de/rms/elo/lstb/v202301");
+                    System.Xml.XmlNode lohnSteuerbescheinigung = doc.CreateElement("Lohnsteuerbescheinigung");
+                    SetAttributValue(ref nutzdatenNode, ref lohnSteuerbescheinigung, doc.CreateAttribute("art"), nutzDatenLSTB.Value.Felder["Lohnsteuerbescheinigung"].Eigenschaften["art"].Wert, "ELStAM");
+                    SetAttributValue(ref nutzdatenNode, ref lohnSteuerbescheinigung, doc.CreateAttribute("version"), nutzDatenLSTB.Value.Felder["Lohnsteuerbescheinigung"].Eigenschaften["version"].Wert, "202301");
+                    SetAttributValue(ref nutzdatenNode, ref lohnSteuerbescheinigung, doc.CreateAttribute("xmlns"), nutzDatenLSTB.Value.Felder["Lohnsteuerbescheinigung"].Eigenschaften["xmlns"].Wert, "http://finkonsens.de/rms/elo/lstb/v202301");
 
-                    System.Xml.XmlNode lstbAnweisung = root.CreateElement("Anweisung");
-                    SetAttributValue(ref lohnSteuerbescheinigung, ref lstbAnweisung, root.CreateAttribute("art"), nutzDatenLSTB.Value.Felder["Anweisung"].Eigenschaften["art"].Wert, "Neu");
+                    System.Xml.XmlNode lstbAnweisung = doc.CreateElement("Anweisung");
+                    SetAttributValue(ref lohnSteuerbescheinigung, ref lstbAnweisung, doc.CreateAttribute("art"), nutzDatenLSTB.Value.Felder["Anweisung"].Eigenschaften["art"].Wert, "Neu");
 
-                    SetTagValue(ref lstbAnweisung, root.CreateElement("KmId"), nutzDatenLSTB.Value.Felder["Anweisung.KmId"].Wert);
-                    SetTagValue(ref lstbAnweisung, root.CreateElement("RefKmId"), nutzDatenLSTB.Value.Felder["Anweisung.RefKmId"].Wert);
+                    SetTagValue(ref lstbAnweisung, doc.CreateElement("KmId"), nutzDatenLSTB.Value.Felder["Anweisung.KmId"].Wert);
+                    SetTagValue(ref lstbAnweisung, doc.CreateElement("RefKmId"), nutzDatenLSTB.Value.Felder["Anweisung.RefKmId"].Wert);
 
-                    System.Xml.XmlNode lstbDauer = root.CreateElement("Dauer");
-                    SetAttributValue(ref lohnSteuerbescheinigung, ref lstbDauer, root.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["Dauer"].Eigenschaften["jahr"].Wert);
+                    System.Xml.XmlNode lstbDauer = doc.CreateElement("Dauer");
+                    SetAttributValue(ref lohnSteuerbescheinigung, ref lstbDauer, doc.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["Dauer"].Eigenschaften["jahr"].Wert);
 
-                    SetTagValue(ref lstbDauer, root.CreateElement("Anfang"), nutzDatenLSTB.Value.Felder["Dauer.Anfang"].Wert);
-                    SetTagValue(ref lstbDauer, root.CreateElement("Ende"), nutzDatenLSTB.Value.Felder["Dauer.Ende"].Wert);
+                    SetTagValue(ref lstbDauer, doc.CreateElement("Anfang"), nutzDatenLSTB.Value.Felder["Dauer.Anfang"].Wert);
+                    SetTagValue(ref lstbDauer, doc.CreateElement("Ende"), nutzDatenLSTB.Value.Felder["Dauer.Ende"].Wert);
 
                     lohnSteuerbescheinigung.AppendChild(lstbDauer);
 
-                    System.Xml.XmlNode lstbAllgemein = root.CreateElement("Allgemein");
-                    SetTagValue(ref lstbAllgemein, root.CreateElement("ETIN"), nutzDatenLSTB.Value.Felder["ETIN"].Wert);
-                    SetTagValue(ref lstbAllgemein, root.CreateElement("IdNr"), nutzDatenLSTB.Value.Felder["IdNr"].Wert);
-                    SetTagValue(ref lstbAllgemein, root.CreateElement("Ordnungsmerkmal"), nutzDatenLSTB.Value.Felder["Ordnungsmerkmal"].Wert);
+                    System.Xml.XmlNode lstbAllgemein = doc.CreateElement("Allgemein");
+                    SetTagValue(ref lstbAllgemein, doc.CreateElement("ETIN"), nutzDatenLSTB.Value.Felder["ETIN"].Wert);
+                    SetTagValue(ref lstbAllgemein, doc.CreateElement("IdNr"), nutzDatenLSTB.Value.Felder["IdNr"].Wert);
+                    SetTagValue(ref lstbAllgemein, doc.CreateElement("Ordnungsmerkmal"), nutzDatenLSTB.Value.Felder["Ordnungsmerkmal"].Wert);
 
                     // Person
-                    System.Xml.XmlNode lstbPerson = root.CreateElement("Person");
-                    SetAttributValue(ref lstbAllgemein, ref lstbPerson, root.CreateAttribute("geschlecht"), nutzDatenLSTB.Value.Felder["Arbeitnehmer"].Eigenschaften["geschlecht"].Wert);
+                    System.Xml.XmlNode lstbPerson = doc.CreateElement("Person");
+                    SetAttributValue(ref lstbAllgemein, ref lstbPerson, doc.CreateAttribute("geschlecht"), nutzDatenLSTB.Value.Felder["Arbeitnehmer"].Eigenschaften["geschlecht"].Wert);
 
-                    System.Xml.XmlNode lstbPersonFamilienname = root.CreateElement("Familienname");
+                    System.Xml.XmlNode lstbPersonFamilienname = doc.CreateElement("Familienname");
                     if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Name"].Wert) && !String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Vorname"].Wert))
                     {
-                        SetTagValue(ref lstbPersonFamilienname, root.CreateElement("Name"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Name"].Wert);
-                        SetTagValue(ref lstbPersonFamilienname, root.CreateElement("Vorname"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Vorname"].Wert);
+                        SetTagValue(ref lstbPersonFamilienname, doc.CreateElement("Name"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Name"].Wert);
+                        SetTagValue(ref lstbPersonFamilienname, doc.CreateElement("Vorname"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Vorname"].Wert);
                         
                     }
 
                     else if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Blockname"].Eigenschaften["art"].Wert))
                     {
-                        System.Xml.XmlNode lstbPersonFamilienameBlock = root.CreateElement("Blockname");
-                        SetAttributValue(ref lstbPersonFamilienname, ref lstbPersonFamilienameBlock, root.CreateAttribute("art"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Blockname"].Eigenschaften["art"].Wert);
+                        System.Xml.XmlNode lstbPersonFamilienameBlock = doc.CreateElement("Blockname");
+                        SetAttributValue(ref lstbPersonFamilienname, ref lstbPersonFamilienameBlock, doc.CreateAttribute("art"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Blockname"].Eigenschaften["art"].Wert);
                         SetTagValue(ref lstbPersonFamilienname, lstbPersonFamilienameBlock, nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Blockname"].Wert);    
                     }
 
-                    SetTagValue(ref lstbPersonFamilienname, root.CreateElement("Namensvorsatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Namensvorsatz"].Wert);
-                    SetTagValue(ref lstbPersonFamilienname, root.CreateElement("Namenszusatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Namenszusatz"].Wert);
-                    SetTagValue(ref lstbPersonFamilienname, root.CreateElement("Titel"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Titel"].Wert);
+                    SetTagValue(ref lstbPersonFamilienname, doc.CreateElement("Namensvorsatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Namensvorsatz"].Wert);
+                    SetTagValue(ref lstbPersonFamilienname, doc.CreateElement("Namenszusatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Namenszusatz"].Wert);
+                    SetTagValue(ref lstbPersonFamilienname, doc.CreateElement("Titel"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Familienname.Titel"].Wert);
                     lstbPerson.AppendChild(lstbPersonFamilienname);
 
-                    System.Xml.XmlNode lstbPersonGeburtsname = root.CreateElement("Geburtsname");
-                    SetTagValue(ref lstbPersonGeburtsname, root.CreateElement("Name"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert);
-                    SetTagValue(ref lstbPersonGeburtsname, root.CreateElement("Namensvorsatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert);
-                    SetTagValue(ref lstbPersonGeburtsname, root.CreateElement("Namenszusatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert);
+                    System.Xml.XmlNode lstbPersonGeburtsname = doc.CreateElement("Geburtsname");
+                    SetTagValue(ref lstbPersonGeburtsname, doc.CreateElement("Name"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert);
+                    SetTagValue(ref lstbPersonGeburtsname, doc.CreateElement("Namensvorsatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert);
+                    SetTagValue(ref lstbPersonGeburtsname, doc.CreateElement("Namenszusatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert);
 
                     lstbPerson.AppendChild(lstbPersonGeburtsname);
 
-                    SetTagValue(ref lstbPerson, root.CreateElement("Geburtsdatum"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert);
+                    SetTagValue(ref lstbPerson, doc.CreateElement("Geburtsdatum"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert);
 
                     // Person Adresse
-                    System.Xml.XmlNode lstbPersonAdresse = root.CreateElement("Adresse");
+                    System.Xml.XmlNode lstbPersonAdresse = doc.CreateElement("Adresse");
                     if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Ort"].Wert))
                     {
-                        SetTagValue(ref lstbPersonAdresse, root.CreateElement("Str"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Str"].Wert);
-                        SetTagValue(ref lstbPersonAdresse, root.CreateElement("Hausnummer"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Hausnummer"].Wert);
-                        SetTagValue(ref lstbPersonAdresse, root.CreateElement("HNrZusatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.HNrZusatz"].Wert);
-                        SetTagValue(ref lstbPersonAdresse, root.CreateElement("Anschriftenzusatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Anschriftenzusatz"].Wert);
-                        SetTagValue(ref lstbPersonAdresse, root.CreateElement("Ort"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Ort"].Wert);
+                        SetTagValue(ref lstbPersonAdresse, doc.CreateElement("Str"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Str"].Wert);
+                        SetTagValue(ref lstbPersonAdresse, doc.CreateElement("Hausnummer"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Hausnummer"].Wert);
+                        SetTagValue(ref lstbPersonAdresse, doc.CreateElement("HNrZusatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.HNrZusatz"].Wert);
+                        SetTagValue(ref lstbPersonAdresse, doc.CreateElement("Anschriftenzusatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Anschriftenzusatz"].Wert);
+                        SetTagValue(ref lstbPersonAdresse, doc.CreateElement("Ort"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Ort"].Wert);
 
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.PLZ"].Wert))
                         {
-                            SetTagValue(ref lstbPersonAdresse, root.CreateElement("PLZ"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.PLZ"].Wert);
+                            SetTagValue(ref lstbPersonAdresse, doc.CreateElement("PLZ"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.PLZ"].Wert);
                         }
                         else if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.AuslandsPLZ"].Wert) || !String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.AuslandsPLZ"].Eigenschaften["laenderkennzeichen"].Wert))
                         {
-                            System.Xml.XmlNode lstbArbeitnehmerAdresseAuslandsPLZ = root.CreateElement("AuslandsPLZ");
-                            SetAttributValue(ref lstbPersonAdresse, ref lstbArbeitnehmerAdresseAuslandsPLZ, root.CreateAttribute("laenderkennzeichen"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.AuslandsPLZ"].Eigenschaften["laenderkennzeichen"].Wert);
+                            System.Xml.XmlNode lstbArbeitnehmerAdresseAuslandsPLZ = doc.CreateElement("AuslandsPLZ");
+                            SetAttributValue(ref lstbPersonAdresse, ref lstbArbeitnehmerAdresseAuslandsPLZ, doc.CreateAttribute("laenderkennzeichen"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.AuslandsPLZ"].Eigenschaften["laenderkennzeichen"].Wert);
                             SetTagValue(ref lstbPersonAdresse, lstbArbeitnehmerAdresseAuslandsPLZ, nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.AuslandsPLZ"].Wert);
                             lstbPersonAdresse.AppendChild(lstbArbeitnehmerAdresseAuslandsPLZ);
                         }
@@ -190,9 +190,9 @@ namespace Renlarex.Shared.Elster
 
                     if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert))
                     {
-                        SetTagValue(ref lstbPersonAdresse, root.CreateElement("PostfachOrt"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.PostfachOrt"].Wert);
-                        SetTagValue(ref lstbPersonAdresse, root.CreateElement("Postfach"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert);
-                        SetTagValue(ref lstbPersonAdresse, root.CreateElement("PostfachPLZ"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert);                           
+                        SetTagValue(ref lstbPersonAdresse, doc.CreateElement("PostfachOrt"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.PostfachOrt"].Wert);
+                        SetTagValue(ref lstbPersonAdresse, doc.CreateElement("Postfach"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert);
+                        SetTagValue(ref lstbPersonAdresse, doc.CreateElement("PostfachPLZ"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert);                           
                     }
 
                     lstbPerson.AppendChild(lstbPersonAdresse);
@@ -201,47 +201,47 @@ namespace Renlarex.Shared.Elster
                     lohnSteuerbescheinigung.AppendChild(lstbAllgemein);
 
                     // Besteuerungsmerkmale
-                    System.Xml.XmlNode lstbBesteuerungsmerkmale = root.CreateElement("Besteuerungsmerkmale");
+                    System.Xml.XmlNode lstbBesteuerungsmerkmale = doc.CreateElement("Besteuerungsmerkmale");
                     for(int i = 1; i <= 24; i++)
                     {
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["ELStAM", i].Eigenschaften["gueltig_ab"].Wert))
                         {
-                            System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAM = root.CreateElement("ELStAM");
-                            SetAttributValue(ref lstbBesteuerungsmerkmale, ref lstbBesteuerungsmerkmaleELStAM, root.CreateAttribute("gueltig_ab"), nutzDatenLSTB.Value.Felder["ELStAM", i].Eigenschaften["gueltig_ab"].Wert);
+                            System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAM = doc.CreateElement("ELStAM");
+                            SetAttributValue(ref lstbBesteuerungsmerkmale, ref lstbBesteuerungsmerkmaleELStAM, doc.CreateAttribute("gueltig_ab"), nutzDatenLSTB.Value.Felder["ELStAM", i].Eigenschaften["gueltig_ab"].Wert);
 
 
-                            System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAMSteuerklasse = root.CreateElement("Steuerklasse");
+                            System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAMSteuerklasse = doc.CreateElement("Steuerklasse");
                             SetTagValue(ref lstbBesteuerungsmerkmaleELStAM, lstbBesteuerungsmerkmaleELStAMSteuerklasse, nutzDatenLSTB.Value.Felder["Steuerklasse", i].Wert);
-                            SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerklasse, root.CreateAttribute("faktor"), nutzDatenLSTB.Value.Felder["Steuerklasse", i].Eigenschaften["faktor"].Wert);
+                            SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerklasse, doc.CreateAttribute("faktor"), nutzDatenLSTB.Value.Felder["Steuerklasse", i].Eigenschaften["faktor"].Wert);
 
                             if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Kinder", i].Wert))
                             {
-                                SetTagValue(ref lstbBesteuerungsmerkmaleELStAM, root.CreateElement("Kinder"), nutzDatenLSTB.Value.Felder["Kinder", i].Wert);
+                                SetTagValue(ref lstbBesteuerungsmerkmaleELStAM, doc.CreateElement("Kinder"), nutzDatenLSTB.Value.Felder["Kinder", i].Wert);
                             }
 
                             if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Kirchensteuerabzug", i].Eigenschaften["konfession"].Wert))
                             {
-                                System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAMKirchensteuerabzug = root.CreateElement("Kirchensteuerabzug");
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMKirchensteuerabzug, root.CreateAttribute("konfession"), nutzDatenLSTB.Value.Felder["Kirchensteuerabzug", i].Eigenschaften["konfession"].Wert);
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMKirchensteuerabzug, root.CreateAttribute("ehegkonfession"), nutzDatenLSTB.Value.Felder["Kirchensteuerabzug", i].Eigenschaften["ehegkonfession"].Wert);
+                                System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAMKirchensteuerabzug = doc.CreateElement("Kirchensteuerabzug");
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMKirchensteuerabzug, doc.CreateAttribute("konfession"), nutzDatenLSTB.Value.Felder["Kirchensteuerabzug", i].Eigenschaften["konfession"].Wert);
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMKirchensteuerabzug, doc.CreateAttribute("ehegkonfession"), nutzDatenLSTB.Value.Felder["Kirchensteuerabzug", i].Eigenschaften["ehegkonfession"].Wert);
                             }
 
                             if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["jahr"].Wert))
                             {
-                                System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag = root.CreateElement("Steuerfreibetrag");
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag, root.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["jahr"].Wert);
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag, root.CreateAttribute("monat"), nutzDatenLSTB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["monat"].Wert);
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag, root.CreateAttribute("woche"), nutzDatenLSTB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["woche"].Wert);
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag, root.CreateAttribute("tag"), nutzDatenLSTB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["tag"].Wert);
+                                System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag = doc.CreateElement("Steuerfreibetrag");
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag, doc.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["jahr"].Wert);
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag, doc.CreateAttribute("monat"), nutzDatenLSTB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["monat"].Wert);
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag, doc.CreateAttribute("woche"), nutzDatenLSTB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["woche"].Wert);
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMSteuerfreibetrag, doc.CreateAttribute("tag"), nutzDatenLSTB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["tag"].Wert);
                             }
 
                             if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["jahr"].Wert))
                             {
-                                System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag = root.CreateElement("Hinzurechnungsbetrag");
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag, root.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["jahr"].Wert);
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag, root.CreateAttribute("monat"), nutzDatenLSTB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["monat"].Wert);
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag, root.CreateAttribute("woche"), nutzDatenLSTB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["woche"].Wert);
-                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag, root.CreateAttribute("tag"), nutzDatenLSTB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["tag"].Wert);
+                                System.Xml.XmlNode lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag = doc.CreateElement("Hinzurechnungsbetrag");
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag, doc.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["jahr"].Wert);
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag, doc.CreateAttribute("monat"), nutzDatenLSTB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["monat"].Wert);
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag, doc.CreateAttribute("woche"), nutzDatenLSTB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["woche"].Wert);
+                                SetAttributValue(ref lstbBesteuerungsmerkmaleELStAM, ref lstbBesteuerungsmerkmaleELStAMHinzurechnungsbetrag, doc.CreateAttribute("tag"), nutzDatenLSTB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["tag"].Wert);
                             }
 
                             lstbBesteuerungsmerkmale.AppendChild(lstbBesteuerungsmerkmaleELStAM);
@@ -251,24 +251,24 @@ namespace Renlarex.Shared.Elster
 
                     // Besteuerungsgrundlagen
 
-                    System.Xml.XmlNode lstbBesteuerungsgrundlagen = root.CreateElement("Besteuerungsgrundlagen");
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("AnzahlU"), nutzDatenLSTB.Value.Felder["AnzahlU"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("BruttoArbLohn"), nutzDatenLSTB.Value.Felder["BruttoArbLohn"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("LSteuer"), nutzDatenLSTB.Value.Felder["LSteuer"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("Soli"), nutzDatenLSTB.Value.Felder["Soli"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbnKiSteuer"), nutzDatenLSTB.Value.Felder["ArbnKiSteuer"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("EhegKiSteuer"), nutzDatenLSTB.Value.Felder["EhegKiSteuer"].Wert);
+                    System.Xml.XmlNode lstbBesteuerungsgrundlagen = doc.CreateElement("Besteuerungsgrundlagen");
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("AnzahlU"), nutzDatenLSTB.Value.Felder["AnzahlU"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("BruttoArbLohn"), nutzDatenLSTB.Value.Felder["BruttoArbLohn"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("LSteuer"), nutzDatenLSTB.Value.Felder["LSteuer"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("Soli"), nutzDatenLSTB.Value.Felder["Soli"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbnKiSteuer"), nutzDatenLSTB.Value.Felder["ArbnKiSteuer"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("EhegKiSteuer"), nutzDatenLSTB.Value.Felder["EhegKiSteuer"].Wert);
 
                     for (int i = 1; i <= 12; i++)
                     {
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["jahr"].Wert))
                         {
-                            System.Xml.XmlNode lstbBesteuerungsgrundlagenMonate = root.CreateElement("VBez");
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, root.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["jahr"].Wert);
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, root.CreateAttribute("beginn"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["beginn"].Wert);
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, root.CreateAttribute("ende"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["ende"].Wert);
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, root.CreateAttribute("bmgfreibetrag"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["bmgfreibetrag"].Wert);
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, root.CreateAttribute("einmversbezug"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["einmversbezug"].Wert);
+                            System.Xml.XmlNode lstbBesteuerungsgrundlagenMonate = doc.CreateElement("VBez");
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, doc.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["jahr"].Wert);
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, doc.CreateAttribute("beginn"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["beginn"].Wert);
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, doc.CreateAttribute("ende"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["ende"].Wert);
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, doc.CreateAttribute("bmgfreibetrag"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["bmgfreibetrag"].Wert);
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, doc.CreateAttribute("einmversbezug"), nutzDatenLSTB.Value.Felder["VBez", i].Eigenschaften["einmversbezug"].Wert);
 
                             SetTagValue(ref lstbBesteuerungsgrundlagen, lstbBesteuerungsgrundlagenMonate, nutzDatenLSTB.Value.Felder["VBez", i].Wert);
                         }
@@ -278,64 +278,64 @@ namespace Renlarex.Shared.Elster
                     {
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["ErmStVBezMKalJahr", i].Eigenschaften["jahr"].Wert))
                         {
-                            System.Xml.XmlNode lstbBesteuerungsgrundlagenMonate = root.CreateElement("ErmStVBezMKalJahr");
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, root.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["ErmStVBezMKalJahr", i].Eigenschaften["jahr"].Wert);
+                            System.Xml.XmlNode lstbBesteuerungsgrundlagenMonate = doc.CreateElement("ErmStVBezMKalJahr");
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenMonate, doc.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["ErmStVBezMKalJahr", i].Eigenschaften["jahr"].Wert);
                             SetTagValue(ref lstbBesteuerungsgrundlagen, lstbBesteuerungsgrundlagenMonate, nutzDatenLSTB.Value.Felder["ErmStVBezMKalJahr", i].Wert);
                             
                         }
                     }
 
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ErmStBetrMKalJahr"), nutzDatenLSTB.Value.Felder["ErmStBetrMKalJahr"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("LSteuerMKalJahr"), nutzDatenLSTB.Value.Felder["LSteuerMKalJahr"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("SoliMKalJahr"), nutzDatenLSTB.Value.Felder["SoliMKalJahr"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("KiSteuerArbnMKalJahr"), nutzDatenLSTB.Value.Felder["KiSteuerArbnMKalJahr"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("KiSteuerEhegMKalJahr"), nutzDatenLSTB.Value.Felder["KiSteuerEhegMKalJahr"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("KurzArbGeld"), nutzDatenLSTB.Value.Felder["KurzArbGeld"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StFreiArbLohnDBA"), nutzDatenLSTB.Value.Felder["StFreiArbLohnDBA"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StFreiArbLohnATE"), nutzDatenLSTB.Value.Felder["StFreiArbLohnATE"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StFreiArbgLeistg"), nutzDatenLSTB.Value.Felder["StFreiArbgLeistg"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("PauschArbgLeistg"), nutzDatenLSTB.Value.Felder["PauschArbgLeistg"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StPflichtArbLohnMKalJahr"), nutzDatenLSTB.Value.Felder["StPflichtArbLohnMKalJahr"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StFreiVerpfleg"), nutzDatenLSTB.Value.Felder["StFreiVerpfleg"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StFreiDopHaushalt"), nutzDatenLSTB.Value.Felder["StFreiDopHaushalt"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbgAnteilRenVers"), nutzDatenLSTB.Value.Felder["ArbgAnteilRenVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbgAnteilBerufsVers"), nutzDatenLSTB.Value.Felder["ArbgAnteilBerufsVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbnAnteilRenVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilRenVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbnAnteilBerufsVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilBerufsVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StFreiGeKrankVers"), nutzDatenLSTB.Value.Felder["StFreiGeKrankVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StFreiPrKrankVers"), nutzDatenLSTB.Value.Felder["StFreiPrKrankVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StFreiGePflegeVers"), nutzDatenLSTB.Value.Felder["StFreiGePflegeVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbnAnteilKrankVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilKrankVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbnAnteilPflegVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilPflegVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbnAnteilArblVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilArblVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("BeitrPrKrankVers"), nutzDatenLSTB.Value.Felder["BeitrPrKrankVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("AusgezKinderGeld"), nutzDatenLSTB.Value.Felder["AusgezKinderGeld"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("FreibetragDbaTuerkei"), nutzDatenLSTB.Value.Felder["FreibetragDbaTuerkei"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("Grossbuchstaben"), nutzDatenLSTB.Value.Felder["Grossbuchstaben"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ErmStBetrMKalJahr"), nutzDatenLSTB.Value.Felder["ErmStBetrMKalJahr"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("LSteuerMKalJahr"), nutzDatenLSTB.Value.Felder["LSteuerMKalJahr"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("SoliMKalJahr"), nutzDatenLSTB.Value.Felder["SoliMKalJahr"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("KiSteuerArbnMKalJahr"), nutzDatenLSTB.Value.Felder["KiSteuerArbnMKalJahr"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("KiSteuerEhegMKalJahr"), nutzDatenLSTB.Value.Felder["KiSteuerEhegMKalJahr"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("KurzArbGeld"), nutzDatenLSTB.Value.Felder["KurzArbGeld"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StFreiArbLohnDBA"), nutzDatenLSTB.Value.Felder["StFreiArbLohnDBA"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StFreiArbLohnATE"), nutzDatenLSTB.Value.Felder["StFreiArbLohnATE"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StFreiArbgLeistg"), nutzDatenLSTB.Value.Felder["StFreiArbgLeistg"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("PauschArbgLeistg"), nutzDatenLSTB.Value.Felder["PauschArbgLeistg"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StPflichtArbLohnMKalJahr"), nutzDatenLSTB.Value.Felder["StPflichtArbLohnMKalJahr"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StFreiVerpfleg"), nutzDatenLSTB.Value.Felder["StFreiVerpfleg"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StFreiDopHaushalt"), nutzDatenLSTB.Value.Felder["StFreiDopHaushalt"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbgAnteilRenVers"), nutzDatenLSTB.Value.Felder["ArbgAnteilRenVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbgAnteilBerufsVers"), nutzDatenLSTB.Value.Felder["ArbgAnteilBerufsVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbnAnteilRenVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilRenVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbnAnteilBerufsVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilBerufsVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StFreiGeKrankVers"), nutzDatenLSTB.Value.Felder["StFreiGeKrankVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StFreiPrKrankVers"), nutzDatenLSTB.Value.Felder["StFreiPrKrankVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StFreiGePflegeVers"), nutzDatenLSTB.Value.Felder["StFreiGePflegeVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbnAnteilKrankVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilKrankVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbnAnteilPflegVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilPflegVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbnAnteilArblVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilArblVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("BeitrPrKrankVers"), nutzDatenLSTB.Value.Felder["BeitrPrKrankVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("AusgezKinderGeld"), nutzDatenLSTB.Value.Felder["AusgezKinderGeld"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("FreibetragDbaTuerkei"), nutzDatenLSTB.Value.Felder["FreibetragDbaTuerkei"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("Grossbuchstaben"), nutzDatenLSTB.Value.Felder["Grossbuchstaben"].Wert);
                     
                     for (int i = 1; i <= 2; i++)
                     {
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Kammerbeitrag", i].Eigenschaften["bundesland"].Wert))
                         {
-                            System.Xml.XmlNode lstbBesteuerungsgrundlagenKammerbetrag = root.CreateElement("Kammerbeitrag");
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenKammerbetrag, root.CreateAttribute("bundesland"), nutzDatenLSTB.Value.Felder["Kammerbeitrag", i].Eigenschaften["bundesland"].Wert);
+                            System.Xml.XmlNode lstbBesteuerungsgrundlagenKammerbetrag = doc.CreateElement("Kammerbeitrag");
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenKammerbetrag, doc.CreateAttribute("bundesland"), nutzDatenLSTB.Value.Felder["Kammerbeitrag", i].Eigenschaften["bundesland"].Wert);
                             SetTagValue(ref lstbBesteuerungsgrundlagen, lstbBesteuerungsgrundlagenKammerbetrag, nutzDatenLSTB.Value.Felder["Kammerbeitrag",i].Wert);
                         }
 
                     }
                     
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbnAnteilWBUmlage"), nutzDatenLSTB.Value.Felder["ArbnAnteilWBUmlage"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbgAnteilZusatzVers"), nutzDatenLSTB.Value.Felder["ArbgAnteilZusatzVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("ArbnAnteilZusatzVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilZusatzVers"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("AnzahlArbTag"), nutzDatenLSTB.Value.Felder["AnzahlArbTag"].Wert);
-                    SetTagValue(ref lstbBesteuerungsgrundlagen, root.CreateElement("StFreiFahrtKAusw"), nutzDatenLSTB.Value.Felder["StFreiFahrtKAusw"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbnAnteilWBUmlage"), nutzDatenLSTB.Value.Felder["ArbnAnteilWBUmlage"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbgAnteilZusatzVers"), nutzDatenLSTB.Value.Felder["ArbgAnteilZusatzVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("ArbnAnteilZusatzVers"), nutzDatenLSTB.Value.Felder["ArbnAnteilZusatzVers"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("AnzahlArbTag"), nutzDatenLSTB.Value.Felder["AnzahlArbTag"].Wert);
+                    SetTagValue(ref lstbBesteuerungsgrundlagen, doc.CreateElement("StFreiFahrtKAusw"), nutzDatenLSTB.Value.Felder["StFreiFahrtKAusw"].Wert);
 
                     for (int i = 1; i <= 12; i++)
                     {
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["NErmStVBezMKalJahr", i].Eigenschaften["jahr"].Wert))
                         {
-                            System.Xml.XmlNode lstbBesteuerungsgrundlagenSStVBez = root.CreateElement("NErmStVBezMKalJahr");
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenSStVBez, root.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["NErmStVBezMKalJahr", i].Eigenschaften["jahr"].Wert);
+                            System.Xml.XmlNode lstbBesteuerungsgrundlagenSStVBez = doc.CreateElement("NErmStVBezMKalJahr");
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenSStVBez, doc.CreateAttribute("jahr"), nutzDatenLSTB.Value.Felder["NErmStVBezMKalJahr", i].Eigenschaften["jahr"].Wert);
                             SetTagValue(ref lstbBesteuerungsgrundlagen, lstbBesteuerungsgrundlagenSStVBez, nutzDatenLSTB.Value.Felder["NErmStVBezMKalJahr", i].Wert);
                         }
                         
@@ -345,8 +345,8 @@ namespace Renlarex.Shared.Elster
                     {
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Wert", i].Eigenschaften["name"].Wert))
                         {
-                            System.Xml.XmlNode lstbBesteuerungsgrundlagenWert = root.CreateElement("Wert");
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenWert, root.CreateAttribute("name"), nutzDatenLSTB.Value.Felder["Wert", i].Eigenschaften["name"].Wert);
+                            System.Xml.XmlNode lstbBesteuerungsgrundlagenWert = doc.CreateElement("Wert");
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenWert, doc.CreateAttribute("name"), nutzDatenLSTB.Value.Felder["Wert", i].Eigenschaften["name"].Wert);
 
                             SetTagValue(ref lstbBesteuerungsgrundlagen, lstbBesteuerungsgrundlagenWert, nutzDatenLSTB.Value.Felder["Wert", i].Wert);
                         }
@@ -356,8 +356,8 @@ namespace Renlarex.Shared.Elster
                     {
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Text", i].Eigenschaften["name"].Wert))
                         {
-                            System.Xml.XmlNode lstbBesteuerungsgrundlagenText = root.CreateElement("Text");
-                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenText, root.CreateAttribute("name"), nutzDatenLSTB.Value.Felder["Text", i].Eigenschaften["name"].Wert);
+                            System.Xml.XmlNode lstbBesteuerungsgrundlagenText = doc.CreateElement("Text");
+                            SetAttributValue(ref lstbBesteuerungsgrundlagen, ref lstbBesteuerungsgrundlagenText, doc.CreateAttribute("name"), nutzDatenLSTB.Value.Felder["Text", i].Eigenschaften["name"].Wert);
 
                             SetTagValue(ref lstbBesteuerungsgrundlagen, lstbBesteuerungsgrundlagenText, nutzDatenLSTB.Value.Felder["Text", i].Wert);
                         }
@@ -365,45 +365,45 @@ namespace Renlarex.Shared.Elster
 
                     // Arbeitgeber
 
-                    System.Xml.XmlNode lstbArbeitgeber = root.CreateElement("Arbeitgeber");
-                    SetTagValue(ref lstbArbeitgeber, root.CreateElement("ArbGName"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Name"].Wert);
-                    SetTagValue(ref lstbArbeitgeber, root.CreateElement("ArbGFANr"), nutzDatenLSTB.Value.Felder["Arbeitgeber.FANr"].Wert);
-                    SetTagValue(ref lstbArbeitgeber, root.CreateElement("ArbGFAName"), nutzDatenLSTB.Value.Felder["Arbeitgeber.FAName"].Wert);
-                    SetTagValue(ref lstbArbeitgeber, root.CreateElement("ArbGStNr"), nutzDatenLSTB.Value.Felder["Arbeitgeber.StNr"].Wert);
+                    System.Xml.XmlNode lstbArbeitgeber = doc.CreateElement("Arbeitgeber");
+                    SetTagValue(ref lstbArbeitgeber, doc.CreateElement("ArbGName"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Name"].Wert);
+                    SetTagValue(ref lstbArbeitgeber, doc.CreateElement("ArbGFANr"), nutzDatenLSTB.Value.Felder["Arbeitgeber.FANr"].Wert);
+                    SetTagValue(ref lstbArbeitgeber, doc.CreateElement("ArbGFAName"), nutzDatenLSTB.Value.Felder["Arbeitgeber.FAName"].Wert);
+                    SetTagValue(ref lstbArbeitgeber, doc.CreateElement("ArbGStNr"), nutzDatenLSTB.Value.Felder["Arbeitgeber.StNr"].Wert);
 
                     // Arbeitgeber Adresse
-                    System.Xml.XmlNode arbeitgeberAdresse = root.CreateElement("Adresse");
+                    System.Xml.XmlNode arbeitgeberAdresse = doc.CreateElement("Adresse");
                     if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Ort"].Wert))
                     {
-                        SetTagValue(ref arbeitgeberAdresse, root.CreateElement("Str"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Str"].Wert);
-                        SetTagValue(ref arbeitgeberAdresse, root.CreateElement("Hausnummer"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Hausnummer"].Wert);
-                        SetTagValue(ref arbeitgeberAdresse, root.CreateElement("HNrZusatz"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.HNrZusatz"].Wert);
-                        SetTagValue(ref arbeitgeberAdresse, root.CreateElement("Anschriftenzusatz"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Anschriftenzusatz"].Wert);
-                        SetTagValue(ref arbeitgeberAdresse, root.CreateElement("Ort"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Ort"].Wert);
+                        SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("Str"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Str"].Wert);
+                        SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("Hausnummer"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Hausnummer"].Wert);
+                        SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("HNrZusatz"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.HNrZusatz"].Wert);
+                        SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("Anschriftenzusatz"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Anschriftenzusatz"].Wert);
+                        SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("Ort"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Ort"].Wert);
 
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PLZ"].Wert))
                         {
-                            SetTagValue(ref arbeitgeberAdresse, root.CreateElement("PLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PLZ"].Wert);
+                            SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("PLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PLZ"].Wert);
                         }
                         else if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.AuslandsPLZ"].Wert) || !String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.AuslandsPLZ"].Eigenschaften["laenderkennzeichen"].Wert))
                         {
-                            System.Xml.XmlNode lstbArbeitgeberAdresseAuslandsPLZ = root.CreateElement("AuslandsPLZ");
-                            SetAttributValue(ref arbeitgeberAdresse, ref lstbArbeitgeberAdresseAuslandsPLZ, root.CreateAttribute("laenderkennzeichen"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.AuslandsPLZ"].Eigenschaften["laenderkennzeichen"].Wert);
+                            System.Xml.XmlNode lstbArbeitgeberAdresseAuslandsPLZ = doc.CreateElement("AuslandsPLZ");
+                            SetAttributValue(ref arbeitgeberAdresse, ref lstbArbeitgeberAdresseAuslandsPLZ, doc.CreateAttribute("laenderkennzeichen"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.AuslandsPLZ"].Eigenschaften["laenderkennzeichen"].Wert);
                             SetTagValue(ref arbeitgeberAdresse, lstbArbeitgeberAdresseAuslandsPLZ, nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.AuslandsPLZ"].Wert);
                             arbeitgeberAdresse.AppendChild(lstbArbeitgeberAdresseAuslandsPLZ);
                         }
 
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PostfachOrt"].Wert))
                         {
-                            SetTagValue(ref arbeitgeberAdresse, root.CreateElement("PostfachOrt"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PostfachOrt"].Wert);
+                            SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("PostfachOrt"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PostfachOrt"].Wert);
                             if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Postfach"].Wert))
                             {
-                                SetTagValue(ref arbeitgeberAdresse, root.CreateElement("Postfach"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Postfach"].Wert);
-                                SetTagValue(ref arbeitgeberAdresse, root.CreateElement("PostfachPLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PostfachPLZ"].Wert);
+                                SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("Postfach"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Postfach"].Wert);
+                                SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("PostfachPLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PostfachPLZ"].Wert);
                             }
                             else
                             {
-                                SetTagValue(ref arbeitgeberAdresse, root.CreateElement("GKPLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.GKPLZ"].Wert);
+                                SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("GKPLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.GKPLZ"].Wert);
                             }
 
                         }
@@ -412,15 +412,15 @@ namespace Renlarex.Shared.Elster
                     }
                     else
                     {
-                        SetTagValue(ref arbeitgeberAdresse, root.CreateElement("PostfachOrt"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PostfachOrt"].Wert);
+                        SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("PostfachOrt"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PostfachOrt"].Wert);
                         if (!String.IsNullOrEmpty(nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Postfach"].Wert))
                         {
-                            SetTagValue(ref arbeitgeberAdresse, root.CreateElement("Postfach"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Postfach"].Wert);
-                            SetTagValue(ref arbeitgeberAdresse, root.CreateElement("PostfachPLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PostfachPLZ"].Wert);
+                            SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("Postfach"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.Postfach"].Wert);
+                            SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("PostfachPLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.PostfachPLZ"].Wert);
                         }
                         else
                         {
-                            SetTagValue(ref arbeitgeberAdresse, root.CreateElement("GKPLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.GKPLZ"].Wert);
+                            SetTagValue(ref arbeitgeberAdresse, doc.CreateElement("GKPLZ"), nutzDatenLSTB.Value.Felder["Arbeitgeber.Adresse.GKPLZ"].Wert);
                         }                        
                     }
 
@@ -430,9 +430,9 @@ namespace Renlarex.Shared.Elster
                 }
             }
 
-            if(root.InnerXml.Length > 0)
+            if(doc.InnerXml.Length > 0)
             {
-                _xmlString = root.InnerXml;
+                _xmlString = doc.InnerXml;
                 if(!String.IsNullOrEmpty(_xmlString))
                 {
                     retVal = true;
