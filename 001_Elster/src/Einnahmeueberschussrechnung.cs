@@ -41,7 +41,7 @@ namespace Renlarex.Shared.Elster
         /// <returns>Aus dem XML wird der Transferticket generiert</returns>
         public bool CreateXML()
         {
-            bool messageCount = false;
+            bool erfolg = false;
 
             if (IsTaxYearGreaterThen(2020))
             {
@@ -53,9 +53,9 @@ namespace Renlarex.Shared.Elster
                     if (_euerV5.CreateXMLV5())
                     {
                         _xmlString = _euerV5.XMLString;
-                        messageCount = true;
+                        erfolg = true;
                     }
-                    TraceLog.Debug(string.Format("EUER CreateXMLV5: {0}", messageCount));
+                    TraceLog.Debug(string.Format("EUER CreateXMLV5: {0}", erfolg));
                 }
 
                 else if (IsTaxYearGreaterThen(2023))    // EÜR 2024
@@ -65,9 +65,9 @@ namespace Renlarex.Shared.Elster
                     if (_euerV4.CreateXMLV4())
                     {
                         _xmlString = _euerV4.XMLString;
-                        messageCount = true;
+                        erfolg = true;
                     }
-                    TraceLog.Debug(string.Format("EUER CreateXMLV4: {0}", messageCount));
+                    TraceLog.Debug(string.Format("EUER CreateXMLV4: {0}", erfolg));
                 }
 
                 else if (IsTaxYearGreaterThen(2021)) // ab EÜR 2022
@@ -77,9 +77,9 @@ namespace Renlarex.Shared.Elster
                     if (_euerV3.CreateXMLV3())
                     {
                         _xmlString = _euerV3.XMLString;
-                        messageCount = true;
+                        erfolg = true;
                     }
-                    TraceLog.Debug(string.Format("EUER CreateXMLV3: {0}", messageCount));
+                    TraceLog.Debug(string.Format("EUER CreateXMLV3: {0}", erfolg));
                 }
                 else // for 2021
                 {
@@ -88,19 +88,19 @@ namespace Renlarex.Shared.Elster
                     if (_euerV2.CreateXMLV2())
                     {
                         _xmlString = _euerV2.XMLString;
-                        messageCount = true;
+                        erfolg = true;
                     }
-                    TraceLog.Debug(string.Format("EUER CreateXMLV2: {0}", messageCount));
+                    TraceLog.Debug(string.Format("EUER CreateXMLV2: {0}", erfolg));
                 }
 
             }
             else  // Bis 2020
             {
-                messageCount = CreateXMLV1();
-                TraceLog.Debug(string.Format("EUER CreateXMLV1: {0}", messageCount));
+                erfolg = CreateXMLV1();
+                TraceLog.Debug(string.Format("EUER CreateXMLV1: {0}", erfolg));
             }
 
-            return messageCount;
+            return erfolg;
         }
 
         private bool IsTaxYearGreaterThen(int year)
@@ -135,7 +135,7 @@ namespace Renlarex.Shared.Elster
         /// <returns>Aus dem XML wird der Transferticket generiert</returns>
         public bool CreateXMLV1()
         {
-            bool messageCount = false;
+            bool erfolg = false;
             int count = 0;
 
             XmlDocument xmlDocument;
@@ -215,12 +215,12 @@ namespace Renlarex.Shared.Elster
                     _xmlString = xmlDocument.InnerXml;
                     if (!string.IsNullOrEmpty(_xmlString))
                     {
-                        messageCount = true;
+                        erfolg = true;
                     }
                 }
             }
 
-            return messageCount;
+            return erfolg;
         }
 
         private static void Header(out XmlDocument doc, out XmlNode node, out XmlNode elsterNode)
