@@ -407,21 +407,21 @@ namespace Renlarex.Shared.Elster
                                 lStB.Value.Felder["Arbeitnehmer.Adresse.AuslandsPLZ"].Eigenschaften["laenderkennzeichen"]
                                     .Wert) == false)
                         {
-                            XmlNode xbApostrophelsternutzdatenblocksLohnsteuerbescheinigunglsterAllgemeinerPersonerAdresseerAuslandsPLZ =
+                            XmlNode xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresseAuslandsPLZ =
                                 document.CreateElement("AuslandsPLZ");
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresse,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigunglsterAllgemeinerPersonerAdresseerAuslandsPLZ,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresseAuslandsPLZ,
                                 document.CreateAttribute("laenderkennzeichen"),
                                 lStB.Value.Felder["Arbeitnehmer.Adresse.AuslandsPLZ"].Eigenschaften["laenderkennzeichen"]
                                     .Wert,
                                 null);
                             SetTagValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresse,
-                                xbApostrophelsternutzdatenblocksLohnsteuerbescheinigunglsterAllgemeinerPersonerAdresseerAuslandsPLZ,
+                                xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresseAuslandsPLZ,
                                 lStB.Value.Felder["Arbeitnehmer.Adresse.AuslandsPLZ"].Wert, null);
                             xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresse.AppendChild(
-                                xbApostrophelsternutzdatenblocksLohnsteuerbescheinigunglsterAllgemeinerPersonerAdresseerAuslandsPLZ);
+                                xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresseAuslandsPLZ);
                         }
                     }
                     if (string.IsNullOrEmpty(lStB.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert) == false)
@@ -492,18 +492,18 @@ namespace Renlarex.Shared.Elster
                         if (string.IsNullOrEmpty(lStB.Value.Felder["Kirchensteuerabzug", i].Eigenschaften["konfession"].Wert) ==
                             false)
                         {
-                            XmlNode xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterKirchensteuerabzug =
+                            XmlNode xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterKirchensteuerabzug =
                                 document.CreateElement("Kirchensteuerabzug");
                             // Ok
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterKirchensteuerabzug,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterKirchensteuerabzug,
                                 document.CreateAttribute("konfession"),
                                 lStB.Value.Felder["Kirchensteuerabzug", i].Eigenschaften["konfession"].Wert, null);
                             // Ok
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterKirchensteuerabzug,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterKirchensteuerabzug,
                                 document.CreateAttribute("ehegkonfession"),
                                 lStB.Value.Felder["Kirchensteuerabzug", i].Eigenschaften["ehegkonfession"].Wert, null);
                         }
@@ -511,26 +511,26 @@ namespace Renlarex.Shared.Elster
                         if (string.IsNullOrEmpty(lStB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["jahr"].Wert) ==
                             false)
                         {
-                            XmlNode xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterSteuerfreibetrag =
+                            XmlNode xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterSteuerfreibetrag =
                                 document.CreateElement("Steuerfreibetrag");
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterSteuerfreibetrag,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterSteuerfreibetrag,
                                 document.CreateAttribute("jahr"),
                                 lStB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["jahr"].Wert, null);
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterSteuerfreibetrag,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterSteuerfreibetrag,
                                 document.CreateAttribute("monat"),
                                 lStB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["monat"].Wert, null);
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterSteuerfreibetrag,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterSteuerfreibetrag,
                                 document.CreateAttribute("woche"),
                                 lStB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["woche"].Wert, null);
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterSteuerfreibetrag,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterSteuerfreibetrag,
                                 document.CreateAttribute("tag"),
                                 lStB.Value.Felder["Steuerfreibetrag", i].Eigenschaften["tag"].Wert, null);
                         }
@@ -538,26 +538,26 @@ namespace Renlarex.Shared.Elster
                         if (string.IsNullOrEmpty(lStB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["jahr"].Wert) ==
                             false)
                         {
-                            XmlNode xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterHinzurechnungsbetrag =
+                            XmlNode xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterHinzurechnungsbetrag =
                                 document.CreateElement("Hinzurechnungsbetrag");
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterHinzurechnungsbetrag,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterHinzurechnungsbetrag,
                                 document.CreateAttribute("jahr"),
                                 lStB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["jahr"].Wert, null);
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterHinzurechnungsbetrag,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterHinzurechnungsbetrag,
                                 document.CreateAttribute("monat"),
                                 lStB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["monat"].Wert, null);
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterHinzurechnungsbetrag,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterHinzurechnungsbetrag,
                                 document.CreateAttribute("woche"),
                                 lStB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["woche"].Wert, null);
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltam,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungsBesteuerungsmerkmalelsternbEltamlsterHinzurechnungsbetrag,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsmerkmaleelsterEltamelsterHinzurechnungsbetrag,
                                 document.CreateAttribute("tag"),
                                 lStB.Value.Felder["Hinzurechnungsbetrag", i].Eigenschaften["tag"].Wert, null);
                         }
@@ -676,16 +676,16 @@ namespace Renlarex.Shared.Elster
                         {
                             break;
                         }
-                        XmlNode xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterErmStVBezMKalJahr =
+                        XmlNode xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterErmStVBezMKalJahr =
                             document.CreateElement(sElementName);
                         SetAttributValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterErmStVBezMKalJahr,
+                            ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterErmStVBezMKalJahr,
                             document.CreateAttribute("jahr"),
                             lStB.Value.Felder[sElementName, i].Eigenschaften["jahr"].Wert, null);
                         SetTagValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterErmStVBezMKalJahr,
+                            xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterErmStVBezMKalJahr,
                             lStB.Value.Felder[sElementName, i].Wert, null);
                     }
 
@@ -868,7 +868,7 @@ namespace Renlarex.Shared.Elster
                     for (int i = 1; i <= 2; i++)
                     {
                         XmlNode
-                            xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterKammerbeitrag
+                            xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterKammerbeitrag
                                 = document.CreateElement("Kammerbeitrag");
 
                         if (string.IsNullOrEmpty(lStB.Value.Felder["Kammerbeitrag", i].Eigenschaften["bundesland"].Wert) ==
@@ -878,12 +878,12 @@ namespace Renlarex.Shared.Elster
                         }
                         SetAttributValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterKammerbeitrag,
+                            ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterKammerbeitrag,
                             document.CreateAttribute("bundesland"),
                             lStB.Value.Felder["Kammerbeitrag", i].Eigenschaften["bundesland"].Wert, null);
                         SetTagValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterKammerbeitrag,
+                            xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterKammerbeitrag,
                             lStB.Value.Felder["Kammerbeitrag", i].Wert, null);
                     }
 
@@ -921,7 +921,7 @@ namespace Renlarex.Shared.Elster
                     for (int i = 1; i <= 2; i++)
                     {
                         XmlNode
-                            xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterNErmStVBezMKalJahr
+                            xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterNErmStVBezMKalJahr
                                 = document.CreateElement("NErmStVBezMKalJahr");
                         if (string.IsNullOrEmpty(lStB.Value.Felder["NErmStVBezMKalJahr", i].Eigenschaften["jahr"].Wert) ==
                             true)
@@ -930,12 +930,12 @@ namespace Renlarex.Shared.Elster
                         }
                         SetAttributValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterNErmStVBezMKalJahr,
+                            ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterNErmStVBezMKalJahr,
                             document.CreateAttribute("jahr"),
                             lStB.Value.Felder["NErmStVBezMKalJahr", i].Eigenschaften["jahr"].Wert, null);
                         SetTagValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterNErmStVBezMKalJahr,
+                            xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterNErmStVBezMKalJahr,
                             lStB.Value.Felder["NErmStVBezMKalJahr", i].Wert, null);
                     }
 
@@ -953,17 +953,17 @@ namespace Renlarex.Shared.Elster
                             break;
                         }
 
-                        XmlNode xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterWert =
+                        XmlNode xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterWert =
                             document.CreateElement("Wert");
                         SetAttributValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterWert,
+                            ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterWert,
                             document.CreateAttribute("name"),
                             lStB.Value.Felder["Wert", i].Eigenschaften["name"].Wert, null);
 
                         SetTagValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterWert,
+                            xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterWert,
                             lStB.Value.Felder["Wert", i].Wert, null);
                     }
 
@@ -975,16 +975,16 @@ namespace Renlarex.Shared.Elster
                             break;
                         }
 
-                        XmlNode xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterText =
+                        XmlNode xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterText =
                             document.CreateElement("Text");
                         SetAttributValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterText,
+                            ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterText,
                             document.CreateAttribute("name"),
                             lStB.Value.Felder["Text", i].Eigenschaften["name"].Wert, null);
                         SetTagValue(
                             ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagen,
-                            xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterText,
+                            xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterText,
                             lStB.Value.Felder["Text", i].Wert, null);
                     }
 
@@ -1054,21 +1054,21 @@ namespace Renlarex.Shared.Elster
                                     .Wert) == false)
                         {
                             XmlNode
-                                xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterArbeitgeberelsterAdresseelsterAuslandsPLZ
+                                xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterArbeitgeberelsterAdresseelsterAuslandsPLZ
                                     = document.CreateElement("AuslandsPLZ");
                             SetAttributValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterArbeitgeberelsterAdresse,
-                                ref xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterArbeitgeberelsterAdresseelsterAuslandsPLZ,
+                                ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterArbeitgeberelsterAdresseelsterAuslandsPLZ,
                                 document.CreateAttribute("laenderkennzeichen"),
                                 lStB.Value.Felder["Arbeitgeber.Adresse.AuslandsPLZ"].Eigenschaften["laenderkennzeichen"]
                                     .Wert,
                                 null);
                             SetTagValue(
                                 ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterArbeitgeberelsterAdresse,
-                                xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterArbeitgeberelsterAdresseelsterAuslandsPLZ,
+                                xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterArbeitgeberelsterAdresseelsterAuslandsPLZ,
                                 lStB.Value.Felder["Arbeitgeber.Adresse.AuslandsPLZ"].Wert, null);
                             xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterArbeitgeberelsterAdresse.AppendChild(
-                                xbApostrophelsternutzdatenblocksLohnsteuerbescheinigungslsterBesteuerungsgrundlagenbelsterArbeitgeberelsterAdresseelsterAuslandsPLZ);
+                                xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungBesteuerungsgrundlagenelsterArbeitgeberelsterAdresseelsterAuslandsPLZ);
                         }
                         if (string.IsNullOrEmpty(lStB.Value.Felder["Arbeitgeber.Adresse.PostfachOrt"].Wert) == false)
                         {
