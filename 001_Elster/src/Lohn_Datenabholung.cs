@@ -51,11 +51,11 @@ namespace Renlarex.Shared.Elster
             doc.AppendChild(docNode);
 
             //Create the root node.
-            XmlNode transferHeaderNode = doc.CreateElement("Elster");
-            SetTransferHeader(ref doc, ref transferHeaderNode);
+            XmlNode elsterNode = doc.CreateElement("Elster");
+            SetTransferHeader(ref doc, ref elsterNode);
 
             //Create the Nutzdaten node.
-            SetNutzdatenBlock(ref doc, ref transferHeaderNode);
+            SetNutzdatenBlock(ref doc, ref elsterNode);
 
             //Save the document.
             XmlString = doc.InnerXml;
