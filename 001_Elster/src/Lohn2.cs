@@ -155,49 +155,49 @@ namespace Renlarex.Shared.Elster
             XmlNode nutzdatenNode = doc.CreateElement("Nutzdaten");
             nutzdatenBlockNode.AppendChild(nutzdatenNode);
 
-            XmlNode nutzdatenNothelferNode = null;
+            XmlNode requestNode = null;
 
             foreach (System.Collections.Generic.KeyValuePair<string, LStK> lstk in nutzdatenBlock.Value.Nutzdaten.LStKen)
             {
                 if (_elster.Steuerart == ElsterLib.Steuerarten.DUeAnmelden)
                 {
-                    nutzdatenNothelferNode = doc.CreateElement("ArbeitnehmerAnmeldenRequest");
-                    SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("xmlns"), "http://finkonsens.de/lavendel/datenuebermittler/arbeitnehmeranmeldenrequest/v2", null);
+                    requestNode = doc.CreateElement("ArbeitnehmerAnmeldenRequest");
+                    SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("xmlns"), "http://finkonsens.de/lavendel/datenuebermittler/arbeitnehmeranmeldenrequest/v2", null);
                     if (!String.IsNullOrEmpty(lstk.Value.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert))
                     {
-                        SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert, null);
+                        SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert, null);
                     }
                     else
                     {
-                        SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["ArbeitnehmerAnmeldenRequest"].Eigenschaften["stnrAG"].Wert, null);
+                        SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["ArbeitnehmerAnmeldenRequest"].Eigenschaften["stnrAG"].Wert, null);
                     }
                 }
                 else if (_elster.Steuerart == ElsterLib.Steuerarten.DUeAbmelden)
                 {
-                    nutzdatenNothelferNode = doc.CreateElement("ArbeitnehmerAbmeldenRequest");
-                    SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("xmlns"), "http://finkonsens.de/lavendel/datenuebermittler/arbeitnehmerabmeldenrequest/v2", null);
+                    requestNode = doc.CreateElement("ArbeitnehmerAbmeldenRequest");
+                    SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("xmlns"), "http://finkonsens.de/lavendel/datenuebermittler/arbeitnehmerabmeldenrequest/v2", null);
                     if (!String.IsNullOrEmpty(lstk.Value.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert))
                     {
-                        SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert, null);
+                        SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert, null);
                     }
                     else
                     {
-                        SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["ArbeitnehmerAbmeldenRequest"].Eigenschaften["stnrAG"].Wert, null);
+                        SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["ArbeitnehmerAbmeldenRequest"].Eigenschaften["stnrAG"].Wert, null);
                     }
                 }
                 else if (_elster.Steuerart == ElsterLib.Steuerarten.DUeUmmelden)
                 {
-					nutzdatenNothelferNode = doc.CreateElement("DatenuebermittlerWechselRequest");
-					SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("xmlns"), "http://finkonsens.de/lavendel/datenuebermittler/datenuebermittlerwechselrequest/v2", null);
+					requestNode = doc.CreateElement("DatenuebermittlerWechselRequest");
+					SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("xmlns"), "http://finkonsens.de/lavendel/datenuebermittler/datenuebermittlerwechselrequest/v2", null);
 					if (!String.IsNullOrEmpty(lstk.Value.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert))
 					{
-						SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("refDatumAG"), lstk.Value.Felder["Arbeitgeber"].Eigenschaften["refDatumAG"].Wert, null);
-						SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert, null);
+						SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("refDatumAG"), lstk.Value.Felder["Arbeitgeber"].Eigenschaften["refDatumAG"].Wert, null);
+						SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["Arbeitgeber"].Eigenschaften["stnrAG"].Wert, null);
 					}
 					else
 					{
-						SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("refDatumAG"), lstk.Value.Felder["DatenuebermittlerWechselRequest"].Eigenschaften["refDatumAG"].Wert, null);
-						SetAttributValue(ref nutzdatenNode, ref nutzdatenNothelferNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["DatenuebermittlerWechselRequest"].Eigenschaften["stnrAG"].Wert, null);
+						SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("refDatumAG"), lstk.Value.Felder["DatenuebermittlerWechselRequest"].Eigenschaften["refDatumAG"].Wert, null);
+						SetAttributValue(ref nutzdatenNode, ref requestNode, doc.CreateAttribute("stnrAG"), lstk.Value.Felder["DatenuebermittlerWechselRequest"].Eigenschaften["stnrAG"].Wert, null);
 					}
 				}
 
@@ -219,13 +219,13 @@ namespace Renlarex.Shared.Elster
                 while (!String.IsNullOrEmpty(lstk.Value.Felder[feldname, i].Eigenschaften["idnr"].Wert) || !String.IsNullOrEmpty(lstk.Value.Felder[feldname, i].Eigenschaften["gebdat"].Wert))
                 {
                     XmlNode arbeitnehmerNode = doc.CreateElement(nodeName);
-                    SetAttributValue(ref nutzdatenNothelferNode, ref arbeitnehmerNode, doc.CreateAttribute("idnr"), lstk.Value.Felder[feldname, i].Eigenschaften["idnr"].Wert, null);
-                    SetAttributValue(ref nutzdatenNothelferNode, ref arbeitnehmerNode, doc.CreateAttribute("abmeldeDatum"), lstk.Value.Felder[feldname, i].Eigenschaften["abmeldeDatum"].Wert, null);
-                    SetAttributValue(ref nutzdatenNothelferNode, ref arbeitnehmerNode, doc.CreateAttribute("gebdat"), lstk.Value.Felder[feldname, i].Eigenschaften["gebdat"].Wert, null);
-                    SetAttributValue(ref nutzdatenNothelferNode, ref arbeitnehmerNode, doc.CreateAttribute("istHauptarbeitgeber"), lstk.Value.Felder[feldname, i].Eigenschaften["istHauptarbeitgeber"].Wert, null);
-                    SetAttributValue(ref nutzdatenNothelferNode, ref arbeitnehmerNode, doc.CreateAttribute("gewuenschterFreibertag"), lstk.Value.Felder[feldname, i].Eigenschaften["gewuenschterFreibertag"].Wert, null);
-                    SetAttributValue(ref nutzdatenNothelferNode, ref arbeitnehmerNode, doc.CreateAttribute("beschaeftigungsbeginn"), lstk.Value.Felder[feldname, i].Eigenschaften["beschaeftigungsbeginn"].Wert, null);
-                    SetAttributValue(ref nutzdatenNothelferNode, ref arbeitnehmerNode, doc.CreateAttribute("refDatumAG"), lstk.Value.Felder[feldname, i].Eigenschaften["refDatumAG"].Wert, null);
+                    SetAttributValue(ref requestNode, ref arbeitnehmerNode, doc.CreateAttribute("idnr"), lstk.Value.Felder[feldname, i].Eigenschaften["idnr"].Wert, null);
+                    SetAttributValue(ref requestNode, ref arbeitnehmerNode, doc.CreateAttribute("abmeldeDatum"), lstk.Value.Felder[feldname, i].Eigenschaften["abmeldeDatum"].Wert, null);
+                    SetAttributValue(ref requestNode, ref arbeitnehmerNode, doc.CreateAttribute("gebdat"), lstk.Value.Felder[feldname, i].Eigenschaften["gebdat"].Wert, null);
+                    SetAttributValue(ref requestNode, ref arbeitnehmerNode, doc.CreateAttribute("istHauptarbeitgeber"), lstk.Value.Felder[feldname, i].Eigenschaften["istHauptarbeitgeber"].Wert, null);
+                    SetAttributValue(ref requestNode, ref arbeitnehmerNode, doc.CreateAttribute("gewuenschterFreibertag"), lstk.Value.Felder[feldname, i].Eigenschaften["gewuenschterFreibertag"].Wert, null);
+                    SetAttributValue(ref requestNode, ref arbeitnehmerNode, doc.CreateAttribute("beschaeftigungsbeginn"), lstk.Value.Felder[feldname, i].Eigenschaften["beschaeftigungsbeginn"].Wert, null);
+                    SetAttributValue(ref requestNode, ref arbeitnehmerNode, doc.CreateAttribute("refDatumAG"), lstk.Value.Felder[feldname, i].Eigenschaften["refDatumAG"].Wert, null);
 
                     i++;
                 }
