@@ -463,12 +463,12 @@ namespace Renlarex.Shared.Elster
         /// <param name="subString">string</param>
         private void RemoveSubString(ref string value, string subString)
         {
-            string randomString = string.Empty;
+            string bereinigt = string.Empty;
             System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(subString);
-            randomString = rx.Replace(value, "");
-            if (!rx.Match(randomString).Success)
+            bereinigt = rx.Replace(value, "");
+            if (!rx.Match(bereinigt).Success)
             {
-                value = randomString;
+                value = bereinigt;
             }
         }
 

@@ -27,13 +27,13 @@ namespace Renlarex.Shared.Elster
             Header(out XmlDocument doc, out XmlNode node, out XmlNode elsterNode);
             elsterNode = TransferHeader(out count, doc, elsterNode, out info);
 
-            XmlNode dataTageNode = doc.CreateElement("DatenTeil");
-            elsterNode.AppendChild(dataTageNode);
+            XmlNode datenTeilNode = doc.CreateElement("DatenTeil");
+            elsterNode.AppendChild(datenTeilNode);
 
             foreach (KeyValuePair<string, NutzdatenBlock> tmp in _elster.Datenteil.NutzdatenBloecke)
             {
                 XmlNode block = doc.CreateElement("Nutzdatenblock");
-                dataTageNode.AppendChild(block);
+                datenTeilNode.AppendChild(block);
 
                 NutzdatenHeader header = tmp.Value.NutzdatenHeader;
 

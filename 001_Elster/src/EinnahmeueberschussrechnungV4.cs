@@ -630,9 +630,9 @@ namespace Renlarex.Shared.Elster
                 sterErmittlung.AppendChild(ermMassgeblGuV);
                 Set2TagAndAttribute(doc, euer, ref ermMassgeblGuV, "E6014101", "E6014201");
 
-                XmlNode stpflGewNode = doc.CreateElement("Steuerfreier_Gewinn");
-                ermMassgeblGuV.AppendChild(stpflGewNode);
-                Set2Einz1Sum(doc, euer, ref stpflGewNode, "E6014302", "E6014303", "E6014301");
+                XmlNode stFreiGewinnNode = doc.CreateElement("Steuerfreier_Gewinn");
+                ermMassgeblGuV.AppendChild(stFreiGewinnNode);
+                Set2Einz1Sum(doc, euer, ref stFreiGewinnNode, "E6014302", "E6014303", "E6014301");
 
                 XmlNode nichtAbzBAusgNode = doc.CreateElement("Nicht_abziehb_Betriebsausgaben");
                 ermMassgeblGuV.AppendChild(nichtAbzBAusgNode);

@@ -278,9 +278,9 @@ namespace Renlarex.Shared.Elster
                     {
                         if (!string.IsNullOrEmpty(lStB.Value.Felder["NErmStVBezMKalJahr", j].Eigenschaften["jahr"].Wert))
                         {
-                            XmlNode ermStVBezMKalJahrElement = doc.CreateElement("NErmStVBezMKalJahr");
-                            SetAttributValue(ref besteuerungsgrundlagenNode, ref ermStVBezMKalJahrElement, doc.CreateAttribute("jahr"), lStB.Value.Felder["NErmStVBezMKalJahr", j].Eigenschaften["jahr"].Wert, null);
-                            SetTagValue(ref besteuerungsgrundlagenNode, ermStVBezMKalJahrElement, lStB.Value.Felder["NErmStVBezMKalJahr", j].Wert, null);
+                            XmlNode nErmStVBezMKalJahrElement = doc.CreateElement("NErmStVBezMKalJahr");
+                            SetAttributValue(ref besteuerungsgrundlagenNode, ref nErmStVBezMKalJahrElement, doc.CreateAttribute("jahr"), lStB.Value.Felder["NErmStVBezMKalJahr", j].Eigenschaften["jahr"].Wert, null);
+                            SetTagValue(ref besteuerungsgrundlagenNode, nErmStVBezMKalJahrElement, lStB.Value.Felder["NErmStVBezMKalJahr", j].Wert, null);
                         }
                     }
                     SetTagValue(ref besteuerungsgrundlagenNode, doc.CreateElement("StFreiArbgZuschBerufsVers"), lStB.Value.Felder["StFreiArbgZuschBerufsVers"].Wert, null);

@@ -33,10 +33,10 @@ namespace Renlarex.Shared.Elster
 
 			XmlNode mainNode = xmlDoc.CreateElement("Elster");
 
-			XmlAttribute publicKeyAttribute;
-			publicKeyAttribute = xmlDoc.CreateAttribute("xmlns");
-			publicKeyAttribute.Value = "http://www.elster.de/elsterxml/schema/v11";
-			mainNode.Attributes.Append(publicKeyAttribute);
+			XmlAttribute xmlnsAttribute;
+			xmlnsAttribute = xmlDoc.CreateAttribute("xmlns");
+			xmlnsAttribute.Value = "http://www.elster.de/elsterxml/schema/v11";
+			mainNode.Attributes.Append(xmlnsAttribute);
 
 			xmlDoc.AppendChild(mainNode);
 
@@ -248,9 +248,9 @@ namespace Renlarex.Shared.Elster
 							}
 							if (!string.IsNullOrEmpty(lstbpair.Value.Felder["Kirchensteuerabzug", e].Eigenschaften["konfession"].Wert))
 							{
-								XmlNode ndLStbMerkmExtW1 = xmlDoc.CreateElement("Kirchensteuerabzug");
-								SetAttributValue(ref ndLStbMerkmELStAM, ref ndLStbMerkmExtW1, xmlDoc.CreateAttribute("konfession"), lstbpair.Value.Felder["Kirchensteuerabzug", e].Eigenschaften["konfession"].Wert, null);
-								SetAttributValue(ref ndLStbMerkmELStAM, ref ndLStbMerkmExtW1, xmlDoc.CreateAttribute("ehegkonfession"), lstbpair.Value.Felder["Kirchensteuerabzug", e].Eigenschaften["ehegkonfession"].Wert, null);
+								XmlNode ndLStbMerkmKiStAbz = xmlDoc.CreateElement("Kirchensteuerabzug");
+								SetAttributValue(ref ndLStbMerkmELStAM, ref ndLStbMerkmKiStAbz, xmlDoc.CreateAttribute("konfession"), lstbpair.Value.Felder["Kirchensteuerabzug", e].Eigenschaften["konfession"].Wert, null);
+								SetAttributValue(ref ndLStbMerkmELStAM, ref ndLStbMerkmKiStAbz, xmlDoc.CreateAttribute("ehegkonfession"), lstbpair.Value.Felder["Kirchensteuerabzug", e].Eigenschaften["ehegkonfession"].Wert, null);
 							}
 							if (!string.IsNullOrEmpty(lstbpair.Value.Felder["Steuerfreibetrag", e].Eigenschaften["jahr"].Wert))
 							{

@@ -97,12 +97,12 @@ namespace Renlarex.Shared.Elster
 
             if (!String.IsNullOrEmpty(thFelder[sInfo, i].Wert))
             {
-                XmlNode xmlFileNode = xmlDoc.CreateElement("Zusatz");
-                transferHeaderNode.AppendChild(xmlFileNode);
+                XmlNode zusatzNode = xmlDoc.CreateElement("Zusatz");
+                transferHeaderNode.AppendChild(zusatzNode);
 
                 for (; !String.IsNullOrEmpty(thFelder[sInfo, i].Wert); i++)
                 {
-                    this.SetTagValue(ref xmlFileNode, xmlDoc.CreateElement(sInfo), thFelder[sInfo, i].Wert);
+                    this.SetTagValue(ref zusatzNode, xmlDoc.CreateElement(sInfo), thFelder[sInfo, i].Wert);
                 }
             }
 
@@ -141,12 +141,12 @@ namespace Renlarex.Shared.Elster
 
                 if (nhFelder[sInfo, i].Wert != null)
                 {
-                    XmlNode xmlFileNode = xmlDoc.CreateElement("Zusatz");
-                    nutzdatenHeaderNode.AppendChild(xmlFileNode);
+                    XmlNode zusatzNode = xmlDoc.CreateElement("Zusatz");
+                    nutzdatenHeaderNode.AppendChild(zusatzNode);
 
                     for (; !String.IsNullOrEmpty(nhFelder[sInfo, i].Wert); i++)
                     {
-                        this.SetTagValue(ref xmlFileNode, xmlDoc.CreateElement("Info"), nhFelder[sInfo, i].Wert);
+                        this.SetTagValue(ref zusatzNode, xmlDoc.CreateElement("Info"), nhFelder[sInfo, i].Wert);
                     }
                 }
 

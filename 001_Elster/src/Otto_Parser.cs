@@ -36,7 +36,7 @@ namespace Renlarex.Shared.Elster
                 _stack = new StringStack();
                 InitVariables();
 
-                string elementText = string.Empty;
+                string elementName = string.Empty;
                 string value = xmlReader.Value;
                 while (xmlReader.Read())
                 {
@@ -44,9 +44,9 @@ namespace Renlarex.Shared.Elster
                     switch (nType)
                     {
                         case XmlNodeType.Element:
-                            elementText = xmlReader.Name;
-                            SetCount(elementText);
-                            _stack.Push(elementText);
+                            elementName = xmlReader.Name;
+                            SetCount(elementName);
+                            _stack.Push(elementName);
                             for (int i = 0; i < xmlReader.AttributeCount; i++)
                             {
                                 xmlReader.MoveToAttribute(i);
@@ -57,7 +57,7 @@ namespace Renlarex.Shared.Elster
                             break;
 
                         case XmlNodeType.Text:
-                            result = HandleStartElement(elementText, xmlReader.Value);
+                            result = HandleStartElement(elementName, xmlReader.Value);
                             break;
 
                         case XmlNodeType.EndElement:
