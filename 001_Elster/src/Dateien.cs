@@ -69,7 +69,7 @@ namespace Renlarex.Shared.Elster
                 {
                     foreach (KeyValuePair<string, Datei> dateienKeyValue in this.Elster.Dateien)
                     {
-                        string filepath = (Datei)dateienKeyValue.Value;
+                        string filepath = dateienKeyValue.Value;
                         if (!string.IsNullOrEmpty(filepath))
                         {
                             if (_commonMethods.FileExists(filepath))

@@ -95,11 +95,11 @@ namespace Renlarex.Shared.Elster {
 		}
 		[ComVisible(true)]
 		public IEnumerator GetEnumerator() {
-			return (IEnumerator)_items.GetEnumerator();
+			return _items.GetEnumerator();
 		}
 		[ComVisible(true)]
 		public IEnumerator GetValuesEnumerator() {
-			return (IEnumerator)_items.Values.GetEnumerator();
+			return _items.Values.GetEnumerator();
 		}
 		[ComVisible(true)]
 		public bool MoveNext() {

@@ -998,7 +998,7 @@ namespace Renlarex.Shared.Elster
             node = doc.CreateXmlDeclaration("1.0", "UTF-8", null);
             doc.AppendChild(node);
 
-            elsterNode = (XmlNode)doc.CreateElement("Elster");
+            elsterNode = doc.CreateElement("Elster");
             XmlAttribute xmlns = doc.CreateAttribute("xmlns");
             xmlns.Value = "http://www.elster.de/elsterxml/schema/v11";
             elsterNode.Attributes.Append(xmlns);
@@ -1014,7 +1014,7 @@ namespace Renlarex.Shared.Elster
 
             SetTagValue(ref nutzdatenHeaderNode, doc.CreateElement("NutzdatenTicket"), nutzdatenHeader.Felder["NutzdatenTicket"].Wert, null);
 
-            node = (XmlNode)doc.CreateElement("Empfaenger");
+            node = doc.CreateElement("Empfaenger");
 
             SetAttributValue(ref nutzdatenHeaderNode, ref node, doc.CreateAttribute("id"), nutzdatenHeader.Felder["Empfaenger"].Eigenschaften["id"].Wert, "F");
 
@@ -1228,7 +1228,7 @@ namespace Renlarex.Shared.Elster
                 {
                     break;
                 }
-                XmlNode node = (XmlNode)doc.CreateElement("Einz");
+                XmlNode node = doc.CreateElement("Einz");
                 parentNode.AppendChild(node);
                 SetTagAttributeValue(ref node, doc.CreateElement(einzKz1), euer.Felder[einzKz1, i].Wert, null, doc.CreateAttribute("alias"),
                         euer.Felder[einzKz1, i].Eigenschaften["alias"].Wert, null);
@@ -1238,7 +1238,7 @@ namespace Renlarex.Shared.Elster
 
             if (!string.IsNullOrEmpty( euer.Felder[sumKz].Wert))
             {
-                XmlNode node = (XmlNode)doc.CreateElement("Sum");
+                XmlNode node = doc.CreateElement("Sum");
                 parentNode.AppendChild(node);
                 SetTagAttributeValue(ref node, doc.CreateElement(sumKz), euer.Felder[sumKz].Wert, null, doc.CreateAttribute("alias"),
                         euer.Felder[sumKz].Eigenschaften["alias"].Wert, null);
@@ -1252,7 +1252,7 @@ namespace Renlarex.Shared.Elster
                 {
                     break;
                 }
-                XmlNode node = (XmlNode)doc.CreateElement("Einz");
+                XmlNode node = doc.CreateElement("Einz");
                 parentNode.AppendChild(node);
                 SetTagAttributeValue(ref node, doc.CreateElement(einzKz1), euer.Felder[einzKz1, i].Wert, null, doc.CreateAttribute("alias"),
                         euer.Felder[einzKz1, i].Eigenschaften["alias"].Wert, null);
@@ -1264,7 +1264,7 @@ namespace Renlarex.Shared.Elster
 
             if (!string.IsNullOrEmpty( euer.Felder[sumKz1].Wert))
             {
-                XmlNode node = (XmlNode)doc.CreateElement("Sum");
+                XmlNode node = doc.CreateElement("Sum");
                 parentNode.AppendChild(node);
                 SetTagAttributeValue(ref node, doc.CreateElement(sumKz1), euer.Felder[sumKz1].Wert, null, doc.CreateAttribute("alias"),
                         euer.Felder[sumKz1].Eigenschaften["alias"].Wert, null);
@@ -1285,7 +1285,7 @@ namespace Renlarex.Shared.Elster
                 {
                     break;
                 }
-                XmlNode node = (XmlNode)doc.CreateElement("Einz");
+                XmlNode node = doc.CreateElement("Einz");
                 parentNode.AppendChild(node);
                 SetTagAttributeValue(ref node, doc.CreateElement(einzKz1), euer.Felder[einzKz1, i].Wert, null, doc.CreateAttribute("alias"),
                         euer.Felder[einzKz1, i].Eigenschaften["alias"].Wert, null);
@@ -1299,7 +1299,7 @@ namespace Renlarex.Shared.Elster
 
             if (!string.IsNullOrEmpty( euer.Felder[sumKz1].Wert))
             {
-                XmlNode node = (XmlNode)doc.CreateElement("Sum");
+                XmlNode node = doc.CreateElement("Sum");
                 parentNode.AppendChild(node);
                 SetTagAttributeValue(ref node, doc.CreateElement(sumKz1), euer.Felder[sumKz1].Wert, null, doc.CreateAttribute("alias"),
                         euer.Felder[sumKz1].Eigenschaften["alias"].Wert, null);
@@ -1311,7 +1311,7 @@ namespace Renlarex.Shared.Elster
         {
             for (int i = 1; i <= 99; i++)
             {
-                XmlNode node  = (XmlNode) doc.CreateElement("Einz");
+                XmlNode node  = doc.CreateElement("Einz");
                 bool    found = false;
                 bool    added = false;
                 foreach (string einzKz in einzList)
@@ -1335,7 +1335,7 @@ namespace Renlarex.Shared.Elster
                 }
             }
 
-            XmlNode node2 = (XmlNode) doc.CreateElement("Sum");
+            XmlNode node2 = doc.CreateElement("Sum");
             parentNode.AppendChild(node2);
             foreach (string sumKz in sumList)
             {

@@ -16,11 +16,11 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return (Datei)GetItem((string)key, 0);
+                return GetItem(key, 0);
             }
             set
             {
-                SetItem((string)key, 0, value);
+                SetItem(key, 0, value);
             }
         }
 
@@ -28,18 +28,18 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return (Datei)GetItem((string)key, index);
+                return GetItem(key, index);
             }
             set
             {
-                SetItem((string)key, index, value);
+                SetItem(key, index, value);
             }
         }
 
         [ComVisible(true)]
         public Datei GetItem(string key, int index)
         {
-            string lKey = GetStringInternal((string)key, index);
+            string lKey = GetStringInternal(key, index);
             lKey = lKey.ToLower();
             if (!_items.ContainsKey(lKey))
             {
@@ -51,7 +51,7 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public void SetItem(string key, int index, Datei item)
         {
-            string lKey = GetStringInternal((string)key, index);
+            string lKey = GetStringInternal(key, index);
             lKey = lKey.ToLower();
             if (!_items.ContainsKey(lKey))
             {
@@ -67,7 +67,7 @@ namespace Renlarex.Shared.Elster
             {
                 lIndex = "1";
             }
-            return (string)key + "_" + lIndex;
+            return key + "_" + lIndex;
         }
 
         [ComVisible(true)]

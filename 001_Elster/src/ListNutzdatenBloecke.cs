@@ -108,7 +108,7 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public IEnumerator GetValuesEnumerator()
         {
-            return ((IEnumerator)_items.Values.GetEnumerator());
+            return _items.Values.GetEnumerator();
         }
 
 
