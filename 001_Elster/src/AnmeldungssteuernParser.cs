@@ -50,7 +50,6 @@ namespace Renlarex.Shared.Elster
                 _taxTypCount = 1;
 
                 string lNodeName = string.Empty;
-                string lNodeValue = reader.Value;
 
                 while (reader.Read())
                 {

@@ -43,7 +43,6 @@ namespace Renlarex.Shared.Elster
                 _feldCount = 0;
                 String name = String.Empty;
                 //Xml datei einlesen; das Ende der Datei durch !r.EOF erkennen
-                String value = xr.Value;
                 while (xr.Read())
                 {
                     XmlNodeType nType = xr.NodeType;

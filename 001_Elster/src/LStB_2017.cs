@@ -22,9 +22,6 @@ namespace Renlarex.Shared.Elster
 			bool ret = false;
             int i = 0;
 
-			string keyName = string.Empty;
-			string keyValue = string.Empty;
-
 			#region Root-Element erstellen (XML-Version, Encoding, Elster-Element
 			XmlDocument xmlDoc = new XmlDocument();
 

@@ -11,7 +11,6 @@ namespace Renlarex.Shared.Elster
 
         public bool CreateXML()
         {
-            string strTagVal = string.Empty;
             bool rValue = false;
 
             // XML-Objekt erzeugen

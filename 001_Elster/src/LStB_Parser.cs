@@ -102,7 +102,6 @@ namespace Renlarex.Shared.Elster
                 InitVariables();
 
                 string element = string.Empty;
-                string strValue = xtr.Value;
                 bool isEmptyElement = false;
 
                 while (xtr.Read())

@@ -89,9 +89,7 @@ namespace Renlarex.Shared.Elster
             if (index <= 0)
                 keyIndex = "1";
 
-            string indexKey = key.ToString() + "_" + keyIndex;
-
-            return indexKey;
+            return key.ToString() + "_" + keyIndex;
         }
 
 

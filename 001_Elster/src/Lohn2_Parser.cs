@@ -165,7 +165,6 @@ namespace Renlarex.Shared.Elster
                 _arbeitnehmerAnAbUmCount = 0;
 
                 String strElementName = String.Empty;
-                String strElementValue = reader.Value;
   
                 while (reader.Read())
                 {

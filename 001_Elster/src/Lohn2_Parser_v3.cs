@@ -64,7 +64,6 @@ namespace Renlarex.Shared.Elster
 				_nutzdatenBloeckeProtokollCount = 0;
                 _datenartBereitstellungCount = 0;
 				string _previousNodeName = String.Empty;
-                string attributeValue = xmlReader.Value;
 	            while (xmlReader.Read())
 	            {
 	                switch (xmlReader.NodeType)

@@ -37,7 +37,6 @@ namespace Renlarex.Shared.Elster
                 InitVariables();
 
                 string elementName = string.Empty;
-                string value = xmlReader.Value;
                 while (xmlReader.Read())
                 {
                     XmlNodeType nType = xmlReader.NodeType;

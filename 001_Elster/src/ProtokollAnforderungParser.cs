@@ -52,7 +52,6 @@ namespace Renlarex.Shared.Elster
                 _ndSFehlerCount = 0;
 
                 String hElementName = String.Empty;
-                String hElementValue = reader.Value;
                 bool hIsEmptyElement = false;
 
                 while (reader.Read())

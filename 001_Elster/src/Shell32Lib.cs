@@ -14,7 +14,6 @@ namespace Renlarex.Shared.Elster
         {
             StringBuilder lpResult = new StringBuilder(1024);
             int returnValue = FindExecutableA(path, string.Empty, lpResult);
-            Kernel32Lib kernel32Lib = new Kernel32Lib();
             if (returnValue > 32)
             {
                 return lpResult.ToString();
