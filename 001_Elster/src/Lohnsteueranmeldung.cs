@@ -161,7 +161,7 @@ namespace Renlarex.Shared.Elster
 
                 _taxYear = lStFelder["Jahr"].Wert;
 
-                if (Convert.ToInt32(_taxYear) >= Convert.ToInt32("2021"))
+                if (Convert.ToInt32(_taxYear) >= 2021)
                 {
                     this.SetAttributValue(ref nutzdatenNode, ref lstaNode, xmlDoc.CreateAttribute("xmlns"), lStFelder["Anmeldungssteuern"].Eigenschaften["xmlns"].Wert, "[xmlns]");
                     this.SetAttributValue(ref nutzdatenNode, ref lstaNode, xmlDoc.CreateAttribute("version"), lStFelder["Anmeldungssteuern"].Eigenschaften["version"].Wert, "[version]");
@@ -188,7 +188,7 @@ namespace Renlarex.Shared.Elster
                     this.SetTagValue(ref deliveryDataNode, xmlDoc.CreateElement("Telefon"), lStFelder["DatenLieferant.Telefon"].Wert);
                     this.SetTagValue(ref deliveryDataNode, xmlDoc.CreateElement("Email"), lStFelder["DatenLieferant.Email"].Wert);
 
-                    if (Convert.ToInt32(_taxYear) <= Convert.ToInt32("2020"))
+                    if (Convert.ToInt32(_taxYear) <= 2020)
                     {
                         this.SetTagValue(ref lstaNode, xmlDoc.CreateElement("Erstellungsdatum"), lStFelder["Erstellungsdatum"].Wert);
                     }
@@ -290,7 +290,7 @@ namespace Renlarex.Shared.Elster
 
             if (xmlDoc.InnerXml.Length > 0)
             {
-                if (Convert.ToInt32(_taxYear) >= Convert.ToInt32("2021"))
+                if (Convert.ToInt32(_taxYear) >= 2021)
                 {
                     xmlDoc.InnerXml = xmlDoc.InnerXml.Replace("[xmlns]", "http://finkonsens.de/elster/elsteranmeldung/lsta/v" + _taxYear);
                     _xmlString = xmlDoc.InnerXml.Replace("[version]", _taxYear);

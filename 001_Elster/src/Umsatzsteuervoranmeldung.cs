@@ -138,7 +138,7 @@ namespace Renlarex.Shared.Elster
 				XmlNode anmeldungssteuernNode = doc.CreateElement("Anmeldungssteuern");
 				felder = nutzdatenBlock.Value.Nutzdaten.UStVAen["1"].Felder;
 				Jahr = felder["Jahr"].Wert;
-				if (Convert.ToInt32(Jahr) >= Convert.ToInt32("2021"))
+				if (Convert.ToInt32(Jahr) >= 2021)
 				{
 					this.SetAttributValue(ref nduNode, ref anmeldungssteuernNode, doc.CreateAttribute("xmlns"), felder["Anmeldungssteuern"].Eigenschaften["xmlns"].Wert, "[xmlns]");
 					this.SetAttributValue(ref nduNode, ref anmeldungssteuernNode, doc.CreateAttribute("version"), felder["Anmeldungssteuern"].Eigenschaften["version"].Wert, "[version]");
@@ -163,7 +163,7 @@ namespace Renlarex.Shared.Elster
 					this.SetTagValue(ref datenLieferantNode, doc.CreateElement("Ort"), felder["DatenLieferant.Ort"].Wert, null);
 					this.SetTagValue(ref datenLieferantNode, doc.CreateElement("Telefon"), felder["DatenLieferant.Telefon"].Wert, null);
 					this.SetTagValue(ref datenLieferantNode, doc.CreateElement("Email"), felder["DatenLieferant.Email"].Wert, null);
-					if (Convert.ToInt32(Jahr) <= Convert.ToInt32("2020"))
+					if (Convert.ToInt32(Jahr) <= 2020)
 					{
 						this.SetTagValue(ref anmeldungssteuernNode, doc.CreateElement("Erstellungsdatum"), felder["Erstellungsdatum"].Wert, null);
 					}
@@ -295,11 +295,11 @@ namespace Renlarex.Shared.Elster
 						this._xmlString = doc.InnerXml.Replace("[version]", Jahr + "01");
 					}
 				}
-				else if (Convert.ToInt32(Jahr) >= Convert.ToInt32("2012") && Convert.ToInt32(Jahr) <= Convert.ToInt32("2020"))
+				else if (Convert.ToInt32(Jahr) >= 2012 && Convert.ToInt32(Jahr) <= 2020)
 				{
 					this._xmlString = doc.InnerXml.Replace("[version]", Jahr + "01");
 				}
-				else if (Convert.ToInt32(Jahr) >= Convert.ToInt32("2021"))
+				else if (Convert.ToInt32(Jahr) >= 2021)
 				{
 					doc.InnerXml = doc.InnerXml.Replace("[xmlns]", "http://finkonsens.de/elster/elsteranmeldung/ustva/v" + Jahr);
 					this._xmlString = doc.InnerXml.Replace("[version]", Jahr);
