@@ -253,9 +253,9 @@ namespace Renlarex.Shared.Elster
             else if (elementName
                 == ElsterConstants.LST_NAME_AEM_ARBEITNEHMERAB
                 || elementName
-                == ElsterConstants.LST_NAME_ARBEITNEHMER + "An"
+                == ElsterConstants.LST_NAME_AEM_ARBEITNEHMERAN
                 || elementName
-                == ElsterConstants.LST_NAME_ARBEITNEHMER + "Um")
+                == ElsterConstants.LST_NAME_AEM_ARBEITNEHMERUM)
             {
                 _elstamCount = 0;
             }
