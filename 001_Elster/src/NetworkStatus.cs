@@ -66,7 +66,7 @@ namespace Renlarex.Shared.Elster
 
                             TraceLog.Debug("face.OperationalStatus == OperationalStatus.Up");
 
-                            // weitere unsinnige Schnitstellen rausfiltern (Virtual PC) ##0028730: Keine Netzwerkverbindung solange Virtuelle Umgebung aktiv ist
+                            // weitere unsinnige Schnitstellen rausfiltern (Virtual PC) Keine Netzwerkverbindung solange Virtuelle Umgebung aktiv ist
                             if (n != null &&
                                 n.Description != null)
                             {
