@@ -7,11 +7,11 @@ namespace X3.ElsterClient.GUI
     {
         private ElsterClient _client = new ElsterClient();
 
-        public FormMain(string filename, bool testDatafields)
+        public FormMain(string filename, bool testfall)
         {
             InitializeComponent();
             textBoxFile.Text = filename ?? string.Empty;
-            checkBoxTest.Checked = testDatafields;
+            checkBoxTest.Checked = testfall;
             comboBoxType.Items.Add(new TransferTypeItem(TransferType.UStVA, "Umsatzsteuer-Voranmeldung"));
             comboBoxType.Items.Add(new TransferTypeItem(TransferType.UStVA_DV, "UStVA Dauerfristverlängerung"));
             comboBoxType.Items.Add(new TransferTypeItem(TransferType.UStVA_SV, "UStVA Sondervorauszahlung"));

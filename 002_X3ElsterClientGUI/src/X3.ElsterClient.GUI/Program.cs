@@ -16,13 +16,13 @@ namespace X3.ElsterClient.GUI
             GUI.FormMain mainWindow;
             if (args.Length <= 2)
             {
-                bool testDatafields = false;
+                bool testfall = false;
                 string filename = null;
                 foreach (string arg in args)
                 {
                     if ((arg.Length == 5) && ((arg == "-test") || (arg == "/test")))
                     {
-                        testDatafields = true;
+                        testfall = true;
                     }
                     else if (System.IO.File.Exists(arg))
                     {
@@ -33,7 +33,7 @@ namespace X3.ElsterClient.GUI
                 {
                     MessageBox.Show("Bei dieser Version sind DLLs als Debugversion mit eingeschränkter Funktionalität eingebunden.", "Musterfirma X3 Elster Client", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
-                mainWindow = new GUI.FormMain(filename, testDatafields);
+                mainWindow = new GUI.FormMain(filename, testfall);
             }
             else
             {
