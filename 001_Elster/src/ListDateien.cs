@@ -118,7 +118,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _enumerator != null ? _enumerator.Current : _items.GetEnumerator().Current;
+                return _enumerator != null ? _enumerator.Current : null;
             }
         }
     }

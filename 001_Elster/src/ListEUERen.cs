@@ -153,7 +153,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                return _enumerator == null ? _items.GetEnumerator().Current : _enumerator.Current;
+                return _enumerator == null ? null : _enumerator.Current;
             }
         }
     }

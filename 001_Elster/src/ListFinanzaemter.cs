@@ -123,10 +123,7 @@ namespace Renlarex.Shared.Elster
         {
             get
             {
-                if (_enumerator == null)
-                    return _items.GetEnumerator().Current;
-
-                return _enumerator.Current;
+                return _enumerator == null ? null : _enumerator.Current;
             }
         }
     }

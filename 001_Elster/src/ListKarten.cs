@@ -8,8 +8,7 @@ namespace Renlarex.Shared.Elster
     public class ListKarten<String, Karte> : IEnumerable where Karte : new()
     {
         private Dictionary<string, Karte> _items = new Dictionary<string, Karte>();
-        private Dictionary<string, Karte>.Enumerator _enumerator;
-        private bool _enumerating;
+        private IEnumerator _enumerator;
 
         public virtual Karte this[string key]
         {
@@ -76,7 +75,7 @@ namespace Renlarex.Shared.Elster
         public void Clear()
         {
             _items.Clear();
-            _enumerating = false;
+            _enumerator = null;
         }
 
         [ComVisible(true)]
@@ -97,15 +96,14 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public bool MoveNext()
         {
-            if (!_enumerating)
+            if (_enumerator == null)
             {
                 _enumerator = _items.GetEnumerator();
-                _enumerating = true;
             }
             bool more = _enumerator.MoveNext();
             if (!more)
             {
-                _enumerating = false;
+                _enumerator = null;
             }
             return more;
         }
@@ -113,7 +111,7 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public object Current
         {
-            get { return _enumerator.Current; }
+            get { return _enumerator != null ? _enumerator.Current : null; }
         }
 
         #endregion

@@ -111,7 +111,7 @@ namespace Renlarex.Shared.Elster
         [ComVisible(true)]
         public object Current
         {
-          get { return _cursor != null ? _cursor.Current : _items.GetEnumerator().Current; }
+          get { return _cursor != null ? _cursor.Current : null; }
         }
 
         #endregion
