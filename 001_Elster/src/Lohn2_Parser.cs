@@ -178,7 +178,6 @@ namespace Renlarex.Shared.Elster
                             SetCount(strElementName);
                             
                             _stack.Push(strElementName);
-                            Boolean isEmptyElement = reader.IsEmptyElement;
 
                             for (Int32 x = 0; x < reader.AttributeCount; x++)
                             {
@@ -186,11 +185,8 @@ namespace Renlarex.Shared.Elster
 
                                 retVal = HandleAttribute(reader.Name, reader.Value);
                             }
-
-                            if (isEmptyElement)
-                            {
-                                _stack.Pop();
-                            }
+                            reader.MoveToElement();
+                            if (reader.IsEmptyElement) _stack.Pop();
                             break;
                         case XmlNodeType.Text:
                             retVal = HandleStartElement(strElementName,
