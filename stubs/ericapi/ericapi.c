@@ -417,7 +417,8 @@ static void pf_ablegen(const char *xml)
             int n;
             x_attr(a, "stnrAG", stnr, sizeof stnr);
             if (leer(stnr)) continue;
-            pf_frei(pf_lesen(&n), n);
+            bereitstellung_t *alt = pf_lesen(&n); /* n erst nach pf_lesen an pf_frei geben */
+            pf_frei(alt, n);
             FILE *f = pf_oeffnen("a");
             if (!f) return;
             fprintf(f, "B;%d;%s;%s;%s;", n + 1, stnr, anfrage[k][2], zeit);
