@@ -173,7 +173,8 @@ namespace Renlarex.Shared.Elster
           SetTagValue(ref newGeburtsname, newXmlDocument.CreateElement("Namensvorsatz"), lstb.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
           SetTagValue(ref newGeburtsname, newXmlDocument.CreateElement("Namenszusatz"), lstb.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
 
-          newPerson.AppendChild(newGeburtsname);
+          if (newGeburtsname.HasChildNodes)
+              newPerson.AppendChild(newGeburtsname);
           #endregion
 
           SetTagValue(ref newPerson, newXmlDocument.CreateElement("Geburtsdatum"), lstb.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
@@ -208,7 +209,8 @@ namespace Renlarex.Shared.Elster
             SetTagValue(ref newAdresse, newXmlDocument.CreateElement("PostfachPLZ"), lstb.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
           }
 
-          newPerson.AppendChild(newAdresse);
+          if (newAdresse.HasChildNodes)
+              newPerson.AppendChild(newAdresse);
           newAllgemein.AppendChild(newPerson);
           #endregion
 

@@ -360,8 +360,9 @@ namespace Renlarex.Shared.Elster
                         ref xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonGeburtsname,
                         document.CreateElement("Namenszusatz"),
                         lStB.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-                    xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPerson.AppendChild(
-                        xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonGeburtsname);
+                    if (xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonGeburtsname.HasChildNodes)
+                        xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPerson.AppendChild(
+                            xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonGeburtsname);
 
                     // Geburtsdatum
                     // Ok
@@ -439,8 +440,9 @@ namespace Renlarex.Shared.Elster
                             document.CreateElement("PostfachPLZ"),
                             lStB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
-                    xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPerson.AppendChild(
-                        xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresse);
+                    if (xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresse.HasChildNodes)
+                        xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPerson.AppendChild(
+                            xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPersonAdresse);
                     xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemein.AppendChild(
                         xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigungAllgemeinPerson);
                     xelsterDatenteilnutzdatenblockelsterNutzdatenLohnsteuerbescheinigung.AppendChild(

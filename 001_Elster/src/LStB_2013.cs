@@ -168,7 +168,8 @@ namespace Renlarex.Shared.Elster
                     SetTagValue(ref geburtsNameNode, xmlDoc.CreateElement("Name"), bescheinigungen.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
                     SetTagValue(ref geburtsNameNode, xmlDoc.CreateElement("Namensvorsatz"), bescheinigungen.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
                     SetTagValue(ref geburtsNameNode, xmlDoc.CreateElement("Namenszusatz"), bescheinigungen.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-                    personNode.AppendChild(geburtsNameNode);
+                    if (geburtsNameNode.HasChildNodes)
+                        personNode.AppendChild(geburtsNameNode);
 
                     SetTagValue(ref personNode, xmlDoc.CreateElement("Geburtsdatum"), bescheinigungen.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
 
@@ -201,7 +202,8 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref adresseNode, xmlDoc.CreateElement("PostfachPLZ"), bescheinigungen.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
 
-                    personNode.AppendChild(adresseNode);
+                    if (adresseNode.HasChildNodes)
+                        personNode.AppendChild(adresseNode);
                     allgemeinNode.AppendChild(personNode);
                     bescheinigungNode.AppendChild(allgemeinNode);
 

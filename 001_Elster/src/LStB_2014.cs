@@ -147,7 +147,8 @@ namespace Renlarex.Shared.Elster
                     SetTagValue(ref ElementGeburtsname, XmlDoc.CreateElement("Name"), LStB.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
                     SetTagValue(ref ElementGeburtsname, XmlDoc.CreateElement("Namensvorsatz"), LStB.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
                     SetTagValue(ref ElementGeburtsname, XmlDoc.CreateElement("Namenszusatz"), LStB.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-                    ElementPerson.AppendChild(ElementGeburtsname);
+                    if (ElementGeburtsname.HasChildNodes)
+                        ElementPerson.AppendChild(ElementGeburtsname);
                     SetTagValue(ref ElementPerson, XmlDoc.CreateElement("Geburtsdatum"), LStB.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
                     XmlNode ElementAdresse = XmlDoc.CreateElement("Adresse");
                     if (!string.IsNullOrEmpty(LStB.Value.Felder["Arbeitnehmer.Adresse.Ort"].Wert))
@@ -175,7 +176,8 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref ElementAdresse, XmlDoc.CreateElement("Postfach"), LStB.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert, null);
                         SetTagValue(ref ElementAdresse, XmlDoc.CreateElement("PostfachPLZ"), LStB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
-                    ElementPerson.AppendChild(ElementAdresse);
+                    if (ElementAdresse.HasChildNodes)
+                        ElementPerson.AppendChild(ElementAdresse);
                     ElementAllgemein.AppendChild(ElementPerson);
                     ElementLohnsteuerbescheinigung.AppendChild(ElementAllgemein);
 

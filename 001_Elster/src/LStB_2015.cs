@@ -138,7 +138,8 @@ namespace Renlarex.Shared.Elster {
                     SetTagValue(ref xmlnodeGeburtsname, xmldocXML.CreateElement("Name"), lstb.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
                     SetTagValue(ref xmlnodeGeburtsname, xmldocXML.CreateElement("Namensvorsatz"), lstb.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
                     SetTagValue(ref xmlnodeGeburtsname, xmldocXML.CreateElement("Namenszusatz"), lstb.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-                    xmlnodePerson.AppendChild(xmlnodeGeburtsname);
+                    if (xmlnodeGeburtsname.HasChildNodes)
+                        xmlnodePerson.AppendChild(xmlnodeGeburtsname);
                     #endregion
                     SetTagValue(ref xmlnodePerson, xmldocXML.CreateElement("Geburtsdatum"), lstb.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
                     #region Adresse
@@ -163,7 +164,8 @@ namespace Renlarex.Shared.Elster {
                         SetTagValue(ref xmlnodeAdresse, xmldocXML.CreateElement("Postfach"), lstb.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert, null);
                         SetTagValue(ref xmlnodeAdresse, xmldocXML.CreateElement("PostfachPLZ"), lstb.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
-                    xmlnodePerson.AppendChild(xmlnodeAdresse);
+                    if (xmlnodeAdresse.HasChildNodes)
+                        xmlnodePerson.AppendChild(xmlnodeAdresse);
                     #endregion
                     xmlnodeAllgemein.AppendChild(xmlnodePerson);
                     #endregion

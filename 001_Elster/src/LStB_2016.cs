@@ -133,7 +133,8 @@ namespace Renlarex.Shared.Elster
                     SetTagValue(ref geburtsnameElement, doc.CreateElement("Name"), lStB.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
                     SetTagValue(ref geburtsnameElement, doc.CreateElement("Namensvorsatz"), lStB.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
                     SetTagValue(ref geburtsnameElement, doc.CreateElement("Namenszusatz"), lStB.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-                    personNode.AppendChild(geburtsnameElement);
+                    if (geburtsnameElement.HasChildNodes)
+                        personNode.AppendChild(geburtsnameElement);
                     SetTagValue(ref personNode, doc.CreateElement("Geburtsdatum"), lStB.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
                     XmlNode adresseElement = doc.CreateElement("Adresse");
                     if (!string.IsNullOrEmpty(lStB.Value.Felder["Arbeitnehmer.Adresse.Ort"].Wert))
@@ -161,7 +162,8 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref adresseElement, doc.CreateElement("Postfach"), lStB.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert, null);
                         SetTagValue(ref adresseElement, doc.CreateElement("PostfachPLZ"), lStB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
-                    personNode.AppendChild(adresseElement);
+                    if (adresseElement.HasChildNodes)
+                        personNode.AppendChild(adresseElement);
                     allgemeinNode.AppendChild(personNode);
                     lStBNode.AppendChild(allgemeinNode);
                     XmlNode besteuerungsmerkmaleNode = doc.CreateElement("Besteuerungsmerkmale");

@@ -189,7 +189,8 @@ namespace Renlarex.Shared.Elster
 					SetTagValue(ref ndLStbGebname, xmlDoc.CreateElement("Name"), lstbpair.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
 					SetTagValue(ref ndLStbGebname, xmlDoc.CreateElement("Namensvorsatz"), lstbpair.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
 					SetTagValue(ref ndLStbGebname, xmlDoc.CreateElement("Namenszusatz"), lstbpair.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-					ndLStbPerson.AppendChild(ndLStbGebname);
+					if (ndLStbGebname.HasChildNodes)
+						ndLStbPerson.AppendChild(ndLStbGebname);
 
 					SetTagValue(ref ndLStbPerson, xmlDoc.CreateElement("Geburtsdatum"), lstbpair.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
 
@@ -224,7 +225,8 @@ namespace Renlarex.Shared.Elster
 						SetTagValue(ref ndLStbAdresse, xmlDoc.CreateElement("PostfachPLZ"), lstbpair.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
 					}
 
-					ndLStbPerson.AppendChild(ndLStbAdresse);
+					if (ndLStbAdresse.HasChildNodes)
+						ndLStbPerson.AppendChild(ndLStbAdresse);
 					ndLStb.AppendChild(ndLStbAllg);
 
 					XmlNode ndLStbMerkm = xmlDoc.CreateElement("Besteuerungsmerkmale");

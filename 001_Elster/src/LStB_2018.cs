@@ -197,7 +197,8 @@ namespace Renlarex.Shared.Elster
                                             SetTagValue(ref xmlGeburtsname, xmlDoc.CreateElement("Namensvorsatz"), LStB.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
                                             SetTagValue(ref xmlGeburtsname, xmlDoc.CreateElement("Namenszusatz"), LStB.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
 
-                                            xmlPerson.AppendChild(xmlGeburtsname);
+                                            if (xmlGeburtsname.HasChildNodes)
+                                                xmlPerson.AppendChild(xmlGeburtsname);
                                         }
 
                                         SetTagValue(ref xmlPerson, xmlDoc.CreateElement("Geburtsdatum"), LStB.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
@@ -231,7 +232,8 @@ namespace Renlarex.Shared.Elster
                                                 SetTagValue(ref xmlAdresse, xmlDoc.CreateElement("PostfachPLZ"), LStB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                                             }
 
-                                            xmlPerson.AppendChild(xmlAdresse);
+                                            if (xmlAdresse.HasChildNodes)
+                                                xmlPerson.AppendChild(xmlAdresse);
                                         }
                                     }
                                     xmlAllgemein.AppendChild(xmlPerson);

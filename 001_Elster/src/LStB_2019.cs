@@ -170,7 +170,8 @@ namespace Renlarex.Shared.Elster
                     SetTagValue(ref Geburtsname, doc.CreateElement("Name"), LStBen.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
                     SetTagValue(ref Geburtsname, doc.CreateElement("Namensvorsatz"), LStBen.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
                     SetTagValue(ref Geburtsname, doc.CreateElement("Namenszusatz"), LStBen.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-                    Person.AppendChild(Geburtsname);
+                    if (Geburtsname.HasChildNodes)
+                        Person.AppendChild(Geburtsname);
 
                     SetTagValue(ref Person, doc.CreateElement("Geburtsdatum"), LStBen.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
 
@@ -201,7 +202,8 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref Adresse, doc.CreateElement("Postfach"), LStBen.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert, null);
                         SetTagValue(ref Adresse, doc.CreateElement("PostfachPLZ"), LStBen.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
-                    Person.AppendChild(Adresse);
+                    if (Adresse.HasChildNodes)
+                        Person.AppendChild(Adresse);
                     Allgemein.AppendChild(Person);
 
                     lohnsteuerbescheinigung.AppendChild(Allgemein);

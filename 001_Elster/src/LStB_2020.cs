@@ -173,7 +173,8 @@ namespace Renlarex.Shared.Elster
                     SetTagValue(ref geburtsname, xmlDoc.CreateElement("Name"), lstb.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
                     SetTagValue(ref geburtsname, xmlDoc.CreateElement("Namensvorsatz"), lstb.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
                     SetTagValue(ref geburtsname, xmlDoc.CreateElement("Namenszusatz"), lstb.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-                    person.AppendChild(geburtsname);
+                    if (geburtsname.HasChildNodes)
+                        person.AppendChild(geburtsname);
 
                     SetTagValue(ref person, xmlDoc.CreateElement("Geburtsdatum"), lstb.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
 
@@ -203,7 +204,8 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref adresse, xmlDoc.CreateElement("Postfach"), lstb.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert, null);
                         SetTagValue(ref adresse, xmlDoc.CreateElement("PostfachPLZ"), lstb.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
-                    person.AppendChild(adresse);
+                    if (adresse.HasChildNodes)
+                        person.AppendChild(adresse);
                     allgemein.AppendChild(person);
                     lohnsteuerbescheinigung.AppendChild(allgemein);
 

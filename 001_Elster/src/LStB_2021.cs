@@ -181,7 +181,8 @@ namespace Renlarex.Shared.Elster
                     SetTagValue(ref nodeGeburtsname, doc.CreateElement("Name"), lohnsteuerbescheinigung.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
                     SetTagValue(ref nodeGeburtsname, doc.CreateElement("Namensvorsatz"), lohnsteuerbescheinigung.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
                     SetTagValue(ref nodeGeburtsname, doc.CreateElement("Namenszusatz"), lohnsteuerbescheinigung.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-                    nodePerson.AppendChild(nodeGeburtsname);
+                    if (nodeGeburtsname.HasChildNodes)
+                        nodePerson.AppendChild(nodeGeburtsname);
                     SetTagValue(ref nodePerson, doc.CreateElement("Geburtsdatum"), lohnsteuerbescheinigung.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
 
                     XmlNode nodeAdresse = doc.CreateElement("Adresse");
@@ -215,7 +216,8 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref nodeAdresse, doc.CreateElement("Postfach"), lohnsteuerbescheinigung.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert, null);
                         SetTagValue(ref nodeAdresse, doc.CreateElement("PostfachPLZ"), lohnsteuerbescheinigung.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
-                    nodePerson.AppendChild(nodeAdresse);
+                    if (nodeAdresse.HasChildNodes)
+                        nodePerson.AppendChild(nodeAdresse);
                     nodeAllgemein.AppendChild(nodePerson);
                     nodeLStBescheinigung.AppendChild(nodeAllgemein);
 

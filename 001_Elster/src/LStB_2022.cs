@@ -139,7 +139,8 @@ namespace Renlarex.Shared.Elster
                     SetTagValue(ref geburtsnameNode, xmlDocument.CreateElement("Name"), lohnsteuerbescheinigungen.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
                     SetTagValue(ref geburtsnameNode, xmlDocument.CreateElement("Namensvorsatz"), lohnsteuerbescheinigungen.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
                     SetTagValue(ref geburtsnameNode, xmlDocument.CreateElement("Namenszusatz"), lohnsteuerbescheinigungen.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-                    personNode.AppendChild(geburtsnameNode);
+                    if (geburtsnameNode.HasChildNodes)
+                        personNode.AppendChild(geburtsnameNode);
 
                     SetTagValue(ref personNode, xmlDocument.CreateElement("Geburtsdatum"), lohnsteuerbescheinigungen.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
                     XmlNode letzteadresseNode = xmlDocument.CreateElement("Adresse");
@@ -168,7 +169,8 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref letzteadresseNode, xmlDocument.CreateElement("Postfach"), lohnsteuerbescheinigungen.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert, null);
                         SetTagValue(ref letzteadresseNode, xmlDocument.CreateElement("PostfachPLZ"), lohnsteuerbescheinigungen.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
-                    personNode.AppendChild(letzteadresseNode);
+                    if (letzteadresseNode.HasChildNodes)
+                        personNode.AppendChild(letzteadresseNode);
                     allgemeinNode.AppendChild(personNode);
                     lohnsteuerbescheinigungNode.AppendChild(allgemeinNode);
 

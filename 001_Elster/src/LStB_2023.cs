@@ -160,7 +160,8 @@ namespace Renlarex.Shared.Elster
                     SetTagValue(ref lstbPersonGeburtsname, doc.CreateElement("Namensvorsatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert);
                     SetTagValue(ref lstbPersonGeburtsname, doc.CreateElement("Namenszusatz"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert);
 
-                    lstbPerson.AppendChild(lstbPersonGeburtsname);
+                    if (lstbPersonGeburtsname.HasChildNodes)
+                        lstbPerson.AppendChild(lstbPersonGeburtsname);
 
                     SetTagValue(ref lstbPerson, doc.CreateElement("Geburtsdatum"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert);
 
@@ -195,7 +196,8 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref lstbPersonAdresse, doc.CreateElement("PostfachPLZ"), nutzDatenLSTB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert);                           
                     }
 
-                    lstbPerson.AppendChild(lstbPersonAdresse);
+                    if (lstbPersonAdresse.HasChildNodes)
+                        lstbPerson.AppendChild(lstbPersonAdresse);
                     lstbAllgemein.AppendChild(lstbPerson);
 
                     lohnSteuerbescheinigung.AppendChild(lstbAllgemein);

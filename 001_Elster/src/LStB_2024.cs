@@ -151,7 +151,8 @@ namespace Renlarex.Shared.Elster
 					SetTagValue(ref geburtsnameNode, xmlDokument.CreateElement("Name"), kvpLStB.Value.Felder["Arbeitnehmer.Geburtsname.Name"].Wert, null);
 					SetTagValue(ref geburtsnameNode, xmlDokument.CreateElement("Namensvorsatz"), kvpLStB.Value.Felder["Arbeitnehmer.Geburtsname.Namensvorsatz"].Wert, null);
 					SetTagValue(ref geburtsnameNode, xmlDokument.CreateElement("Namenszusatz"), kvpLStB.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
-					personNode.AppendChild(geburtsnameNode);
+					if (geburtsnameNode.HasChildNodes)
+						personNode.AppendChild(geburtsnameNode);
 					SetTagValue(ref personNode, xmlDokument.CreateElement("Geburtsdatum"), kvpLStB.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
 					XmlNode arbnAdresseNode = xmlDokument.CreateElement("Adresse");
 					if (!String.IsNullOrEmpty(kvpLStB.Value.Felder["Arbeitnehmer.Adresse.Ort"].Wert))
@@ -181,7 +182,8 @@ namespace Renlarex.Shared.Elster
 						SetTagValue(ref arbnAdresseNode, xmlDokument.CreateElement("Postfach"), kvpLStB.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert, null);
 						SetTagValue(ref arbnAdresseNode, xmlDokument.CreateElement("PostfachPLZ"), kvpLStB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
 					}
-					personNode.AppendChild(arbnAdresseNode);
+					if (arbnAdresseNode.HasChildNodes)
+						personNode.AppendChild(arbnAdresseNode);
 					lstbNode.AppendChild(allgemeinNode);
 
 					XmlNode besteuerungsmerkmaleNode = xmlDokument.CreateElement("Besteuerungsmerkmale");

@@ -232,7 +232,8 @@ namespace Renlarex.Shared.Elster
                         SetTagValue(ref xmlNodePersonAdresse, doc.CreateElement("Postfach"), lStB.Value.Felder["Arbeitnehmer.Adresse.Postfach"].Wert, null);
                         SetTagValue(ref xmlNodePersonAdresse, doc.CreateElement("PostfachPLZ"), lStB.Value.Felder["Arbeitnehmer.Adresse.PostfachPLZ"].Wert, null);
                     }
-                    xmlNodePerson.AppendChild(xmlNodePersonAdresse);
+                    if (xmlNodePersonAdresse.HasChildNodes)
+                        xmlNodePerson.AppendChild(xmlNodePersonAdresse);
                     xmlNodeAllgemein.AppendChild(xmlNodePerson);
                     xmlNodeLStB.AppendChild(xmlNodeAllgemein);
                     #endregion

@@ -375,7 +375,8 @@ namespace Renlarex.Shared.Elster
                         // NamensZusatz
                         SetTagValue(ref nodeGeburtsname, doc.CreateElement("NamensZusatz"), lstb.Value.Felder["BetroffenerFall.NatPers.Geburtsdaten.NamensZusatz"].Wert, null);
 
-                        nodeGeburtsdaten.AppendChild(nodeGeburtsname);
+                        if (nodeGeburtsname.HasChildNodes)
+                            nodeGeburtsdaten.AppendChild(nodeGeburtsname);
 
                         // Ort
                         SetTagValue(ref nodeGeburtsdaten, doc.CreateElement("Ort"), lstb.Value.Felder["BetroffenerFall.NatPers.Geburtsdaten.Ort"].Wert, null);

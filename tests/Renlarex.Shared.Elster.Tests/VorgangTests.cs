@@ -54,6 +54,8 @@ namespace Renlarex.Shared.Elster.Tests
 
                 Assert.True(elster.ErzeugeDatenXML(), Testdaten.Meldungen(elster));
                 Assert.True(elster.DatenXML.Contains("<Person>"), "Jahr " + jahr);
+                // ohne Geburtsname und Adresse des Arbeitnehmers keine leeren Elemente
+                Assert.False(elster.DatenXML.Contains("<Geburtsname />") || elster.DatenXML.Contains("<Adresse /></Person>"), "Jahr " + jahr);
             }
         }
 
