@@ -13,8 +13,7 @@ namespace Renlarex.Shared.Elster
     [ComVisible(false)]
     public class CommonMethods
     {
-        // Schluesselableitung der verschluesselten Exportdateien (AES, Base64)
-        private const string CryptPassphrase = "Renlarex.Shared.Elster";
+        // Schluesselableitung der verschluesselten Exportdateien (AES, Base64); die Passphrase steht in Einstellungen.xml
         private static readonly byte[] CryptSalt = Encoding.ASCII.GetBytes("ElsterLib");
 
         public bool SetTagValue(ref XmlNode parentNode, XmlNode childNode, string tagValue, string defaultValue)
@@ -108,7 +107,10 @@ namespace Renlarex.Shared.Elster
             try
             {
                 byte[] cipher = Convert.FromBase64String(value.Trim());
-                using (Rfc2898DeriveBytes keyBytes = new Rfc2898DeriveBytes(CryptPassphrase, CryptSalt, 1000))
+                XmlDocument einstellungen = new XmlDocument();
+                einstellungen.Load(Path.Combine(Path.GetDirectoryName(typeof(CommonMethods).Assembly.Location), "Einstellungen.xml"));
+                string passphrase = einstellungen.SelectSingleNode("/Einstellungen/Exportpassphrase")?.InnerText;
+                using (Rfc2898DeriveBytes keyBytes = new Rfc2898DeriveBytes(passphrase, CryptSalt, 1000))
                 using (Aes aes = Aes.Create())
                 {
                     aes.Key = keyBytes.GetBytes(32);

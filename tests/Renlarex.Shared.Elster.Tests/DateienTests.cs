@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace Renlarex.Shared.Elster.Tests
@@ -29,6 +30,21 @@ namespace Renlarex.Shared.Elster.Tests
             Assert.True(elster.Dateien.Hinzufuegen(datei));
 
             Assert.Equal("190.00", elster.Datenteil.NutzdatenBloecke["1"].Nutzdaten.UStVAen["1"].Felder["Kz83"].Wert);
+
+            // die Passphrase der Installation steht in Einstellungen.xml
+            string einstellungen = Path.Combine(elster.AssemblyPath, "Einstellungen.xml");
+            string vorher = File.ReadAllText(einstellungen);
+            try
+            {
+                File.WriteAllText(einstellungen, vorher.Replace(">Renlarex.Shared.Elster<", ">Passphrase des ERP<"));
+                ElsterLib andere = new ElsterLib();
+                Assert.True(andere.Dateien.Hinzufuegen(Testdaten.Datei(Testdaten.Verschluesselt(Testdaten.Anmeldung("UStVA", "Musterfirma X3", UStVA), "Passphrase des ERP"))));
+                Assert.Equal("190.00", andere.Datenteil.NutzdatenBloecke["1"].Nutzdaten.UStVAen["1"].Felder["Kz83"].Wert);
+            }
+            finally
+            {
+                File.WriteAllText(einstellungen, vorher);
+            }
         }
 
         [Fact]

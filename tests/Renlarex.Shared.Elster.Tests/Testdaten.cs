@@ -34,9 +34,9 @@ namespace Renlarex.Shared.Elster.Tests
         /// <summary>
         /// Verschluesselt wie der Export des ERP (AES, Base64), Gegenstueck zu CommonMethods.DecryptString.
         /// </summary>
-        public static string Verschluesselt(string inhalt)
+        public static string Verschluesselt(string inhalt, string passphrase = "Renlarex.Shared.Elster")
         {
-            using (Rfc2898DeriveBytes keyBytes = new Rfc2898DeriveBytes("Renlarex.Shared.Elster", Encoding.ASCII.GetBytes("ElsterLib"), 1000))
+            using (Rfc2898DeriveBytes keyBytes = new Rfc2898DeriveBytes(passphrase, Encoding.ASCII.GetBytes("ElsterLib"), 1000))
             using (Aes aes = Aes.Create())
             {
                 aes.Key = keyBytes.GetBytes(32);
