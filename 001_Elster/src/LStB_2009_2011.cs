@@ -174,7 +174,7 @@ namespace Renlarex.Shared.Elster
           SetTagValue(ref newGeburtsname, newXmlDocument.CreateElement("Namenszusatz"), lstb.Value.Felder["Arbeitnehmer.Geburtsname.Namenszusatz"].Wert, null);
 
           if (newGeburtsname.HasChildNodes)
-              newPerson.AppendChild(newGeburtsname);
+            newPerson.AppendChild(newGeburtsname);
           #endregion
 
           SetTagValue(ref newPerson, newXmlDocument.CreateElement("Geburtsdatum"), lstb.Value.Felder["Arbeitnehmer.Geburtsdatum"].Wert, null);
@@ -210,7 +210,7 @@ namespace Renlarex.Shared.Elster
           }
 
           if (newAdresse.HasChildNodes)
-              newPerson.AppendChild(newAdresse);
+            newPerson.AppendChild(newAdresse);
           newAllgemein.AppendChild(newPerson);
           #endregion
 
